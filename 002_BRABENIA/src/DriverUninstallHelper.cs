@@ -1,0 +1,173 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Security.Principal;
+
+namespace BRABENIA
+{
+    public partial class DriverUninstallHelper
+    {
+        public delegate void OnLogLineDelegate(string logLine);
+
+        #region members
+        public OnLogLineDelegate LogLineDelegate
+        {
+            get;
+            set;
+        }
+
+        #endregion
+
+        public class OemFileData
+        {
+            public string _filePathName;
+            public string _fileName;
+            public string _fileContent;
+            public Version _driverVersion;
+            public string _driverDate;
+        }
+
+        public static bool IsElevated()
+        {
+            WindowsIdentity identity = WindowsIdentity.GetCurrent();
+            WindowsPrincipal principal = new WindowsPrincipal(identity);
+            return principal.IsInRole(WindowsBuiltInRole.Administrator);
+        }
+
+        public List<OemFileData> GetOemFileList()
+        {
+            List<OemFileData> _retList = new List<OemFileData>();
+            string folderPath = Environment.GetFolderPath(Environment.SpecialFolder.Windows) + @"\inf";
+            foreach (var fileName in Directory.EnumerateFiles(folderPath, "*.inf", SearchOption.TopDirectoryOnly))
+            {
+                string data = File.ReadAllText(fileName);
+                if (data.Contains(@"DALTAVIK SCT"))
+                {
+                    OemFileData fileInfo = new OemFileData()
+                    {
+                        _fileName = Path.GetFileName(fileName),
+                        _filePathName = fileName,
+                        _fileContent = data,
+                        _driverDate = GetData(data, false),
+                        _driverVersion = new Version(GetData(data, true))
+                    };
+                    _retList.Add(fileInfo);
+                }
+            }
+            return _retList;
+        }
+
+        public bool UninstallOemFile(OemFileData oemFileData)
+        {
+            bool ret = false;
+            log("Uninstalling driver - start");
+            log(" - oem:     " + oemFileData._fileName);
+            log(" - version: " + oemFileData._driverVersion.GetAsString(4));
+            log(" - date:    " + oemFileData._driverDate);
+            try
+            {
+                string pathExe = System.Environment.SystemDirectory + @"\pnputil.exe";
+                log(" - exe:    " + pathExe);
+                ProcessStartInfo processStartInfo = new ProcessStartInfo();
+                processStartInfo.FileName = pathExe;
+                processStartInfo.Arguments = "/delete-driver " + "\"" + oemFileData._filePathName + "\"" + " /uninstall";
+                processStartInfo.UseShellExecute = false;
+                processStartInfo.RedirectStandardError = true;
+                processStartInfo.RedirectStandardOutput = true;
+                log(" starting process...");
+                Process msiProcess = new Process();
+                msiProcess.StartInfo = processStartInfo;
+                msiProcess.OutputDataReceived += (sender, args) => log(" ==> " + args.Data);
+                msiProcess.Start();
+                msiProcess.BeginOutputReadLine();
+                log(" process running, wait for exit...");
+                msiProcess.WaitForExit();
+                log(string.Format(" process exit with: {0}", msiProcess.ExitCode));
+                msiProcess.Close();
+                ret = true;
+            }
+            catch (System.ComponentModel.Win32Exception exp)
+            {
+                log("Win32Exception: " + exp.Message);
+                log("errorCode: " + exp.ErrorCode.ToString());
+                log("native errorCode: " + exp.NativeErrorCode.ToString());
+                log("source: " + exp.Source);
+                Exception baseException = exp.GetBaseException();
+                log("baseException: " + baseException.Message);
+            }
+            catch (Exception exp)
+            {
+                log(" exception: " + exp.Message);
+            }
+            log(string.Format(" success: {0}", ret));
+            log("Uninstalling driver - stop");
+            return ret;
+        }
+
+        private void log(string line)
+        {
+            LogLineDelegate?.Invoke(line);
+        }
+
+        public int EnumerateDriverVersions()
+        {
+            log("------------------------------------------------");
+            log("Enumerating OEM-files...");
+            List<OemFileData> oemFileList = GetOemFileList();
+            foreach (var configFile in oemFileList)
+            {
+                string line = configFile._fileName + " -> V. " + configFile._driverVersion.GetAsString(4) + " :: " + configFile._driverDate;
+                log(line);
+            }
+            log(string.Format("OEM files found: {0}", oemFileList.Count));
+            return oemFileList.Count;
+        }
+
+        public int UninstallAllDriver(bool keepLast)
+        {
+            log("------------------------------------------------");
+            if (!IsElevated())
+            {
+                log("!! You need elevated privilege to run this function.");
+                log("!! Start this app elevated!!");
+                return -1;
+            }
+            log("Deleting all driver versions...");
+            log(string.Format(" - keepLast: {0}", keepLast));
+
+            List<OemFileData> oemFileList = GetOemFileList();
+            int _retVal = 0;
+            // find max version
+            Version maxVersion = new Version();
+            foreach (var configFile in oemFileList)
+            {
+                if (configFile._driverVersion > maxVersion)
+                {
+                    maxVersion = configFile._driverVersion;
+                }
+            }
+            log(string.Format("Driver versions found: {0}", oemFileList.Count));
+            log(string.Format("Max driver version: V. " + maxVersion.GetAsString(4)));
+
+            // un-install all driver versions
+            foreach (var configFile in oemFileList)
+            {
+                if (keepLast && configFile._driverVersion == maxVersion)
+                {
+                    // skip last driver version
+                }
+                else
+                {
+                    if (UninstallOemFile(configFile))
+                    {
+                        _retVal++;
+                    }
+                }
+            }
+            log("");
+            log(string.Format("Driver versions deleted: {0}", _retVal));
+            return _retVal;
+        }
+    }
+}
