@@ -243,7 +243,7 @@ namespace AlneTia
         ProgressNotifier( 100, LanguageManager.T( LM_SECTION, "Progress.Finished", LanguageManager.MissingTagResponse.Text).Replace("{MS}", ((int)(DateTime.Now - startTime).TotalMilliseconds).ToString()));
 
         if(isOnlyCreateLogFile())
-          MessageBox.Show( LanguageManager.T( LM_SECTION, "Error.Extract.Message", LanguageManager.MissingTagResponse.Text).Replace( "{LOG_FILE_PATH}", LogFilePathName), LanguageManager.T( LM_SECTION, "Error.Extract.WinTitle", LanguageManager.MissingTagResponse.Text), MessageBoxButtons.OK, MessageBoxIcon.Error);
+          MessageBox.Show( LanguageManager.T( LM_SECTION, "Message.LogFileSaved.Message", LanguageManager.MissingTagResponse.Text).Replace( "{LOG_FILE_PATH}", LogFilePathName), LanguageManager.T( LM_SECTION, "Message.LogFileSaved.WinTitle", LanguageManager.MissingTagResponse.Text), MessageBoxButtons.OK, MessageBoxIcon.Information);
       }
       catch (Exception ex)
       { 

@@ -47,6 +47,16 @@ namespace BRABENIA
             _levels = logLevels;
         }
 
+        /// <summary>
+        /// Appends to an existing log unless it has grown past logFileMaxSizeBytes (0: no limit);
+        /// a larger file is started anew.
+        /// </summary>
+        public BrabeniaLogger(string logFilename, bool appendToLogOnStart, uint logFileMaxSizeBytes, uint logLevels = (uint)Level.All)
+            : this(logFilename, appendToLogOnStart, logLevels)
+        {
+            _logFileMaxSizeBytes = logFileMaxSizeBytes;
+        }
+
         private BrabeniaLogger()
         {
         }
@@ -72,7 +82,7 @@ namespace BRABENIA
                 }
 
                 // CREATE/OVERWRITE
-                if (_bAppend == false)
+                if (_bAppend == false || (_logFileMaxSizeBytes > 0 && File.Exists(_logFilename) && new FileInfo(_logFilename).Length > _logFileMaxSizeBytes))
                 {
                     try
                     {
@@ -181,6 +191,11 @@ namespace BRABENIA
             return (WriteLogMsg(Level.Debug, msg));
         }
 
+        public bool Debug(string format, params object[] args)
+        {
+            return Debug(String.Format(format, args));
+        }
+
         public bool Info(string msg)
         {
             _infoMsgs++;
@@ -273,6 +288,7 @@ namespace BRABENIA
         private StreamWriter _logFile;
         private State _state = State.Stopped;
         private bool _bAppend = true;
+        private uint _logFileMaxSizeBytes = 0;
         private uint _levels = (uint)(Level.Warning | Level.Error | Level.Fatal);
         private uint _debugMsgs = 0;
         private uint _infoMsgs = 0;

@@ -12,6 +12,8 @@ using System.Collections.Generic;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
+using APDUCommand = BRABENIA.APDU;
+using APDUResponse = BRABENIA.APDU;
 
 namespace BRABENIA
 {
