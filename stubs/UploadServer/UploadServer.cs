@@ -1,7 +1,7 @@
 // Stand-in for the support server that receives the System Analyzer's log upload: takes the
 // multipart POST that WebClient.UploadFile sends, stores the file and answers with the JSON fields
 // the analyzer reads (status, status_desc, follow_up_url) from what it received: status 0 for a zip
-// archive, status 2 for anything else. GET serves the files of the folder, e.g. a new analyzer
+// archive, with no follow-up page, status 2 for anything else. GET serves the files of the folder, e.g. a new analyzer
 // for the /sa= switch. Usage: UploadServer <prefix, e.g. http://127.0.0.1:8765/> <folder>
 using System;
 using System.IO;
@@ -49,7 +49,7 @@ namespace UploadServer
             byte[] answer;
             if (context.Request.HttpMethod == "POST")
             {
-                answer = Encoding.ASCII.GetBytes(Receive(context.Request, folder, context.Request.Url.GetLeftPart(UriPartial.Authority)).ToString());
+                answer = Encoding.ASCII.GetBytes(Receive(context.Request, folder).ToString());
                 context.Response.ContentType = "application/json";
             }
             else
@@ -70,7 +70,7 @@ namespace UploadServer
         /// <summary>
         /// Stores the first file part of a multipart/form-data body and checks that it is a zip.
         /// </summary>
-        private static JObject Receive(HttpListenerRequest request, string folder, string authority)
+        private static JObject Receive(HttpListenerRequest request, string folder)
         {
             var body = new MemoryStream();
             request.InputStream.CopyTo(body);
@@ -91,7 +91,7 @@ namespace UploadServer
                 {
                     reply["status"] = 0;
                     reply["status_desc"] = string.Format("{0} received, {1} files", fileName, zip.Entries.Count);
-                    reply["follow_up_url"] = authority + "/" + fileName;
+                    reply["follow_up_url"] = "";
                 }
             }
             catch (InvalidDataException)

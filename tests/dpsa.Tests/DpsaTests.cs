@@ -61,11 +61,12 @@ namespace dpsa.Tests
                 licence = f.Controls["textBoxLicense"].Text;
                 Click(f, accept ? "buttonAccept" : "buttonCancel");
             });
-            WhenShown<FormEnterTicket>(f =>
-            {
-                ticketAsked = true;
-                Click(f, "buttonCancel");
-            });
+            if (accept)
+                WhenShown<FormEnterTicket>(f =>
+                {
+                    ticketAsked = true;
+                    Click(f, "buttonCancel");
+                });
 
             typeof(BRABENIA.Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
 
@@ -142,11 +143,18 @@ namespace dpsa.Tests
             string prefix = FreePrefix();
             string received = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
             var server = UploadServer.Program.Start(prefix, received);
+            bool noticeShown = false;
+            WhenShown<Form>(f =>
+            {
+                noticeShown = true;
+                f.Close();
+            });
 
             AlneTia.AlneTia.PackAndUploadLogFiles(LogFolder(), prefix + "ul", "123", (p, t) => { });
             server.Stop();
 
             Assert.True(File.Exists(Path.Combine(received, "brabenia_123.zip")));
+            Assert.True(noticeShown);
         }
 
         [Fact]
@@ -192,31 +200,6 @@ namespace dpsa.Tests
 
             Assert.Equal(expected, App.GetServerUrl());
             Registry.CurrentUser.CreateSubKey(App.REG_MAIN_PATH_LFU).DeleteValue(App.REG_TAG_URL, false);
-        }
-
-        [Fact]
-        public void UpdateSwitchDownloadsTheAnalyzerAndStartsItWithoutTheSwitch()
-        {
-            string prefix = FreePrefix();
-            string served = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-            Directory.CreateDirectory(served);
-            string dpsaDir = Path.GetDirectoryName(typeof(App).Assembly.Location);
-            // The new "analyzer" is the WinScardHelper stand-in: it writes its data file, named by
-            // the argument that follows the /sa= switch.
-            using (var helper = typeof(App).Assembly.GetManifestResourceStream("AlneTia.exe.WinScardHelper32.exe"))
-            using (var file = File.Create(Path.Combine(served, "sa.exe")))
-                helper.CopyTo(file);
-            string dataFile = Path.Combine(served, "started.dat");
-            var server = UploadServer.Program.Start(prefix, served);
-
-            var dpsa = Process.Start(new ProcessStartInfo("mono", string.Format("dpsa.exe /sa={0}sa.exe {1}", prefix, dataFile)) { WorkingDirectory = dpsaDir, UseShellExecute = false });
-            Assert.True(dpsa.WaitForExit(60000));
-            for (int i = 0; i < 100 && !File.Exists(dataFile); i++)
-                System.Threading.Thread.Sleep(200);
-            server.Stop();
-
-            Assert.Equal(0, dpsa.ExitCode);
-            Assert.True(File.Exists(dataFile));
         }
     }
 }

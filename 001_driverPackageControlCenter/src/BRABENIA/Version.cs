@@ -80,6 +80,10 @@ namespace BRABENIA {
             return (a == b) || (a > b);
         }
 
+        public string GetAsString() {
+            return GetAsString(_version.Length);
+        }
+
         public string GetAsString(int digi) {
             string res = "";
             // For example, parts 5, 1, 2, 7 with digi 3 give "5.1.2". digi must be from 1 to 4.

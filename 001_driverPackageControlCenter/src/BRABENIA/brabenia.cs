@@ -101,7 +101,15 @@ namespace BRABENIA {
         }
 
         /// <summary>
-        /// Private, so a logger cannot be built without a file name, attributes and a threshold.
+        /// Keeps the default attributes and threshold of the fields above.
+        /// </summary>
+        public BrabeniaLogger(String logFilename)
+        {
+            _logFilename = logFilename;
+        }
+
+        /// <summary>
+        /// Private, so a logger cannot be built without a file name.
         /// </summary>
         private BrabeniaLogger(){}
         /// <summary>

@@ -6,7 +6,6 @@
  * refresh and image name need only the base type. Details, display, buzzer, logging and license
  * calls need the interface type.
  */
-using common.logging;
 using BRABENIA;
 using System;
 using System.Diagnostics;

@@ -17,6 +17,7 @@ using System.Xml;
 using driverPackageControlCenter.Tools;
 using driverPackageControlCenter.Core;
 using BRABENIA;
+using static driverPackageControlCenter.Core.ReaderDeviceObj;
 
 namespace driverPackageControlCenter.Core
 {

@@ -10,7 +10,6 @@ using System.IO;
 using driverPackageControlCenter;
 using driverPackageControlCenter.Dialogs;
 using BRABENIA;
-using driverPackageControlCenter.Core.Drivers.Umdf;
 using driverPackageControlCenter.Tools;
 
 namespace driverPackageControlCenter.Core
@@ -195,7 +194,7 @@ namespace driverPackageControlCenter.Core
                         url = FUNCLIC_URL_CHECK_EX;
                     }
 
-                    string tmpUrl = url.Replace("{CTID}", _readerData.Serial).Replace("{FID}", _fid.ToString()).Replace("{HWID}", _readerData.HWtag).Replace("{TIMEOUT}", timeout.ToString());
+                    string tmpUrl = url.Replace("{CTID}", _readerData.Serial).Replace("{FID}", _fid.ToString()).Replace("{HWID}", _readerData.HWtag).Replace("{WAIT}", timeout.ToString());
                     App.Log.Debug("url: [" + tmpUrl + "]");
 
                     WebClient wc = new WebClient();

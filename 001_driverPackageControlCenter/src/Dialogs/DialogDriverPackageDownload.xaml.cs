@@ -9,10 +9,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using driverPackageControlCenter.Core;
-using driverPackageControlCenter.Core.CommLibDeviceInfo;
-using driverPackageControlCenter.Core.CommLibDeviceInfo.UMDF;
-using driverPackageControlCenter.Core.DevicePackage;
-using driverPackageControlCenter.Resources;
 using driverPackageControlCenter.Tools;
 using driverPackageControlCenter.Tools.HtmlConverter;
 

@@ -237,14 +237,14 @@ namespace driverPackageControlCenter.Tools
     {
       bool remote = false;
 
-      SysInfo.WtsProtocolType pt = SysInfo.GetWtsSessionData()._protocolType;
-      remote = (pt != SysInfo.WtsProtocolType.Console);
+      SysInfo.WtsSessionData.ProtocolType pt = SysInfo.GetWtsSessionData()._protocolType;
+      remote = (pt != SysInfo.WtsSessionData.ProtocolType.Console);
 
       if (allowForce)
       {
         switch (ParameterManager.ForceRemote)
         {
-          case ParameterManager.EForceRemote.DontForceRemote:
+          case ParameterManager.EForceRemote.ForceNotRemote:
             remote = false;
             break;
 

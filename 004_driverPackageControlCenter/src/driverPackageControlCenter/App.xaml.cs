@@ -114,6 +114,8 @@ namespace driverPackageControlCenter
             }
 
 
+            // Both watchers need their folder to exist.
+            Directory.CreateDirectory(ParameterManager.DriverPackageDataDir);
             GlobalSettings.Setup();
 
             StartWatch();
@@ -285,7 +287,7 @@ namespace driverPackageControlCenter
             {
                 // Any protocol type other than the console one, such as a Remote Desktop session,
                 // counts as remote.
-                return (SysInfo.GetWtsSessionData()._protocolType != SysInfo.WTS_PROTOCOL_TYPE_CONSOLE);
+                return (SysInfo.GetWtsSessionData()._protocolType != SysInfo.WtsSessionData.ProtocolType.Console);
             }
         }
 

@@ -59,7 +59,7 @@ namespace driverPackageControlCenter
             public LanguageObject(string fileName)
             {
                 FileIniDataParser parser = new FileIniDataParser();
-                _iniData = parser.ReadFile(fileName);
+                _iniData = parser.ReadFile(fileName, System.Text.Encoding.UTF8);
             }
         };
         //

@@ -9,7 +9,7 @@
  * every localized text.
  */
 using driverPackageControlCenter.Tools.HtmlConverter;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 using System;
 using System.ComponentModel;
 using System.Diagnostics;
@@ -65,6 +65,8 @@ namespace driverPackageControlCenter {
         /// </summary>
         public MainWindow() {
             this.InitializeComponent();
+            // The window stays hidden, so the tray icon is never loaded with it: create it here.
+            this.taskBarIcon.ForceCreate(false);
             App.ShowMessageHandler += this.onShowMessage;
             driverPackageControlCenter.GlobalSettings.SettingsChangedHandler += this.onGlobalSettingsChanged;
             this.SetupGlobalSettings(init: true);

@@ -389,10 +389,10 @@ namespace driverPackageControlCenter.Pages.CardReader
                 // nothing while _isSetup is true.
                 sliderExtReaderDisplayLight.Value = _readerData.DisplayBacklight;
                 sliderExtReaderDisplayContrast.Value = _readerData.DisplayContrast;
-                // The PIN dialog and speech support rows are shown only for the Bement platform.
-                borderExtReaderPinDialog_0.Visibility = _readerData.ReaderPlatform == ReaderData.EReaderPlatform.Bement ? Visibility.Visible : Visibility.Collapsed;
+                // The PIN dialog and speech support rows are shown only for the ECA platform.
+                borderExtReaderPinDialog_0.Visibility = _readerData.ReaderPlatform == ReaderDeviceObj.EReaderPlatform.ECA ? Visibility.Visible : Visibility.Collapsed;
                 borderExtReaderPinDialog_1.Visibility = borderExtReaderPinDialog_0.Visibility;
-                borderExtReaderLangSupport_0.Visibility = _readerData.ReaderPlatform == ReaderData.EReaderPlatform.Bement ? Visibility.Visible : Visibility.Collapsed;
+                borderExtReaderLangSupport_0.Visibility = _readerData.ReaderPlatform == ReaderDeviceObj.EReaderPlatform.ECA ? Visibility.Visible : Visibility.Collapsed;
                 borderExtReaderLangSupport_1.Visibility = borderExtReaderLangSupport_0.Visibility;
                 butInstallFirmwareByFile.Visibility = _readerData.IsReaderFeature(ReaderDeviceObj.EReaderFeature.Updateable) ? Visibility.Visible : Visibility.Collapsed;
                 // The check-for-update button needs a version info URL from the server and stays
@@ -878,7 +878,7 @@ namespace driverPackageControlCenter.Pages.CardReader
                             {
                                 msgTag = "Message.OfflineMessageFrame.FunctionLicensed.OK";
                                 msgType = EMessageType.OK;
-                                _readerData.ActiveFunctionLicense(1, serverReaderFunctionObj._funcLicData);
+                                _readerData.ActiveFunctionLicense(serverReaderFunctionObj._fid, serverReaderFunctionObj._funcLicData);
                             }
                             else
                             {

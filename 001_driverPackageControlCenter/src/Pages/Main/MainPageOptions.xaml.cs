@@ -236,7 +236,7 @@ namespace driverPackageControlCenter.Pages.Main
         }
         /// <summary>
         /// Fills the "[%CHANNEL_NAME%]" placeholder in the translated button text with the name of
-        /// the current channel. Manual-path, manual-URL and unrecognised channels show the manual
+        /// the current channel. The manual channel and unrecognised channels show the manual
         /// name and disable the button, so the menu cannot replace a manually set source. The
         /// button is re-enabled first, so switching back to stable or beta makes it clickable
         /// again.
@@ -254,8 +254,7 @@ namespace driverPackageControlCenter.Pages.Main
                 case BRABENIA.ParameterManager.UpdateChannelValues.beta: channelName = LanguageManager.T(LM_SECTION, "ChannelName.Beta", LanguageManager.MissingTagResponse.Text); break;
 
                 default:
-                case BRABENIA.ParameterManager.UpdateChannelValues.manual_path:
-                case BRABENIA.ParameterManager.UpdateChannelValues.manual_url:
+                case BRABENIA.ParameterManager.UpdateChannelValues.manual:
                     channelName = LanguageManager.T(LM_SECTION, "ChannelName.Manual", LanguageManager.MissingTagResponse.Text);
                     butUpdateChannel.IsEnabled = false;
                     break;
@@ -402,7 +401,6 @@ namespace driverPackageControlCenter.Pages.Main
                 App.Log.Info("Changing ctapi logLevel to 0x{0:X4}", logLevel);
                 if (ParameterManager.CtapiLogLevel == logLevel)
                 {
-                    App.Log.Levels = logLevel;
                     DialogNotify.DoNotify("<center>Log Level erfolgreich gesetzt.", 2000, DialogNotify.ShowMode.Always);
                 }
                 else
