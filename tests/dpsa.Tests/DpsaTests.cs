@@ -201,5 +201,30 @@ namespace dpsa.Tests
             Assert.Equal(expected, App.GetServerUrl());
             Registry.CurrentUser.CreateSubKey(App.REG_MAIN_PATH_LFU).DeleteValue(App.REG_TAG_URL, false);
         }
+
+        [Fact]
+        public void UpdateSwitchDownloadsTheAnalyzerAndStartsItWithoutTheSwitch()
+        {
+            string prefix = FreePrefix();
+            string served = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Directory.CreateDirectory(served);
+            // The new "analyzer" is the WinScardHelper stand-in: it writes its data file, named by
+            // the argument that follows the /sa= switch.
+            using (var helper = typeof(App).Assembly.GetManifestResourceStream("AlneTia.exe.WinScardHelper32.exe"))
+            using (var file = File.Create(Path.Combine(served, "sa.exe")))
+                helper.CopyTo(file);
+            string dataFile = Path.Combine(served, "started.dat");
+            var server = UploadServer.Program.Start(prefix, served);
+            string dpsaDir = Path.GetDirectoryName(new Uri(typeof(App).Assembly.CodeBase).LocalPath);
+
+            var dpsa = Process.Start(new ProcessStartInfo("mono", string.Format("dpsa.exe /sa={0}sa.exe {1}", prefix, dataFile)) { WorkingDirectory = dpsaDir, UseShellExecute = false });
+            for (int i = 0; i < 300 && !File.Exists(dataFile); i++)
+                System.Threading.Thread.Sleep(200);
+            server.Stop();
+            if (!dpsa.WaitForExit(5000))
+                dpsa.Kill();
+
+            Assert.True(File.Exists(dataFile));
+        }
     }
 }

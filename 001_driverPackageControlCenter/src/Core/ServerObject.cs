@@ -310,7 +310,7 @@ namespace driverPackageControlCenter.Core
             {
                 // _versionOnServer is still null only when the version field itself failed; this
                 // gives callers a non-null Version in every case.
-                if (_versionOnServer == null)
+                if ((object)_versionOnServer == null)
                 {
                     _versionOnServer = new BRABENIA.Version();
                 }
