@@ -3,7 +3,6 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
-using System.Reflection.Emit;
 using BRABENIA;
 using driverPackageControlCenter;
 using driverPackageControlCenter.Core;
@@ -11,22 +10,11 @@ using Xunit;
 
 namespace dpcc.Tests
 {
-    // Runs dpcc's own code beneath the windows. App derives from WPF's Application, which Mono
-    // lacks: every class that logs through App.Log needs that base type to load, so an empty
-    // System.Windows.Application is handed to the loader; nothing here calls into WPF.
     public class DpccTests : IDisposable
     {
         static DpccTests()
         {
-            AppDomain.CurrentDomain.AssemblyResolve += (s, e) =>
-            {
-                if (!e.Name.StartsWith("PresentationFramework,")) return null;
-                var ab = AppDomain.CurrentDomain.DefineDynamicAssembly(new AssemblyName("PresentationFramework"), AssemblyBuilderAccess.Run);
-                var tb = ab.DefineDynamicModule("PresentationFramework").DefineType("System.Windows.Application", TypeAttributes.Public);
-                tb.DefineDefaultConstructor(MethodAttributes.Public);
-                tb.CreateType();
-                return ab;
-            };
+            WpfApplicationLoader.Register();
         }
 
         readonly string _dir = Path.Combine(Path.GetTempPath(), "dpcc.Tests." + Guid.NewGuid().ToString("N"));

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
-using System.Reflection.Emit;
 using System.Runtime.Serialization;
 using System.Threading;
 using BRABENIA;
@@ -11,22 +10,11 @@ using Xunit;
 
 namespace dpui.Tests
 {
-    // Runs dpui's own code beneath the windows. App derives from WPF's Application, which Mono
-    // lacks: every class that logs through App.Log needs that base type to load, so an empty
-    // System.Windows.Application is handed to the loader; nothing here calls into WPF.
     public class DpuiTests : IDisposable
     {
         static DpuiTests()
         {
-            AppDomain.CurrentDomain.AssemblyResolve += (s, e) =>
-            {
-                if (!e.Name.StartsWith("PresentationFramework,")) return null;
-                var ab = AppDomain.CurrentDomain.DefineDynamicAssembly(new AssemblyName("PresentationFramework"), AssemblyBuilderAccess.Run);
-                var tb = ab.DefineDynamicModule("PresentationFramework").DefineType("System.Windows.Application", TypeAttributes.Public);
-                tb.DefineDefaultConstructor(MethodAttributes.Public);
-                tb.CreateType();
-                return ab;
-            };
+            WpfApplicationLoader.Register();
         }
 
         readonly string _dir = Path.Combine(Path.GetTempPath(), "dpui.Tests." + Guid.NewGuid().ToString("N"));
