@@ -40,13 +40,18 @@ namespace dpcc.Tests
             var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(ParameterManager.GetFolderPath(ParameterManager.ERegFolder.dpcc), true);
             key?.DeleteValue(ParameterManager.REG_ENT_VERSION_FILE_URL, false);
             key?.DeleteValue(ParameterManager.REG_ENT_FORCE_READER_ACCESS_METHODE, false);
+            Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(AppKey, false);
         }
+
+        const string AppKey = @"Software\dpcc.Tests";
 
         // The version file, reached as App_onStartup does: VersionFileUrl names it, Setup loads it.
         void LoadVersionFile(string licenceUrl)
         {
             string file = Path.Combine(_dir, "version.json");
             File.WriteAllText(file, "{\"reader\":{\"OLD\":{\"version\":\"3.4.9\"},\"NEW\":{\"version\":\"3.6.0\"},\"BAD\":{\"version\":\"3.x\"}},"
+                + "\"application\":{\"IN\":{\"version\":\"2.0.0\",\"filesize\":0,\"type\":0,\"check\":\"HKEY_CURRENT_USER\\\\Software\\\\dpcc.Tests\\\\IN\"},"
+                + "\"OUT\":{\"version\":\"2.0.0\",\"filesize\":0,\"type\":0,\"check\":\"HKEY_CURRENT_USER\\\\Software\\\\dpcc.Tests\\\\OUT\"}},"
                 + "\"urls\":{\"lc\":\"" + licenceUrl + "\"}}");
             ParameterManager.SetParam(ParameterManager.ERegFolder.dpcc, ParameterManager.REG_ENT_VERSION_FILE_URL, new Uri(file).AbsoluteUri);
             App.UpdateServerManager.Setup();
@@ -81,6 +86,16 @@ namespace dpcc.Tests
             Assert.True(offered("NEW"));
             // A malformed version reads as 0.0.0.0 and is never offered.
             Assert.False(offered("BAD"));
+        }
+
+        [Fact]
+        public void AppsFromTheVersionFile_InstalledOnlyWhenTheirCheckKeyHoldsAVersion()
+        {
+            LoadVersionFile("");
+            Microsoft.Win32.Registry.CurrentUser.CreateSubKey(AppKey + @"\IN").SetValue("VERSION", "1.5.0");
+            // As MainPageApps.UpdateMode asks: installed shows Installed/Uninstall, else Download.
+            Assert.True(App.UpdateServerManager.GetServerObject(ServerObject.ObjectType.Application, "IN").IsAppLocalInstalled());
+            Assert.False(App.UpdateServerManager.GetServerObject(ServerObject.ObjectType.Application, "OUT").IsAppLocalInstalled());
         }
 
         [Fact]

@@ -648,7 +648,7 @@ namespace driverPackageControlCenter.Core
         /// </summary>
         public static bool IsAppLocalInstalled(string regKeyCheckInstalled)
         {
-            return (GetAppLocalVersion(regKeyCheckInstalled) != null);
+            return ((object)GetAppLocalVersion(regKeyCheckInstalled) != null);
         }
 
         /// <summary>

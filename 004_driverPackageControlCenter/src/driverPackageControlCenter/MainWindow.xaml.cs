@@ -66,6 +66,8 @@ namespace driverPackageControlCenter {
         public MainWindow() {
             this.InitializeComponent();
             // The window stays hidden, so the tray icon is never loaded with it: create it here.
+            // Its tooltip is the TrayToolTip set in SetupLanguage, not the shell's own one.
+            this.taskBarIcon.TrayIcon.UseStandardTooltip = false;
             this.taskBarIcon.ForceCreate(false);
             App.ShowMessageHandler += this.onShowMessage;
             driverPackageControlCenter.GlobalSettings.SettingsChangedHandler += this.onGlobalSettingsChanged;
@@ -85,6 +87,8 @@ namespace driverPackageControlCenter {
             this.labStatusSpeechSupport.Content = LanguageManager.T(LM_SECTION,"labStatusSpeechSupport", LanguageManager.MissingTagResponse.Text);
 
             taskBarIcon.ToolTipText = LanguageManager.T(LM_SECTION, "Systray.ToolTip", LanguageManager.MissingTagResponse.Text);
+            // H.NotifyIcon opens, and reports below, only a TrayToolTip: it shows the same text.
+            taskBarIcon.TrayToolTip = new ToolTip { Content = taskBarIcon.ToolTipText };
 
             // The tray tooltip is collapsed whenever NoDpUiTooltip is set, checked each time the
             // tooltip opens.

@@ -1,11 +1,14 @@
 /*
  * The Control Center's main window: one tab per main page, each page hosted in a frame. The tab
  * captions come from the language data, the Apps tab shows only while ShowApps is on, and the
- * window reopens where it was closed as long as the virtual screen has the same size.
+ * window reopens where it was closed as long as the virtual screen has the same size. Closing it
+ * ends the program.
  */
 using BRABENIA;
+using System;
 using System.ComponentModel;
 using System.Windows;
+using System.Windows.Controls;
 
 namespace driverPackageControlCenter
 {
@@ -61,6 +64,16 @@ namespace driverPackageControlCenter
             ParameterManager.DpccLastHeight = RestoreBounds.Height;
             ParameterManager.DpccLastVirtScreenX = SystemParameters.VirtualScreenWidth;
             ParameterManager.DpccLastVirtScreenY = SystemParameters.VirtualScreenHeight;
+            // The reader, ATR and licence threads run on, so closing the window ends the program.
+            Environment.Exit(0);
+        }
+
+        private void tabControlMain_onSelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            // The help page reads the FAQ address as it is built, so it is hosted only once its tab
+            // is first shown, by when the version file has usually arrived.
+            if (tabHelp.IsSelected && frameHelp.Source == null)
+                frameHelp.Source = new Uri("/Pages/Main/MainPageHelp.xaml", UriKind.Relative);
         }
     }
 }
