@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows.Forms;
 using AlneTia;
@@ -118,6 +119,34 @@ namespace dpsa.Tests
             JObject helper = (JObject)report["pcsc"]["winscard"]["i32"];
             Assert.Contains(Enumerable.Range(0, (int)helper["count"]), i => (string)helper["item_" + i]["pid"] == Process.GetCurrentProcess().Id.ToString());
             Assert.Equal(80, progress.Last());
+        }
+
+        [Fact]
+        public void AnalysisReportsTheReaderServiceAnswersAndTheDriversDeviceFiles()
+        {
+            string example = Path.Combine(Path.GetDirectoryName(new Uri(typeof(DpsaTests).Assembly.CodeBase).LocalPath), "../../../../../stubs/ole32/example");
+            string onlyTypes = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Directory.CreateDirectory(onlyTypes);
+            File.Copy(Path.Combine(example, "GET_CONNECTED_READERS.xml"), Path.Combine(onlyTypes, "GET_CONNECTED_READERS.xml"));
+            string deviceFile = ParameterManager.DriverPackageUmdfLogDir + "dm_9.json";
+            File.WriteAllText(deviceFile, "{\"port\": 9, \"serial\": \"dpsa-test\"}");
+
+            Environment.SetEnvironmentVariable("CTAPI_SERVICE_DIR", example);
+            JObject report = SystemAnalyzer.Analyze(SystemAnalyzer.AnalyzeMode.AnalyzeAll, (percent, text) => { });
+            Environment.SetEnvironmentVariable("CTAPI_SERVICE_DIR", onlyTypes);
+            JObject missingType = BCReaderManager.GetReaderDataJson();
+            Environment.SetEnvironmentVariable("CTAPI_SERVICE_DIR", null);
+            File.Delete(deviceFile);
+
+            JToken readers = report["base_components"]["readers"];
+            Assert.Equal(2, (int)readers["count"]);
+            Assert.Equal("Example Reader B", (string)readers["reader_1"]["NAME"]);
+            Assert.Equal(3, (int)report["base_components"]["system"]["LOG_LEVEL"]);
+            Assert.Equal("1.0.0", (string)report["base_components"]["system"]["SERVICE_VERSION"]);
+            Assert.Equal(unchecked((int)0x80004005), (int)missingType["status"]);
+            Assert.Equal(Marshal.GetExceptionForHR(unchecked((int)0x80004005)).Message, (string)missingType["status_desc"]);
+            JObject devices = (JObject)report["device_info"];
+            Assert.Contains(Enumerable.Range(0, (int)devices["count"]), i => (string)devices["dev_" + i]["serial"] == "dpsa-test");
         }
 
         private static string FreePrefix()

@@ -330,7 +330,7 @@ namespace BRABENIA
 
         public static string GetLogDir()
         {
-            return Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\REINER SCT\log";
+            return ParameterManager.DriverPackageUmdfLogDir;
         }
 
         public static string GetExeDir()
