@@ -1,78 +1,14 @@
-// Stand-in for the PC/SC wrapper library (pcsc-sharp): contexts and readers answered from a reader description file.
+// Stand-in for the PC/SC wrapper library (pcsc-sharp): contexts and readers over the system's PC/SC
+// library, winscard.dll (under Mono PCSC.dll.config maps it to pcsc-lite). A failing call throws
+// PCSCException with its status. DWORD values are passed pointer-sized, so the same declarations
+// fit winscard.dll and pcsc-lite, whose DWORD is an unsigned long.
 using System;
-using System.Collections.Generic;
-using System.IO;
+using System.Runtime.InteropServices;
 using System.Text;
 using PCSC.Exceptions;
 
 namespace PCSC
 {
-    /// <summary>
-    /// The readers a context sees come from the file named by the environment variable
-    /// PCSC_READERS (none when unset). One section per reader, named by its PC/SC name:
-    ///   [Reader Name 1]
-    ///   atr=3B8F...                 (hex; empty or absent: no card)
-    ///   attr.VendorName=text        (an SCardAttribute name; "hex:..." for bytes)
-    ///   control.3235276=text        (answer to a control code, decimal; "hex:..." for bytes)
-    /// </summary>
-    public class ReaderDescription
-    {
-        public const string ENV_FILE = "PCSC_READERS";
-
-        public string Name;
-        public byte[] Atr = new byte[0];
-        public Dictionary<string, byte[]> Attributes = new Dictionary<string, byte[]>();
-        public Dictionary<uint, byte[]> Controls = new Dictionary<uint, byte[]>();
-
-        public static List<ReaderDescription> Load()
-        {
-            var readers = new List<ReaderDescription>();
-            string path = Environment.GetEnvironmentVariable(ENV_FILE);
-            if (string.IsNullOrEmpty(path) || !File.Exists(path))
-                return readers;
-
-            ReaderDescription current = null;
-            foreach (string raw in File.ReadAllLines(path))
-            {
-                string line = raw.Trim();
-                if (line.Length == 0 || line[0] == ';' || line[0] == '#')
-                    continue;
-                if (line[0] == '[' && line[line.Length - 1] == ']')
-                {
-                    current = new ReaderDescription { Name = line.Substring(1, line.Length - 2) };
-                    readers.Add(current);
-                    continue;
-                }
-                int eq = line.IndexOf('=');
-                if (current == null || eq < 0)
-                    continue;
-                string key = line.Substring(0, eq).Trim();
-                string value = line.Substring(eq + 1).Trim();
-                if (key == "atr")
-                    current.Atr = FromHex(value);
-                else if (key.StartsWith("attr."))
-                    current.Attributes[key.Substring(5)] = ToBytes(value);
-                else if (key.StartsWith("control."))
-                    current.Controls[uint.Parse(key.Substring(8))] = ToBytes(value);
-            }
-            return readers;
-        }
-
-        static byte[] ToBytes(string value)
-        {
-            return value.StartsWith("hex:") ? FromHex(value.Substring(4)) : Encoding.UTF8.GetBytes(value);
-        }
-
-        static byte[] FromHex(string hex)
-        {
-            hex = hex.Replace(" ", "");
-            byte[] data = new byte[hex.Length / 2];
-            for (int i = 0; i < data.Length; i++)
-                data[i] = Convert.ToByte(hex.Substring(i * 2, 2), 16);
-            return data;
-        }
-    }
-
     public class SCardReaderState
     {
         public byte[] Atr { get; internal set; }
@@ -99,94 +35,150 @@ namespace PCSC
 
         public ISCardContext Establish(SCardScope scope)
         {
-            return new SCardContext(ReaderDescription.Load());
+            IntPtr context;
+            WinSCard.Check(WinSCard.SCardEstablishContext((IntPtr)(int)scope, IntPtr.Zero, IntPtr.Zero, out context));
+            return new SCardContext(context);
+        }
+    }
+
+    static class WinSCard
+    {
+        [DllImport("winscard.dll")]
+        public static extern int SCardEstablishContext(IntPtr dwScope, IntPtr pvReserved1, IntPtr pvReserved2, out IntPtr phContext);
+
+        [DllImport("winscard.dll")]
+        public static extern int SCardReleaseContext(IntPtr hContext);
+
+        [DllImport("winscard.dll", CharSet = CharSet.Ansi)]
+        public static extern int SCardListReaders(IntPtr hContext, byte[] mszGroups, byte[] mszReaders, ref IntPtr pcchReaders);
+
+        [DllImport("winscard.dll", CharSet = CharSet.Ansi)]
+        public static extern int SCardGetStatusChange(IntPtr hContext, IntPtr dwTimeout, byte[] rgReaderStates, IntPtr cReaders);
+
+        [DllImport("winscard.dll", CharSet = CharSet.Ansi)]
+        public static extern int SCardConnect(IntPtr hContext, string szReader, IntPtr dwShareMode, IntPtr dwPreferredProtocols, out IntPtr phCard, out IntPtr pdwActiveProtocol);
+
+        [DllImport("winscard.dll")]
+        public static extern int SCardDisconnect(IntPtr hCard, IntPtr dwDisposition);
+
+        [DllImport("winscard.dll")]
+        public static extern int SCardGetAttrib(IntPtr hCard, IntPtr dwAttrId, byte[] pbAttr, ref IntPtr pcbAttrLen);
+
+        [DllImport("winscard.dll")]
+        public static extern int SCardControl(IntPtr hCard, IntPtr dwControlCode, byte[] pbSendBuffer, IntPtr cbSendLength, byte[] pbRecvBuffer, IntPtr cbRecvLength, out IntPtr lpBytesReturned);
+
+        public static void Check(int status)
+        {
+            if (status != 0)
+                throw new PCSCException((SCardError)status);
+        }
+
+        public delegate int Fill(byte[] buffer, ref IntPtr length);
+
+        /// <summary>
+        /// Asks for the length first, then for the data.
+        /// </summary>
+        public static byte[] Read(Fill fill)
+        {
+            IntPtr length = IntPtr.Zero;
+            Check(fill(null, ref length));
+            byte[] data = new byte[(int)length];
+            Check(fill(data, ref length));
+            Array.Resize(ref data, (int)length);
+            return data;
         }
     }
 
     class SCardContext : ISCardContext
     {
-        List<ReaderDescription> _readers;
+        IntPtr _context;
 
-        public SCardContext(List<ReaderDescription> readers)
+        public SCardContext(IntPtr context)
         {
-            _readers = readers;
-        }
-
-        ReaderDescription Find(string readerName)
-        {
-            if (_readers == null)
-                throw new PCSCException(SCardError.InvalidHandle);
-            ReaderDescription reader = _readers.Find(r => r.Name == readerName);
-            if (reader == null)
-                throw new PCSCException(SCardError.UnknownReader);
-            return reader;
+            _context = context;
         }
 
         public string[] GetReaders()
         {
-            if (_readers == null)
-                throw new PCSCException(SCardError.InvalidHandle);
-            return _readers.ConvertAll(r => r.Name).ToArray();
+            byte[] names = WinSCard.Read((byte[] buffer, ref IntPtr length) => WinSCard.SCardListReaders(_context, null, buffer, ref length));
+            // A multi-string: names end with a zero byte, the list with a second one.
+            return Encoding.ASCII.GetString(names).Split(new[] { '\0' }, StringSplitOptions.RemoveEmptyEntries);
         }
 
+        /// <summary>
+        /// Reads the reader's state without waiting or connecting. SCARD_READERSTATE holds two
+        /// pointers, then dwCurrentState, dwEventState, cbAtr and rgbAtr; its DWORDs are 32-bit on
+        /// Windows and pointer-sized in pcsc-lite, and rgbAtr holds 36 bytes on Windows, 33 in
+        /// pcsc-lite.
+        /// </summary>
         public SCardReaderState GetReaderStatus(string readerName)
         {
-            return new SCardReaderState { Atr = Find(readerName).Atr };
+            int dword = Environment.OSVersion.Platform == PlatformID.Win32NT ? 4 : IntPtr.Size;
+            int cbAtr = 2 * IntPtr.Size + 2 * dword;
+            byte[] state = new byte[cbAtr + dword + 36 + IntPtr.Size];
+            IntPtr name = Marshal.StringToHGlobalAnsi(readerName);
+            try
+            {
+                Array.Copy(BitConverter.GetBytes(name.ToInt64()), state, IntPtr.Size);
+                WinSCard.Check(WinSCard.SCardGetStatusChange(_context, IntPtr.Zero, state, (IntPtr)1));
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(name);
+            }
+            byte[] atr = new byte[BitConverter.ToInt32(state, cbAtr)];
+            Array.Copy(state, cbAtr + dword, atr, 0, atr.Length);
+            return new SCardReaderState { Atr = atr };
         }
 
         public ICardReader ConnectReader(string readerName, SCardShareMode mode, SCardProtocol preferredProtocol)
         {
-            ReaderDescription reader = Find(readerName);
-            // Without a card only a direct connection reaches the reader.
-            if (mode != SCardShareMode.Direct && reader.Atr.Length == 0)
-                throw new PCSCException(SCardError.RemovedCard);
-            return new CardReader(reader);
+            IntPtr card, protocol;
+            WinSCard.Check(WinSCard.SCardConnect(_context, readerName, (IntPtr)(int)mode, (IntPtr)(int)preferredProtocol, out card, out protocol));
+            return new CardReader(card);
         }
 
         public void Release()
         {
-            _readers = null;
+            IntPtr context = _context;
+            _context = IntPtr.Zero;
+            WinSCard.Check(WinSCard.SCardReleaseContext(context));
         }
 
         public void Dispose()
         {
-            Release();
+            if (_context != IntPtr.Zero)
+                Release();
         }
     }
 
     class CardReader : ICardReader
     {
-        ReaderDescription _reader;
+        IntPtr _card;
 
-        public CardReader(ReaderDescription reader)
+        public CardReader(IntPtr card)
         {
-            _reader = reader;
+            _card = card;
         }
 
         public byte[] GetAttrib(SCardAttribute attributeId)
         {
-            if (_reader == null)
-                throw new PCSCException(SCardError.InvalidHandle);
-            byte[] value;
-            if (!_reader.Attributes.TryGetValue(attributeId.ToString(), out value))
-                throw new PCSCException(SCardError.NotSupported);
-            return value;
+            return WinSCard.Read((byte[] buffer, ref IntPtr length) => WinSCard.SCardGetAttrib(_card, (IntPtr)(int)attributeId, buffer, ref length));
         }
 
+        /// <summary>
+        /// The control code goes to the reader as given; returns the count of bytes received.
+        /// </summary>
         public int Control(IntPtr controlCode, byte[] sendBuffer, byte[] receiveBuffer)
         {
-            if (_reader == null)
-                throw new PCSCException(SCardError.InvalidHandle);
-            byte[] answer;
-            if (!_reader.Controls.TryGetValue((uint)controlCode.ToInt64(), out answer))
-                throw new PCSCException(SCardError.NotSupported);
-            Array.Copy(answer, receiveBuffer, Math.Min(answer.Length, receiveBuffer.Length));
-            return Math.Min(answer.Length, receiveBuffer.Length);
+            IntPtr received;
+            WinSCard.Check(WinSCard.SCardControl(_card, controlCode, sendBuffer, (IntPtr)sendBuffer.Length, receiveBuffer, (IntPtr)receiveBuffer.Length, out received));
+            return (int)received;
         }
 
         public void Disconnect(SCardReaderDisposition disposition)
         {
-            _reader = null;
+            WinSCard.Check(WinSCard.SCardDisconnect(_card, (IntPtr)(int)disposition));
         }
     }
 }

@@ -6,6 +6,7 @@ using System.Reflection;
 using BRABENIA;
 using driverPackageControlCenter;
 using driverPackageControlCenter.Core;
+using driverPackageControlCenter.Tools;
 using Xunit;
 
 namespace dpcc.Tests
@@ -40,6 +41,7 @@ namespace dpcc.Tests
             var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(ParameterManager.GetFolderPath(ParameterManager.ERegFolder.dpcc), true);
             key?.DeleteValue(ParameterManager.REG_ENT_VERSION_FILE_URL, false);
             key?.DeleteValue(ParameterManager.REG_ENT_FORCE_READER_ACCESS_METHODE, false);
+            key?.DeleteValue(ParameterManager.REG_ENT_FORCE_REMOTE, false);
         }
 
         // The version file, reached as App_onStartup does: VersionFileUrl names it, Setup loads it.
@@ -52,21 +54,6 @@ namespace dpcc.Tests
             App.UpdateServerManager.Setup();
             for (int i = 0; i < 100 && App.UpdateServerManager.VersionFileStatus != UmdfUpdateServerManager.Status.Downloaded; i++)
                 System.Threading.Thread.Sleep(100);
-        }
-
-        // A reader on port 0 as ReaderPnpManager builds it, PC/SC forced; the stand-in answers
-        // the info control code (0x1773 -> 3235276) from the file PCSC_READERS names.
-        ReaderData ConnectReader()
-        {
-            string file = Path.Combine(_dir, "readers.ini");
-            File.WriteAllText(file, "[Other Reader 2]\n[DALTAVIK SCT Test 1]\natr=3B8F8001\ncontrol.3235276="
-                + "{\"reader\":{\"status\":2,\"product_name\":\"SCT Test\",\"serial\":\"4711\",\"firmware_version\":\"03050100\",\"atr\":\"3b8f8001\"},\"eca\":{\"hwstring\":\"ECA-1\"}}\n");
-            Environment.SetEnvironmentVariable("PCSC_READERS", file);
-            ParameterManager.SetParamInt(ParameterManager.ERegFolder.dpcc, ParameterManager.REG_ENT_FORCE_READER_ACCESS_METHODE, (int)ParameterManager.ForceReaderAccessMethode.ForceDeviceInterfacePCSC);
-            var reader = new ReaderData(0);
-            // The ATR poll runs for the process's life; in a test run it must not keep it alive.
-            ((ReaderDeviceInterfacePcSc)reader._readerDeviceObj)._atrThread.IsBackground = true;
-            return reader;
         }
 
         [Fact]
@@ -93,27 +80,42 @@ namespace dpcc.Tests
             Assert.Equal(UmdfUpdateServerManager.Status.Error, manager.VersionFileStatus);
         }
 
+        // In a remote session each port's reader, as ReaderPnpManager builds it, is looked up over
+        // PC/SC, here pcscd with the virtual readers of vpcd: dpcc lists both but takes neither
+        // for a port, as they are not the vendor's.
         [Fact]
-        public void ReaderOverPcsc_GivesTheConnectedReadersData()
+        public void ReadersInRemoteSession_SeeThePcscReadersButTakeNoneOfAnotherVendor()
         {
-            ReaderData reader = ConnectReader();
-            Assert.Equal("SCT Test", reader.ReaderName);
-            Assert.Equal("4711", reader.Serial);
-            Assert.Equal("ECA", reader.HWtag);
-            Assert.Equal("3.5.1", reader.FirmwareVersion.GetAsString(3));
-            // The ATR poll rewrites it as spaced hex once it runs.
-            Assert.Equal("3B8F8001", reader.PcScATR.Replace(" ", ""));
+            App.__log = new BrabeniaLogger(Path.Combine(_dir, "dpcc.log"), 0, (uint)BrabeniaLogger.Level.Debug);
+            App.__log.Start();
+            ParameterManager.ForceRemote = ParameterManager.EForceRemote.ForceRemote;
+            foreach (uint port in new uint[] { 0, 1 })
+                Assert.Equal("", new ReaderData(port).PcScReaderName);
+            App.__log.Stop();
+
+            string log = File.ReadAllText(Path.Combine(_dir, "dpcc.log"));
+            Assert.Contains(" - [Virtual PCD 00 00]", log);
+            Assert.Contains(" - [Virtual PCD 00 01]", log);
         }
 
-        // A port takes the vendor's reader whose name ends in its number (port + 1); other
-        // readers and ports without one are not supported.
-        [Theory]
-        [InlineData(0u, true)]
-        [InlineData(1u, false)]
-        public void PcscProbe_MatchesVendorReaderByPort(uint port, bool supported)
+        // The reader test on a reader that holds no card, vpcd's first one (dpcc takes no virtual
+        // reader for a port, so its PC/SC name is set here): the card never connects and the test
+        // fails, at once under pcsc-lite, which reports no card rather than a removed one.
+        [Fact]
+        public void ReaderTest_WithoutCard_Fails()
         {
-            ConnectReader();
-            Assert.Equal(supported, ReaderDeviceInterfacePcSc.IsDeviceInterfaceSupported(port));
+            ParameterManager.SetParamInt(ParameterManager.ERegFolder.dpcc, ParameterManager.REG_ENT_FORCE_READER_ACCESS_METHODE, (int)ParameterManager.ForceReaderAccessMethode.ForceRawPCSC);
+            var reader = new ReaderData(0);
+            ((ReaderNoDeviceInterfacePcSc)reader._readerDeviceObj)._pcScDeviceName = "Virtual PCD 00 00";
+            var test = new ReaderTest();
+            test.StartTest(reader);
+            test._testThread.Join();
+
+            string log = File.ReadAllText(test._protocolFile);
+            File.Delete(test._protocolFile);
+            Assert.Contains("Start waiting for card", log);
+            Assert.DoesNotContain("Connect succeeded", log);
+            Assert.Contains(ReaderTest.TAG_TEST_ERR, log);
         }
 
         [Fact]
@@ -139,7 +141,12 @@ namespace dpcc.Tests
             }, null);
             LoadVersionFile($"http://127.0.0.1:{port}/lc?ctid={{CTID}}&fid={{FID}}&hwid={{HWID}}&wait={{WAIT}}");
 
-            var obj = new ServerReaderFunctionObj(ConnectReader(), 2, "f2");
+            // Serial and hardware tag come from the reader's answer to the info control code, which
+            // only the vendor's reader gives; here that answer is set in its place.
+            ParameterManager.SetParamInt(ParameterManager.ERegFolder.dpcc, ParameterManager.REG_ENT_FORCE_READER_ACCESS_METHODE, (int)ParameterManager.ForceReaderAccessMethode.ForceDeviceInterfacePCSC);
+            var reader = new ReaderData(0);
+            ((ReaderDeviceInterfaceObj)reader._readerDeviceObj)._jsonReaderInfo = Newtonsoft.Json.Linq.JObject.Parse("{\"reader\":{\"serial\":\"4711\"},\"eca\":{\"hwstring\":\"ECA-1\"}}");
+            var obj = new ServerReaderFunctionObj(reader, 2, "f2");
             var status = ServerReaderFunctionObj.OnlineLicenseStatus.Unknown;
             obj.StartCheck(ServerReaderFunctionObj.Modus.CheckOnce, (o, s) => status = s);
             obj._requestThread.Join();

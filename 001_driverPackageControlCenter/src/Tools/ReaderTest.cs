@@ -19,7 +19,7 @@ namespace driverPackageControlCenter.Tools
   using System.Xml;
   using static driverPackageControlCenter.Core.UmdfException;
 
-  class ReaderTest
+  public class ReaderTest
   {
     #region Variables
 
