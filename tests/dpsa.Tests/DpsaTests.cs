@@ -128,6 +128,7 @@ namespace dpsa.Tests
             string onlyTypes = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
             Directory.CreateDirectory(onlyTypes);
             File.Copy(Path.Combine(example, "GET_CONNECTED_READERS.xml"), Path.Combine(onlyTypes, "GET_CONNECTED_READERS.xml"));
+            Directory.CreateDirectory(ParameterManager.DriverPackageUmdfLogDir);
             string deviceFile = ParameterManager.DriverPackageUmdfLogDir + "dm_9.json";
             File.WriteAllText(deviceFile, "{\"port\": 9, \"serial\": \"dpsa-test\"}");
 
@@ -137,6 +138,7 @@ namespace dpsa.Tests
             JObject missingType = BCReaderManager.GetReaderDataJson();
             Environment.SetEnvironmentVariable("CTAPI_SERVICE_DIR", null);
             File.Delete(deviceFile);
+            Directory.Delete(onlyTypes, true);
 
             JToken readers = report["base_components"]["readers"];
             Assert.Equal(2, (int)readers["count"]);
