@@ -87,11 +87,11 @@ namespace BRABENIA
                 // #### access for HKEY_LOCAL_MACHINE
                 var sec = new RegistrySecurity();
 
-                // Define the access rule  (allow_all to this reg branch / everybody)
-                SecurityIdentifier everyone = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
+                // Define the access rule  (read access to this reg branch / the users)
+                SecurityIdentifier users = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
                 var registryKeyAccessRule = new RegistryAccessRule(
-                    everyone,
-                    RegistryRights.FullControl,
+                    users,
+                    RegistryRights.ReadKey,
                     InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                     PropagationFlags.None,
                     AccessControlType.Allow);
@@ -101,7 +101,10 @@ namespace BRABENIA
                 sec.SetAccessRuleProtection(false, true);
 
                 // Set the new settings
-                Registry.LocalMachine.OpenSubKey(CalaisReadersRegistryPath, true).SetAccessControl(sec);
+                using (RegistryKey readersRegistryKey = Registry.LocalMachine.OpenSubKey(CalaisReadersRegistryPath, true))
+                {
+                    readersRegistryKey.SetAccessControl(sec);
+                }
                 retVal = true;
 
             }
