@@ -71,7 +71,7 @@ namespace BRABENIA
                 log(" - exe:    " + pathExe);
                 ProcessStartInfo processStartInfo = new ProcessStartInfo();
                 processStartInfo.FileName = pathExe;
-                processStartInfo.Arguments = "/delete-driver " + "\"" + oemFileData._filePathName + "\"" + " /uninstall";
+                processStartInfo.Arguments = "/delete-driver " + "\"" + oemFileData._fileName + "\"" + " /uninstall";
                 processStartInfo.UseShellExecute = false;
                 processStartInfo.RedirectStandardError = true;
                 processStartInfo.RedirectStandardOutput = true;
@@ -84,8 +84,9 @@ namespace BRABENIA
                 log(" process running, wait for exit...");
                 msiProcess.WaitForExit();
                 log(string.Format(" process exit with: {0}", msiProcess.ExitCode));
+                // 3010: deleted, a restart is needed
+                ret = (msiProcess.ExitCode == 0 || msiProcess.ExitCode == 3010);
                 msiProcess.Close();
-                ret = true;
             }
             catch (System.ComponentModel.Win32Exception exp)
             {

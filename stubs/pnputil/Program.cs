@@ -18,10 +18,10 @@ namespace pnputil
                 Console.WriteLine("Usage: pnputil /delete-driver <oem#.inf> [/uninstall] [/force]");
                 return ERROR_INVALID_PARAMETER;
             }
-            // the inf folder as the caller finds it; the name may come with its path
+            // the inf folder as the caller finds it; the driver package by its published name only
             string infFolder = Environment.GetFolderPath(Environment.SpecialFolder.Windows) + @"\inf";
-            string fileName = Path.GetFileName(args[1].Replace('\\', Path.DirectorySeparatorChar));
-            string filePath = Path.Combine(infFolder, fileName);
+            string fileName = args[1];
+            string filePath = infFolder + @"\" + fileName;
             if (!File.Exists(filePath))
             {
                 Console.WriteLine("Failed to delete driver package: The system cannot find the file specified.");

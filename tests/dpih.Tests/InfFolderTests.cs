@@ -73,6 +73,17 @@ public class InfFolderTests : IDisposable
         Assert.Contains(" process exit with: 0", log);
     }
 
+    [Fact]
+    public void ReportsAPackageThatPnputilCannotDeleteAsNotUninstalled()
+    {
+        Inf("dpihtest1.inf", "DriverVer=05/10/2019,1.4.0.12");
+        DriverUninstallHelper.OemFileData package = helper.GetOemFileList()[0];
+        File.Delete(Path.Combine(infFolder, "dpihtest1.inf"));
+
+        Assert.False(helper.UninstallOemFile(package));
+        Assert.Contains(" process exit with: 2", log);
+    }
+
     [Theory]
     [InlineData(true, new[] { "2.0.0.0", "1.9.9.9", "2.0.0.0" }, new[] { "dpihtest0.inf", "dpihtest2.inf" })]
     [InlineData(false, new[] { "2.0.0.0", "1.9.9.9" }, new string[0])]
