@@ -199,16 +199,16 @@ namespace BRABENIA
             return Info(GetJobLine(id, false));
         }
 
-        // delivers the number of messages in all categories matching the specified mask
+        // delivers the number of messages of all levels up to the specified one (as Levels), e.g. Level.Warning
         public uint GetMessageCount(uint levelMask)
         {
             uint ret = 0;
-            if ((levelMask & (uint)(BrabeniaLogger.Level.Debug)) != 0) ret += _debugMsgs;
-            if ((levelMask & (uint)(BrabeniaLogger.Level.Info)) != 0) ret += _infoMsgs;
-            if ((levelMask & (uint)(BrabeniaLogger.Level.Success)) != 0) ret += _successMsgs;
-            if ((levelMask & (uint)(BrabeniaLogger.Level.Warning)) != 0) ret += _warningMsgs;
-            if ((levelMask & (uint)(BrabeniaLogger.Level.Error)) != 0) ret += _errorMsgs;
-            if ((levelMask & (uint)(BrabeniaLogger.Level.Fatal)) != 0) ret += _fatalMsgs;
+            if (levelMask >= (uint)(BrabeniaLogger.Level.Debug)) ret += _debugMsgs;
+            if (levelMask >= (uint)(BrabeniaLogger.Level.Info)) ret += _infoMsgs;
+            if (levelMask >= (uint)(BrabeniaLogger.Level.Success)) ret += _successMsgs;
+            if (levelMask >= (uint)(BrabeniaLogger.Level.Warning)) ret += _warningMsgs;
+            if (levelMask >= (uint)(BrabeniaLogger.Level.Error)) ret += _errorMsgs;
+            if (levelMask >= (uint)(BrabeniaLogger.Level.Fatal)) ret += _fatalMsgs;
             return ret;
         }
 

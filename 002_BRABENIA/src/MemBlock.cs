@@ -183,12 +183,12 @@ namespace BRABENIA
             byte bBitpattern;
             if (value)
             {
-                bBitpattern = (byte)(1 << bitPosInByte); // set bit                                                      
+                bBitpattern = (byte)(0x80 >> bitPosInByte); // set bit                                                      
                 m_aData[nByteIdx] |= bBitpattern;
             }
             else
             {
-                bBitpattern = (byte)(0xFF ^ (1 << bitPosInByte)); // unset bit                                                      
+                bBitpattern = (byte)(0xFF ^ (0x80 >> bitPosInByte)); // unset bit                                                      
                 m_aData[nByteIdx] &= bBitpattern;
             }
         }
@@ -333,15 +333,15 @@ namespace BRABENIA
         {
             int n = 0;
             for (n = 0; n < Length; n++) { if (m_aData[n] != p_nVal) break; }
+            int len = Length - n;
             if (n < Length && n != 0)
             { // cut it
-                int len = Length - n;
                 byte[] tmp = m_aData;
                 m_aData = new byte[len];
                 Array.Copy(tmp, n, m_aData, 0, len);
 
             }
-            return Length - n;
+            return len;
         }
 
         // creates memblock from file
