@@ -97,6 +97,7 @@ namespace driverPackageControlCenter {
                     }
                 }
                 catch (Exception ex) {
+                    exitCode = (int)driverPackageControlCenter.Core.ExitCodes.internal_error_clean;
                     UmdfException.LogException(ex);
                     __log.Fatal("##################################");
                     __log.Fatal("# Exception: {0}", ex.Message);

@@ -677,13 +677,18 @@ namespace BRABENIA {
                     wsd._connectState = (WTS_CONNECTSTATE_CLASS)data[0];
                     wsd._connectState1 = data;
                 }
-                CloseServer(server);
             }
             catch (Exception ex)
             {
                 App.Log.Error("#Error in WtsSessionData.GetWtsSessionData()");
                 App.Log.Error(" ex: " + ex.Message);
                 App.Log.Error(" st: " + ex.StackTrace);
+            }
+            finally
+            {
+                foreach (IntPtr b in new IntPtr[] { buffer, buffer1, buffer2, buffer3, buffer4 })
+                    if (b != IntPtr.Zero) WTSFreeMemory(b);
+                if (server != IntPtr.Zero) CloseServer(server);
             }
             App.Log.Debug(String.Format("WtsSessionData.GetWtsSessionData({0}) - Stop", (wsd == null)));
             return wsd;
@@ -753,6 +758,8 @@ namespace BRABENIA {
 
                         WTSFreeMemory(buffer1);
                         WTSFreeMemory(buffer2);      //REQUIRED Over 50 Sessions or memory leak
+                        WTSFreeMemory(buffer3);
+                        WTSFreeMemory(buffer4);
                     }
                     WTSFreeMemory(buffer);           //REQUIRED Over 50 Sessions or memory leak
                 }

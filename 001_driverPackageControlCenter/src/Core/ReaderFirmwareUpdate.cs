@@ -500,7 +500,7 @@ namespace driverPackageControlCenter.Core
                         case Status.LoadModules:
                             // Module i cycles between 25 + loadProgress·i and one slice higher;
                             // with three modules, module 1 runs from 50 to 75.
-                            mstepl = (uint)(loadProgress * _statusData) + 25;
+                            mstepl = (uint)(loadProgress * Math.Max(_statusData, 0)) + 25;
                             mstep1 = mstepl + loadProgress;
                             SetPercentLimit(mstepl, mstep1);
                             status1 = LanguageManager.T(LAN_SECTION, "Text.Status.LoadModules", LanguageManager.MissingTagResponse.Text);

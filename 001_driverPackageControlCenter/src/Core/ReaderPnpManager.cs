@@ -63,8 +63,10 @@ namespace driverPackageControlCenter.Core
 
                 case EPnpType.PcScPollDevice:
                     {
-                        _pcScDeviceMonitorThread.Start();
+                        // Handled before the thread starts, so the two never update the pnp ID
+                        // and reader status at the same time.
                         OnDevHandlePnp();
+                        _pcScDeviceMonitorThread.Start();
                     }
                     break;
 

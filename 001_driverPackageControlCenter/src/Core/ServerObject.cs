@@ -121,10 +121,10 @@ namespace driverPackageControlCenter.Core
         public ObjectStatus _objectStatus;
 
         /// <summary>
-        /// Multicast subscribers, combined by StartDownload and set to null after the final
-        /// callback, so each download round starts with no subscribers.
+        /// Multicast subscribers, combined by StartDownload and cleared with the final callback,
+        /// so each download round starts with no subscribers.
         /// </summary>
-        public OnDownloadProgress _downloadProgress;
+        public event OnDownloadProgress _downloadProgress;
         /// <summary>
         /// Lives for one transfer only: StartDownloadInt creates it, and the completion handler
         /// disposes it and sets it back to null.
@@ -426,7 +426,7 @@ namespace driverPackageControlCenter.Core
         {
             // The status becomes Downloading only after DownloadFileAsync returns. If creating the
             // folder, parsing the URI or starting the transfer throws, the status becomes Error
-            // and the message is shown in a message box; the subscribers are not called here.
+            // and the message is shown in a message box; the subscribers get the final 0 callback.
             try
             {
                 // create drv directory
@@ -446,6 +446,7 @@ namespace driverPackageControlCenter.Core
             {
                 _objectStatus = ObjectStatus.Error;
                 MessageBox.Show(ex.Message);
+                Interlocked.Exchange(ref _downloadProgress, null)?.Invoke(this, 0);
             }
         }
 
@@ -494,10 +495,10 @@ namespace driverPackageControlCenter.Core
                 _objectStatus = ObjectStatus.Error;
             }
 
-            // Sends the final notification, then clears the subscribers, matching the ending
-            // StartDownload gives to states that need no transfer.
-            _downloadProgress?.Invoke(this, 0);
-            _downloadProgress = null;
+            // Takes the subscribers and clears them in one step, then sends them the final
+            // notification, matching the ending StartDownload gives to states that need no
+            // transfer; one subscribing meanwhile sees the final status there.
+            Interlocked.Exchange(ref _downloadProgress, null)?.Invoke(this, 0);
         }
 
         /// <summary>

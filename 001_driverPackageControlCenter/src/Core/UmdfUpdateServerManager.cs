@@ -153,8 +153,12 @@ namespace driverPackageControlCenter.Core
                 proxy.Credentials = CredentialCache.DefaultCredentials;
                 WebClient client = new WebClient();
                 client.Proxy = proxy;
-                StreamReader ostream = new StreamReader(client.OpenRead(ParameterManager.HttpVersionFileUrl));
-                string responseString = ostream.ReadToEnd();
+                string responseString;
+                using (client)
+                using (StreamReader ostream = new StreamReader(client.OpenRead(ParameterManager.HttpVersionFileUrl)))
+                {
+                    responseString = ostream.ReadToEnd();
+                }
                 _jsonUpdateServerInfo = JObject.Parse(responseString);
                 _status = Status.Downloaded;
                 App.Log.Info($"OK, update information retrieved from server");

@@ -163,6 +163,7 @@ namespace driverPackageControlCenter.Dialogs
         public void butDialogClose_onClick(object sender, RoutedEventArgs e)
         {
             DialogNotify.Enable = true;
+            _userInteractionTimer.Stop();
             this.Close();
         }
 
@@ -175,6 +176,7 @@ namespace driverPackageControlCenter.Dialogs
         public void butTestFinished_onClick(Object sender, RoutedEventArgs e)
         {
             DialogNotify.Enable = true;
+            _userInteractionTimer.Stop();
             this.Close();
         }
 

@@ -477,7 +477,7 @@ namespace driverPackageControlCenter.Pages.CardReader
         {
             int idx = html.IndexOf(paramName + ":=");
             string res = "";
-            if (idx > 0)
+            if (idx >= 0)
             {
                 idx += paramName.Length + 2;
                 int end = html.IndexOf(";", idx);

@@ -35,8 +35,8 @@ namespace driverPackageControlCenter.Pages.CardReader
         }
 
         /// <summary>
-        /// Runs once from the constructor. The support-flag check shares a try with the URL lookup,
-        /// so if GetUrl or the HTML rendering throws, the repair button stays enabled.
+        /// Runs once from the constructor. The support-flag check follows the try around the URL
+        /// lookup, so it runs even if GetUrl or the HTML rendering throws.
         /// </summary>
         public void Setup()
         {
@@ -52,15 +52,15 @@ namespace driverPackageControlCenter.Pages.CardReader
                 string text = LanguageManager.T(LM_SECTION, "Message.RemoteFrame.Text", LanguageManager.MissingTagResponse.Text)
                     .Replace("{url}", urlEnc);
                 HtmlRichTextBoxBehavior.SetText(remoteTextBox, text);
-
-                // Only a true result disables the button; any other result leaves it as the XAML
-                // made it.
-                if (App.UpdateServerManager.GetControlValue("system.support.disable") == true)
-                {
-                    butReaderSupport.IsEnabled = false;
-                }
             }
             catch { };
+
+            // Only a true result disables the button; any other result leaves it as the XAML
+            // made it.
+            if (App.UpdateServerManager.GetControlValue("system.support.disable") == true)
+            {
+                butReaderSupport.IsEnabled = false;
+            }
         }
 
         private void butTestReader_onClick(object sender, RoutedEventArgs e)

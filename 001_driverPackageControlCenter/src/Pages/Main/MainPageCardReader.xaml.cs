@@ -96,6 +96,8 @@ namespace driverPackageControlCenter.Pages.Main
 
     private void Page_onUnLoaded( object sender, RoutedEventArgs e )
     {
+      // Page_onLoaded subscribes again and rebuilds when the page is shown anew.
+      ReaderPnpManager.pnpManager._pnpChangedDelegate -= OnPnpChangedDelegate;
     }
 
     /// <summary>
@@ -226,7 +228,8 @@ namespace driverPackageControlCenter.Pages.Main
           catch ( Exception ex )
           {
             UmdfException.LogException( ex );
-            AddReaderErrorFlipPage( idx );
+            actReaderPageArray[idx]._frame = AddReaderErrorFlipPage( idx );
+            actReaderPageArray[idx]._frameIdx = countOfReadersWithValidPage++;
           }
         }
 

@@ -94,6 +94,7 @@ namespace driverPackageControlCenter.UserControlls.test
                 _button.Visibility        = visible ? Visibility.Visible : Visibility.Collapsed;                
                 _label1.Visibility        = visible ? Visibility.Visible : Visibility.Collapsed;
                 _label2.Visibility        = visible ? Visibility.Visible : Visibility.Collapsed;
+                _labelNoUpdateAvailable.Visibility = visible ? Visibility.Visible : Visibility.Collapsed;
                 if (visible)
                 {
                     _button.Visibility = _updateAvailable ? Visibility.Visible : Visibility.Collapsed;
