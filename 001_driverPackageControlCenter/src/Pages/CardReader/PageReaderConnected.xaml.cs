@@ -86,10 +86,11 @@ namespace driverPackageControlCenter.Pages.CardReader
         public ReaderData _readerData;
         public const string LM_SECTION = "PageReaderConnected";
         /// <summary>
-        /// True from construction and again at the start of every SetupPage; only
-        /// Page_onIsVisibleChanged sets it false, when the page becomes visible. While it is true,
-        /// the backlight, contrast and buzzer-level sliders and the PIN dialog and speech toggles
-        /// do not act, so values assigned during the build are not written back.
+        /// True from construction and again at the start of every SetupPage; Page_onIsVisibleChanged
+        /// sets it false when the page becomes visible, and SetupPage at its end when the page is
+        /// visible already. While it is true, the backlight, contrast, display timeout and
+        /// buzzer-level sliders and the PIN dialog and speech toggles do not act, so values
+        /// assigned during the build are not written back.
         /// </summary>
         public bool _isSetup = false;
         /// <summary>
@@ -414,9 +415,8 @@ namespace driverPackageControlCenter.Pages.CardReader
                     }
                 }
                 butExtReaderDisplayTimeoutOnOff.IsChecked = onOff;
-                // Calling the click handler directly applies the button text and slider state and
-                // also writes the timeout back to the reader through setDisplayTimeOutValue; that
-                // path does not check _isSetup.
+                // Calling the click handler directly applies the button text and slider state;
+                // setDisplayTimeOutValue writes nothing back while _isSetup is true.
                 butExtReaderDisplayTimeoutOnOff_onClick(null, null);
                 // Hupe
                 butExtReaderInteralSoundOnOff.IsChecked = _readerData.BuzzerOnOff == 1;
@@ -463,6 +463,9 @@ namespace driverPackageControlCenter.Pages.CardReader
             // Runs in both branches, so the PIN dialog and speech toggles always match
             // ParameterManager after a build.
             SetupGlobalSettings();
+            // A rebuild of the page already shown (level switch, firmware update) gets no
+            // visibility change, so the setup phase ends here for it.
+            _isSetup = !IsVisible;
             App.Log.Debug("PageReaderConnected.SetupPage () - Stop");
         }
 
@@ -1158,7 +1161,8 @@ namespace driverPackageControlCenter.Pages.CardReader
 
         /// <summary>
         /// Encodes the slider position for the reader as minutes times 60, with the top bit set
-        /// when the toggle is off. Example: index 2 gives 3 * 60 = 180 seconds; with the toggle off
+        /// when the toggle is off, and writes it to the reader only after setup, so a timeout that
+        /// no slider entry matches is kept. Example: index 2 gives 3 * 60 = 180 seconds; with the toggle off
         /// that becomes 180 | 0x80000000 = 0x800000B4. An index past the table throws, and both
         /// callers catch it.
         /// </summary>
@@ -1171,7 +1175,10 @@ namespace driverPackageControlCenter.Pages.CardReader
             {
                 val |= 0x80000000;
             }
-            _readerData.SetDisplayTimeout(val);
+            if (_isSetup == false)
+            {
+                _readerData.SetDisplayTimeout(val);
+            }
             return val;
         }
 
