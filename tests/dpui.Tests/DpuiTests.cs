@@ -93,6 +93,31 @@ namespace dpui.Tests
         }
 
         [Fact]
+        public void MessageCount_CountsOnlyTheLevelsInTheMask()
+        {
+            var log = new BrabeniaLogger(Path.Combine(_dir, "count.log"), 0, 0);
+            log.Debug("d");
+            log.Warning("w");
+            log.Error("e1");
+            log.Error("e2");
+            Assert.Equal(2u, log.GetMessageCount(1u << (int)BrabeniaLogger.Level.Error));
+            Assert.Equal(3u, log.GetMessageCount((1u << (int)BrabeniaLogger.Level.Error) | (1u << (int)BrabeniaLogger.Level.Warning)));
+        }
+
+        [Fact]
+        public void MemBlockBit_ReadsBackTheBitThatWasSet()
+        {
+            var block = new MemBlock("00 00");
+            block.SetBit(0, true);
+            block.SetBit(9, true);
+            Assert.Equal(1, block.GetBit(0));
+            Assert.Equal(1, block.GetBit(9));
+            Assert.Equal("80 40 ", block.GetAsString());
+            block.SetBit(0, false);
+            Assert.Equal(0, block.GetBit(0));
+        }
+
+        [Fact]
         public void GlobalSettings_AreKeptAndReadBackAfterTheChangeNotice()
         {
             Directory.CreateDirectory(ParameterManager.DriverPackageDataDir);

@@ -399,35 +399,38 @@ namespace BRABENIA
             return Info(GetJobLine(id, false));
         }
 
+        /// <summary>
+        /// Counts the messages of the levels in levelMask, one bit per level: 1u &lt;&lt; (int)Level.Error
+        /// </summary>
         public uint GetMessageCount(uint levelMask)
         {
             uint nMsgCount = 0;
-            if ((levelMask & (uint)Level.Debug) != 0)
+            if ((levelMask & (1u << (int)Level.Debug)) != 0)
             {
                 nMsgCount = nMsgCount + _debugMsgs;
             }
 
-            if ((levelMask & (uint)Level.Info) != 0)
+            if ((levelMask & (1u << (int)Level.Info)) != 0)
             {
                 nMsgCount = nMsgCount + _infoMsgs;
             }
 
-            if ((levelMask & (uint)Level.Success) != 0)
+            if ((levelMask & (1u << (int)Level.Success)) != 0)
             {
                 nMsgCount = nMsgCount + _successMsgs;
             }
 
-            if ((levelMask & (uint) Level.Warning) != 0)
+            if ((levelMask & (1u << (int)Level.Warning)) != 0)
             {
                 nMsgCount = nMsgCount + _warningMsgs;
             }
 
-            if ((levelMask & (uint)Level.Error) != 0)
+            if ((levelMask & (1u << (int)Level.Error)) != 0)
             {
                 nMsgCount = nMsgCount + _errorMsgs;
             }
 
-            if ((levelMask & (uint)Level.Fatal) != 0)
+            if ((levelMask & (1u << (int)Level.Fatal)) != 0)
             {
                 nMsgCount = nMsgCount + _fatalMsgs;
             }

@@ -206,12 +206,12 @@ namespace BRABENIA
 
             if ( value )
             {
-                byte nMask = (byte)(0x01 << nBitNo);
+                byte nMask = (byte)(0x80 >> nBitNo);
                 m_aData[nIdx] = (byte)(m_aData[nIdx] | nMask);
             }
             else
             {
-                byte nMask = (byte)(0xFF ^ (byte)(0x01 << nBitNo));
+                byte nMask = (byte)(0xFF ^ (byte)(0x80 >> nBitNo));
                 m_aData[nIdx] = (byte)(m_aData[nIdx] & nMask);
             }
         }

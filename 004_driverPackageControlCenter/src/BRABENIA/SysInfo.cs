@@ -64,27 +64,33 @@ namespace BRABENIA
                 if (hServer == (IntPtr)0)
                 {
                     App.Log.Fatal("#ERROR Can't open Server");
-                    return null;
+                    return new WtsSessionData();
                 }
 
                 // Get User and Domain name
                 if (WTSQuerySessionInformation(hServer, wtsSessionId, WTS_INFO_CLASS.WTSUserName, out sessionName, out bytesReturned))
                 {
                     wtsSessionData._userName = Marshal.PtrToStringAnsi(sessionName);
+                    WTSFreeMemory(sessionName);
                 }
 
                 if (WTSQuerySessionInformation(hServer, wtsSessionId, WTS_INFO_CLASS.WTSDomainName, out domainName, out bytesReturned))
                 {
                     wtsSessionData._domainName = Marshal.PtrToStringAnsi(domainName);
+                    WTSFreeMemory(domainName);
                 }
 
-                WTSQuerySessionInformation(hServer, wtsSessionId, WTS_INFO_CLASS.WTSClientAddress, out clientInfo, out bytesReturned);
+                if (WTSQuerySessionInformation(hServer, wtsSessionId, WTS_INFO_CLASS.WTSClientAddress, out clientInfo, out bytesReturned))
+                {
+                    WTSFreeMemory(clientInfo);
+                }
 
                 // Get protocol type (0 = Console, 2 = RDP)
                 if (WTSQuerySessionInformation(hServer, wtsSessionId, WTS_INFO_CLASS.WTSClientProtocolType, out protocolType, out bytesReturned))
                 {
                     var siProtocolType = new byte[bytesReturned];
                     Marshal.Copy(protocolType, siProtocolType, 0, (int)bytesReturned);
+                    WTSFreeMemory(protocolType);
                     switch (siProtocolType[0])
                     {
                         case 0:
@@ -104,6 +110,7 @@ namespace BRABENIA
                 {
                     var csConnectState = new byte[bytesReturned];
                     Marshal.Copy(connectState, csConnectState, 0, (int)bytesReturned);
+                    WTSFreeMemory(connectState);
                     wtsSessionData._connectState = (WTS_CONNECTSTATE_CLASS)(csConnectState[0]);
                     wtsSessionData._connectState1 = csConnectState;
                 }
