@@ -57,12 +57,12 @@ namespace BRABENIA
             {
                 p_sHexString = "";
             }
-            m_aData = ToByteField(p_sHexString);
+            m_aData = ToByteField(p_sHexString) ?? new byte[0];
         }
 
         public int Set(string p_sHexString)
         {
-            m_aData = ToByteField(p_sHexString);
+            m_aData = ToByteField(p_sHexString) ?? new byte[0];
             if ( m_aData == null )
             {
                 return 0;
@@ -254,17 +254,17 @@ namespace BRABENIA
             {
                 return false;
             }
-            return base.Equals(obj);
+            return this == (MemBlock)obj;
         }
 
         public bool Equals(MemBlock obj)
         {
-            return base.Equals(obj);
+            return this == obj;
         }
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return GetAsString().GetHashCode();
         }
 
         public static byte HexDigitToValue(char p_cHexDigit)

@@ -214,8 +214,8 @@ namespace BRABENIA
 
             try
             {
-                Microsoft.Win32.RegistryKey key = Microsoft.Win32.RegistryKey.OpenBaseKey(GetFolderHive(regFolder), Microsoft.Win32.RegistryView.Registry64);
-                Microsoft.Win32.RegistryKey key_BRABENIA = key.OpenSubKey(GetFolderPath(regFolder), false);
+                using Microsoft.Win32.RegistryKey key = Microsoft.Win32.RegistryKey.OpenBaseKey(GetFolderHive(regFolder), Microsoft.Win32.RegistryView.Registry64);
+                using Microsoft.Win32.RegistryKey key_BRABENIA = key.OpenSubKey(GetFolderPath(regFolder), false);
 
 
                 retValue = (string)key_BRABENIA.GetValue(paramName);
@@ -240,8 +240,8 @@ namespace BRABENIA
 
             try
             {
-                Microsoft.Win32.RegistryKey key = Microsoft.Win32.RegistryKey.OpenBaseKey(GetFolderHive(regFolder), Microsoft.Win32.RegistryView.Registry64);
-                Microsoft.Win32.RegistryKey key_BRABENIA = key.OpenSubKey(GetFolderPath(regFolder), false);
+                using Microsoft.Win32.RegistryKey key = Microsoft.Win32.RegistryKey.OpenBaseKey(GetFolderHive(regFolder), Microsoft.Win32.RegistryView.Registry64);
+                using Microsoft.Win32.RegistryKey key_BRABENIA = key.OpenSubKey(GetFolderPath(regFolder), false);
 
 
                 var objValue = key_BRABENIA.GetValue(paramName, defaultValue);

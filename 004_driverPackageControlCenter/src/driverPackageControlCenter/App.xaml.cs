@@ -103,6 +103,7 @@ namespace driverPackageControlCenter
             {
                 Log.Info("dpui is running in a remote session => exit");
                 Application.Current.Shutdown();
+                return;
             }
 
 

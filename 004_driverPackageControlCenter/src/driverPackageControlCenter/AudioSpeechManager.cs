@@ -60,7 +60,7 @@ namespace driverPackageControlCenter
                 builder.AppendText(text);
                 builder.EndVoice();
                 //
-                Thread thread = new Thread(() => { speechSynthesizer.Speak(builder); });
+                Thread thread = new Thread(() => { using (speechSynthesizer) speechSynthesizer.Speak(builder); });
                 thread.Start();
             }
             //

@@ -106,7 +106,7 @@ namespace driverPackageControlCenter
         private void Window_onLocationChanged(object sender, EventArgs e)
         {
             // Check placement and reset if needed
-            if (Top != 10.0)
+            if (Top != 10.0 || Left != 10.0)
             {
                 Top = 10.0;
                 Left = 10.0;

@@ -195,10 +195,10 @@ namespace driverPackageControlCenter
                 if (languageObject.ID == id)
                 {
                     SetDefaultLanguage(languageObject);
-                    break;
+                    return (true);
                 }
             }
-            return (_currentLanguageObject != null);
+            return (false);
         }
         //
         // Gets string from language file, if entry not found depending on 'missingTagResponse' parameter:
@@ -300,7 +300,7 @@ namespace driverPackageControlCenter
                         }
                         else
                         {
-                            string res = T(section, ctl.Name);
+                            string res = T(section, ctl.Name, MissingTagResponse.Null);
                             if (res != null)
                             {
                                 ctl.Content = res;
@@ -329,7 +329,7 @@ namespace driverPackageControlCenter
                     }
                     else
                     {
-                        string res = T(section, ctl.Name);
+                        string res = T(section, ctl.Name, MissingTagResponse.Null);
                         if (res != null)
                         {
                             ctl.Header = res;
@@ -358,7 +358,7 @@ namespace driverPackageControlCenter
                     }
                     else
                     {
-                        string res = T(section, ctl.Name);
+                        string res = T(section, ctl.Name, MissingTagResponse.Null);
                         if (res != null)
                         {
                             ctl.Header = res;
@@ -389,7 +389,7 @@ namespace driverPackageControlCenter
                         // Button content
                         if (ctl.Content is string)
                         {
-                            string res = T(section, ctl.Name);
+                            string res = T(section, ctl.Name, MissingTagResponse.Null);
                             if (res != null)
                             {
                                 ctl.Content = res;
@@ -402,7 +402,7 @@ namespace driverPackageControlCenter
                         // Button tooltip
                         if (ctl.ToolTip != null)
                         {
-                            string tt = T(section, ctl.Name + ".Tooltip");
+                            string tt = T(section, ctl.Name + ".Tooltip", MissingTagResponse.Null);
                             if (tt != null)
                             {
                                 ctl.ToolTip = tt;
@@ -424,7 +424,7 @@ namespace driverPackageControlCenter
                     // Button content
                     if (ctl.Content is string)
                     {
-                        string res = T(section, ctl.Name);
+                        string res = T(section, ctl.Name, MissingTagResponse.Null);
                         if (res != null)
                         {
                             ctl.Content = res;
@@ -437,7 +437,7 @@ namespace driverPackageControlCenter
                     // Button tooltip
                     if (ctl.ToolTip != null)
                     {
-                        string tt = T(section, ctl.Name + ".Tooltip");
+                        string tt = T(section, ctl.Name + ".Tooltip", MissingTagResponse.Null);
                         if (tt != null)
                         {
                             ctl.ToolTip = tt;
@@ -455,7 +455,7 @@ namespace driverPackageControlCenter
             {
                 if (ctl.Name != "")
                 {
-                    string res = T(section, ctl.Name);
+                    string res = T(section, ctl.Name, MissingTagResponse.Null);
                     if (res != null)
                     {
                         HtmlRichTextBoxBehavior.SetText(ctl, res);
@@ -468,7 +468,7 @@ namespace driverPackageControlCenter
                     // Button tooltip
                     if (ctl.ToolTip != null)
                     {
-                        string tt = T(section, ctl.Name + ".Tooltip");
+                        string tt = T(section, ctl.Name + ".Tooltip", MissingTagResponse.Null);
                         if (tt != null)
                         {
                             ctl.ToolTip = tt;

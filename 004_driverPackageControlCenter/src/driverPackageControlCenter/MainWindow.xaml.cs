@@ -92,9 +92,11 @@ namespace driverPackageControlCenter {
 
             // The tray tooltip is collapsed whenever NoDpUiTooltip is set, checked each time the
             // tooltip opens.
-            taskBarIcon.TrayToolTipOpen += delegate (object s, RoutedEventArgs e) {
-                (e.OriginalSource as TaskbarIcon).TrayToolTipResolved.Visibility = BRABENIA.ParameterManager.NoDpUiTooltip ? Visibility.Collapsed : Visibility.Visible;
-            };
+            taskBarIcon.TrayToolTipOpen -= this.taskBarIcon_onTrayToolTipOpen;
+            taskBarIcon.TrayToolTipOpen += this.taskBarIcon_onTrayToolTipOpen;
+        }
+        private void taskBarIcon_onTrayToolTipOpen(object s, RoutedEventArgs e) {
+            (e.OriginalSource as TaskbarIcon).TrayToolTipResolved.Visibility = BRABENIA.ParameterManager.NoDpUiTooltip ? Visibility.Collapsed : Visibility.Visible;
         }
         public void onGlobalSettingsChanged() {
             this.SetupGlobalSettings(init: false);
@@ -234,6 +236,10 @@ namespace driverPackageControlCenter {
                     this._activeMessageId = 0;
                     this._showTestMessageInProgress = false;
                 }
+                // A running test stops with its timer, so its next tick does not start it again.
+                if (this._timerTestMessage != null) {
+                    this.StopMessage();
+                }
             } else {
                 this._activeMessageId = msgID;
                 msg = LanguageManager.T(LM_SECTION,string.Format("Message.{0}.Text", msgID), LanguageManager.MissingTagResponse.Text);
@@ -282,10 +288,10 @@ namespace driverPackageControlCenter {
                 if (this._showMessageWindow == null) {
                     this._showMessageWindow = new ShowMessageWindow();
                     this._showMessageWindow.Owner = this._dimMainWindow;
-                    if (flag) {
-                        this._showMessageWindow.Show();
-                        this._showMessageWindow.Topmost = true;
-                    }
+                }
+                if (flag) {
+                    this._showMessageWindow.Show();
+                    this._showMessageWindow.Topmost = true;
                 }
                 // Each repeat of a message reuses the open window and only replaces its text.
                 this._showMessageWindow.SetMessage(msg);
