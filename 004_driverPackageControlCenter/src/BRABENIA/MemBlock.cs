@@ -57,12 +57,12 @@ namespace BRABENIA
             {
                 p_sHexString = "";
             }
-            m_aData = ToByteField(p_sHexString);
+            m_aData = ToByteField(p_sHexString) ?? new byte[0];
         }
 
         public int Set(string p_sHexString)
         {
-            m_aData = ToByteField(p_sHexString);
+            m_aData = ToByteField(p_sHexString) ?? new byte[0];
             if ( m_aData == null )
             {
                 return 0;
@@ -206,12 +206,12 @@ namespace BRABENIA
 
             if ( value )
             {
-                byte nMask = (byte)(0x01 << nBitNo);
+                byte nMask = (byte)(0x80 >> nBitNo);
                 m_aData[nIdx] = (byte)(m_aData[nIdx] | nMask);
             }
             else
             {
-                byte nMask = (byte)(0xFF ^ (byte)(0x01 << nBitNo));
+                byte nMask = (byte)(0xFF ^ (byte)(0x80 >> nBitNo));
                 m_aData[nIdx] = (byte)(m_aData[nIdx] & nMask);
             }
         }
@@ -254,17 +254,17 @@ namespace BRABENIA
             {
                 return false;
             }
-            return base.Equals(obj);
+            return this == (MemBlock)obj;
         }
 
         public bool Equals(MemBlock obj)
         {
-            return base.Equals(obj);
+            return this == obj;
         }
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return GetAsString().GetHashCode();
         }
 
         public static byte HexDigitToValue(char p_cHexDigit)
