@@ -93,15 +93,15 @@ namespace dpui.Tests
         }
 
         [Fact]
-        public void MessageCount_CountsOnlyTheLevelsInTheMask()
+        public void MessageCount_CountsTheLevelsUpToTheGivenOne()
         {
             var log = new BrabeniaLogger(Path.Combine(_dir, "count.log"), 0, 0);
             log.Debug("d");
             log.Warning("w");
             log.Error("e1");
             log.Error("e2");
-            Assert.Equal(2u, log.GetMessageCount(1u << (int)BrabeniaLogger.Level.Error));
-            Assert.Equal(3u, log.GetMessageCount((1u << (int)BrabeniaLogger.Level.Error) | (1u << (int)BrabeniaLogger.Level.Warning)));
+            Assert.Equal(2u, log.GetMessageCount((uint)BrabeniaLogger.Level.Error));
+            Assert.Equal(4u, log.GetMessageCount((uint)BrabeniaLogger.Level.All));
         }
 
         [Fact]

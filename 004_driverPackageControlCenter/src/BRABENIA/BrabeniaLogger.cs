@@ -400,37 +400,37 @@ namespace BRABENIA
         }
 
         /// <summary>
-        /// Counts the messages of the levels in levelMask, one bit per level: 1u &lt;&lt; (int)Level.Error
+        /// Counts the messages of all levels up to the given one (as Levels), e.g. Level.Error counts errors and fatal errors
         /// </summary>
         public uint GetMessageCount(uint levelMask)
         {
             uint nMsgCount = 0;
-            if ((levelMask & (1u << (int)Level.Debug)) != 0)
+            if (levelMask >= (uint)Level.Debug)
             {
                 nMsgCount = nMsgCount + _debugMsgs;
             }
 
-            if ((levelMask & (1u << (int)Level.Info)) != 0)
+            if (levelMask >= (uint)Level.Info)
             {
                 nMsgCount = nMsgCount + _infoMsgs;
             }
 
-            if ((levelMask & (1u << (int)Level.Success)) != 0)
+            if (levelMask >= (uint)Level.Success)
             {
                 nMsgCount = nMsgCount + _successMsgs;
             }
 
-            if ((levelMask & (1u << (int)Level.Warning)) != 0)
+            if (levelMask >= (uint)Level.Warning)
             {
                 nMsgCount = nMsgCount + _warningMsgs;
             }
 
-            if ((levelMask & (1u << (int)Level.Error)) != 0)
+            if (levelMask >= (uint)Level.Error)
             {
                 nMsgCount = nMsgCount + _errorMsgs;
             }
 
-            if ((levelMask & (1u << (int)Level.Fatal)) != 0)
+            if (levelMask >= (uint)Level.Fatal)
             {
                 nMsgCount = nMsgCount + _fatalMsgs;
             }
