@@ -97,11 +97,14 @@ namespace driverPackageControlCenter {
                     }
                 }
                 catch (Exception ex) {
-                    UmdfException.LogException(ex);
-                    __log.Fatal("##################################");
-                    __log.Fatal("# Exception: {0}", ex.Message);
-                    __log.Fatal("#  - source: {0}", ex.Source);
-                    __log.Fatal("##################################");
+                    // Without the logger, made in the try, the error can't be logged.
+                    if (__log != null) {
+                        UmdfException.LogException(ex);
+                        __log.Fatal("##################################");
+                        __log.Fatal("# Exception: {0}", ex.Message);
+                        __log.Fatal("#  - source: {0}", ex.Source);
+                        __log.Fatal("##################################");
+                    }
                 }
                 Shutdown(exitCode);
                 return;

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -115,9 +116,11 @@ namespace dpcc.Tests
 
         // The reader test on a reader that holds no card, vpcd's first one (dpcc takes no virtual
         // reader for a port, so its PC/SC name is set here): the card never connects and the test
-        // fails, at once under pcsc-lite, which reports no card rather than a removed one.
+        // fails, at once under pcsc-lite, which reports no card rather than a removed one. Run
+        // again, it counts as running from the start (its thread waits here for dpcc's log), and
+        // Cancel waits for the run to end; pressed after the end, Cancel returns.
         [Fact]
-        public void ReaderTest_WithoutCard_Fails()
+        public void ReaderTest_WithoutCard_FailsAndARunAgainCanBeCancelled()
         {
             ParameterManager.SetParamInt(ParameterManager.ERegFolder.dpcc, ParameterManager.REG_ENT_FORCE_READER_ACCESS_METHODE, (int)ParameterManager.ForceReaderAccessMethode.ForceRawPCSC);
             var reader = new ReaderData(0);
@@ -127,10 +130,99 @@ namespace dpcc.Tests
             test._testThread.Join();
 
             string log = File.ReadAllText(test._protocolFile);
-            File.Delete(test._protocolFile);
             Assert.Contains("Start waiting for card", log);
             Assert.DoesNotContain("Connect succeeded", log);
             Assert.Contains(ReaderTest.TAG_TEST_ERR, log);
+
+            lock (App.__log)
+            {
+                test.StartTest(reader);
+                Assert.True(test.IsTestRunning());
+            }
+            test.Cancel();
+            Assert.False(test.IsTestRunning());
+            test._testThread.Join();
+            test.Cancel();
+            File.Delete(test._protocolFile);
+        }
+
+        // A command to a reader that is gone (vpcd has no third reader): connecting fails after
+        // the context is made, and the context is released all the same.
+        [Fact]
+        public void ReaderCommand_ToAReaderThatIsGone_ReleasesItsContext()
+        {
+            var reader = new ReaderDeviceInterfacePcSc(0, false) { _pcScDeviceName = "Virtual PCD 00 02" };
+            byte[] answer = new byte[10];
+            reader.DevIoControl(ReaderDeviceObj.UmdfCtrl.IOCTL_CJ_GET_PNP_ID, null, ref answer);
+            var context = (PCSC.ISCardContext)typeof(ReaderDeviceInterfacePcSc).GetField("_scardContext", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(reader);
+            Assert.Throws<PCSC.Exceptions.PCSCException>(() => context.GetReaders());
+        }
+
+        // The reader object as dpcc's reader pages use it, with the reader's info answer set and
+        // the control codes it sends kept.
+        class SentToReader : ReaderDeviceInterfacePcSc
+        {
+            public byte[] Sent;
+            public SentToReader() : base(0, false) { }
+            public override void DevIoControl(uint rawControlCode, byte[] inBuffer, ref byte[] outBuffer) => Sent = inBuffer;
+        }
+
+        [Fact]
+        public void EcaReader_HasItsKeypadAndGetsTheDisplayTimeoutAsTerminatedText()
+        {
+            var reader = new SentToReader();
+            reader._jsonReaderInfo = Newtonsoft.Json.Linq.JObject.Parse("{\"reader\":{\"platform\":\"ECA\"},\"eca\":{\"hardware\":{\"features\":{\"keypad\":1}}}}");
+            Assert.True(reader.IsReaderFeature(ReaderDeviceObj.EReaderFeature.KeyPad));
+
+            reader.SetDisplayTimeout(2);
+            Assert.Equal(0, reader.Sent[reader.Sent.Length - 1]);
+            Assert.Equal(2, (int)Newtonsoft.Json.Linq.JObject.Parse(System.Text.Encoding.ASCII.GetString(reader.Sent, 0, reader.Sent.Length - 1))["display_timeout"]);
+        }
+
+        // A firmware container whose header is shorter than the 1058 bytes read for it: the entry
+        // table and the files start at its header size.
+        [Fact]
+        public void FirmwareContainer_WithAShortHeader_GivesItsFiles()
+        {
+            byte[] content = new byte[900 + 288 + 5];
+            BitConverter.GetBytes((ushort)900).CopyTo(content, 4);
+            BitConverter.GetBytes((ushort)1).CopyTo(content, 20);
+            System.Text.Encoding.ASCII.GetBytes("version.xml").CopyTo(content, 900 + 8);
+            BitConverter.GetBytes(900 + 288).CopyTo(content, 900 + 264);
+            BitConverter.GetBytes(5).CopyTo(content, 900 + 268);
+            for (int i = 0; i < 5; i++)
+                content[900 + 288 + i] = (byte)("<v/>\n"[i] ^ 0x75);
+            string file = Path.Combine(_dir, "fw.brabenia");
+            using (var stream = File.Create(file))
+            {
+                stream.Write(new byte[] { 0x23, 0xA6, 0x59, 0xD5 }, 0, 4);
+                using (var gzip = new GZipStream(stream, CompressionMode.Compress))
+                    gzip.Write(content, 0, content.Length);
+            }
+
+            var container = new TransferFileContainer(file);
+            Assert.Equal("<v/>\n", TransferContainerDescriptor.memBlockToString(container.GetFileData("version.xml")));
+        }
+
+        // The progress of a firmware update with three modules, from the notify thread that
+        // starts before version.xml fills the module list: the last module stays within 75-100.
+        [Fact]
+        public void FirmwareUpdateProgress_OfTheLastOfThreeModules_StaysWithin100()
+        {
+            var update = new ReaderFirmwareUpdate { _moduleList = new System.Collections.Generic.List<ReaderFirmwareUpdate.ReaderModule>(), _log = App.__log };
+            uint highest = 0;
+            update._firmwareUpdateStepDelegate = (percentage, status, userInteraction) => highest = Math.Max(highest, percentage);
+            update._notifyThread = new System.Threading.Thread(update.NotifyThread);
+            update._notifyThread.Start();
+            System.Threading.Thread.Sleep(100);  // as while the package is read
+            for (int i = 0; i < 3; i++)
+                update._moduleList.Add(new ReaderFirmwareUpdate.ReaderModule());
+            update.SetUiStatus(ReaderFirmwareUpdate.Status.LoadModules, 2);
+            System.Threading.Thread.Sleep(1200);
+            update.SetUiStatus(ReaderFirmwareUpdate.Status.FinishedSucessfull);
+            update._notifyThread.Join();
+
+            Assert.InRange(highest, 75u, 100u);
         }
 
         [Fact]

@@ -55,10 +55,10 @@ namespace BRABENIA {
         }
 
         public static bool operator ==(Version a, Version b) {
-            // The result is false if either side is null, even when both are null, so != then
-            // yields true.
+            // With a null side the result is true only when both are null, so == null and
+            // != null test for a missing version.
             if ((Object)a == null || (Object)b == null) {
-                return false;
+                return (Object)a == (Object)b;
             }
             for (int i = 0; i < a._version.Length; i++) {
                 if (a._version[i] != b._version[i]) {

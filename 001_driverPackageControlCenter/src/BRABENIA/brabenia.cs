@@ -1086,10 +1086,11 @@ namespace BRABENIA {
                 throw new Exception("Invalid header size in brabenia file");
             }
 
-            // The block is sized as the total length minus HeaderSize but filled from where the
-            // header read stopped. For example, 5000 decompressed bytes with a HeaderSize of 1058
-            // give a 3942-byte block covering bytes 1058 to 4999.
+            // The block starts at HeaderSize, whatever the header read took. For example, 5000
+            // decompressed bytes with a HeaderSize of 1058 give a 3942-byte block covering bytes
+            // 1058 to 4999.
             _fileDataBlock = new MemBlock((int)(destination.Length - _trfDescriptor.HeaderSize));
+            destination.Position = _trfDescriptor.HeaderSize;
             destination.Read(_fileDataBlock.Data, 0, _fileDataBlock.Length);
 
             // The product is computed as a long so a large count cannot overflow; for example, 3

@@ -22,9 +22,14 @@ namespace driverPackageControlCenter.Core
         /// </summary>
         private SafeFileHandle _umdfFileHandle;
         /// <summary>
-        /// Read right after CreateFile; any nonzero value is treated as a failed open.
+        /// The error CreateFile left when it gave an invalid handle.
         /// </summary>
         private uint _lastDeviceError;
+        /// <summary>
+        /// Held from OpenDevice to CloseDevice, so the polling thread and a command do not open
+        /// and close each other's handle.
+        /// </summary>
+        private readonly object _deviceLock = new object();
         public Thread _atrThread;
         /// <summary>
         /// Checked after each loop pass, so setting it true ends AtrThread only after the current
@@ -51,6 +56,7 @@ namespace driverPackageControlCenter.Core
         {
             _exitAtrThread = false;
             _atrThread = new Thread(new ThreadStart(AtrThread));
+            _atrThread.IsBackground = true;
             _atrThread.Start();
         }
 
@@ -101,9 +107,12 @@ namespace driverPackageControlCenter.Core
         {
             try
             {
-                this.OpenDevice();
-                DevIoControl(_umdfFileHandle, rawControlCode, inBuffer, ref outBuffer);
-                this.CloseDevice();
+                lock (_deviceLock)
+                {
+                    this.OpenDevice();
+                    DevIoControl(_umdfFileHandle, rawControlCode, inBuffer, ref outBuffer);
+                    this.CloseDevice();
+                }
             }
             catch (UmdfException e)
             {
@@ -154,7 +163,7 @@ namespace driverPackageControlCenter.Core
 
             if (ret == false)
             {
-                uint lastErrorNum = GetLastError();
+                uint lastErrorNum = (uint)Marshal.GetLastWin32Error();
 
                 throw new UmdfException(UmdfException.EReason.DeviceIoCtrl, lastErrorNum.ToString());
             }
@@ -177,13 +186,13 @@ namespace driverPackageControlCenter.Core
 
         public void OpenDevice(string fileName)
         {
-            // Opens the existing device file; the result is checked through the last error below
-            // rather than through the handle.
-            _umdfFileHandle = CreateFile(fileName, 0xC0000000u, 3u, IntPtr.Zero, 3u, 0xC0000000u, IntPtr.Zero);
+            // Opens the existing device file for synchronous I/O, as DeviceIoControl is called
+            // without an overlapped structure; an invalid handle is a failed open.
+            _umdfFileHandle = CreateFile(fileName, 0xC0000000u, 3u, IntPtr.Zero, 3u, 0u, IntPtr.Zero);
 
-            _lastDeviceError = GetLastError();
-            if (_lastDeviceError != 0)
+            if (_umdfFileHandle.IsInvalid)
             {
+                _lastDeviceError = (uint)Marshal.GetLastWin32Error();
                 throw new UmdfException(UmdfException.EReason.DeviceErrorOpen, _lastDeviceError.ToString());
             }
         }

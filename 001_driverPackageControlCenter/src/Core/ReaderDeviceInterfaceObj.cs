@@ -447,7 +447,7 @@ namespace driverPackageControlCenter.Core
             String tag = "";
             switch (readerFeature)
             {
-                case EReaderFeature.KeyPad: tag = "keypas";
+                case EReaderFeature.KeyPad: tag = "keypad";
                     break;
                 case EReaderFeature.Display: tag = "display";
                     break;
@@ -713,6 +713,7 @@ namespace driverPackageControlCenter.Core
             JObject jrsp = new JObject();
             jparam["display_timeout"] = displayTimeOut == 0 ? UInt32.MaxValue : displayTimeOut;
             MemBlock param = new MemBlock(Encoding.ASCII.GetBytes(jparam.ToString()));
+            param.Add(0);
             DevIoControl(ReaderDeviceObj.UmdfCtrl.IOCTL_CJ_SET_PARAM, param.Data, ref outBuf);
         }
 

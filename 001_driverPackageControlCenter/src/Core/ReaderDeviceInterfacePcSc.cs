@@ -55,6 +55,7 @@ namespace driverPackageControlCenter.Core
             if( startAtrThread && ("" != _pcScDeviceName) )
             {
                 _atrThread = new System.Threading.Thread(AtrThread);
+                _atrThread.IsBackground = true;
                 _atrThread.Start();
             }
         }
@@ -247,14 +248,21 @@ namespace driverPackageControlCenter.Core
         }
 
         /// <summary>
-        /// Leaves the card as it is and releases the context. Any exception is swallowed.
+        /// Leaves the card as it is and releases the context, also when there is no connection to
+        /// disconnect. Any exception is swallowed.
         /// </summary>
         public void DisConnectFromReader()
         {
             try
             {
-                _scardCardReader.Disconnect(SCardReaderDisposition.Leave);
-                _scardContext.Release();
+                try
+                {
+                    _scardCardReader.Disconnect(SCardReaderDisposition.Leave);
+                }
+                finally
+                {
+                    _scardContext.Release();
+                }
             }
             catch( Exception )
             {

@@ -445,9 +445,9 @@ namespace driverPackageControlCenter.Core
         }
 
         /// <summary>
-        /// loadProgress is set once, when the thread starts: 75 divided by the module count at that
-        /// moment, or 75 for an empty list. Three modules give 25 each, and seven give 10 by
-        /// integer division.
+        /// loadProgress is 75 divided by the module count once the modules load, as the thread
+        /// starts before version.xml fills the list. Three modules give 25 each, and seven give 10
+        /// by integer division.
         /// </summary>
         public void NotifyThread()
         {
@@ -498,6 +498,7 @@ namespace driverPackageControlCenter.Core
                             break;
 
                         case Status.LoadModules:
+                            loadProgress = (uint)(75 / _moduleList.Count);
                             // Module i cycles between 25 + loadProgress·i and one slice higher;
                             // with three modules, module 1 runs from 50 to 75.
                             mstepl = (uint)(loadProgress * _statusData) + 25;

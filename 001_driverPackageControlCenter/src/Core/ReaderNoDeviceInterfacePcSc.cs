@@ -29,6 +29,7 @@ namespace driverPackageControlCenter.Core
             if (_pcScDeviceName != "")
             {
                 _atrThread = new Thread(new ThreadStart(AtrThread));
+                _atrThread.IsBackground = true;
                 _atrThread.Start();
                 _connectionStatus = EReaderConnectionStatus.Connected;
             }
@@ -208,7 +209,7 @@ namespace driverPackageControlCenter.Core
                                 {
                                     App.Log.Debug("ok, is mac...");
 
-                                    devName = name;
+                                    devName = orgName;
                                     break;
                                 }
                             }

@@ -41,6 +41,9 @@ namespace driverPackageControlCenter.Core
 
             _monitorThread = new Thread(new ThreadStart(MonitorThread));
             _pcScDeviceMonitorThread = new Thread(new ThreadStart(PcScDeviceMonitorThread));
+            // Both poll for as long as the program runs and end with it.
+            _monitorThread.IsBackground = true;
+            _pcScDeviceMonitorThread.IsBackground = true;
 
             switch (PNP_TYPE)
             {

@@ -310,7 +310,7 @@ namespace driverPackageControlCenter.Core
             {
                 // _versionOnServer is still null only when the version field itself failed; this
                 // gives callers a non-null Version in every case.
-                if ((object)_versionOnServer == null)
+                if (_versionOnServer == null)
                 {
                     _versionOnServer = new BRABENIA.Version();
                 }
@@ -399,7 +399,8 @@ namespace driverPackageControlCenter.Core
                 case ObjectStatus.NotDownloaded:
                     // The thread only creates the WebClient and queues the asynchronous transfer,
                     // then ends. Progress and completion arrive through the two event handlers
-                    // below.
+                    // below. The status is Downloading at once, so a second call only subscribes.
+                    _objectStatus = ObjectStatus.Downloading;
                     Thread thd = new Thread(() =>
                     {
                         StartDownloadInt();
@@ -424,7 +425,7 @@ namespace driverPackageControlCenter.Core
         // startfunction
         public void StartDownloadInt()
         {
-            // The status becomes Downloading only after DownloadFileAsync returns. If creating the
+            // StartDownload has set the status to Downloading. If creating the
             // folder, parsing the URI or starting the transfer throws, the status becomes Error
             // and the message is shown in a message box; the subscribers are not called here.
             try
@@ -648,7 +649,7 @@ namespace driverPackageControlCenter.Core
         /// </summary>
         public static bool IsAppLocalInstalled(string regKeyCheckInstalled)
         {
-            return ((object)GetAppLocalVersion(regKeyCheckInstalled) != null);
+            return (GetAppLocalVersion(regKeyCheckInstalled) != null);
         }
 
         /// <summary>

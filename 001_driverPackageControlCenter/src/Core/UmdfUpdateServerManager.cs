@@ -36,6 +36,7 @@ namespace driverPackageControlCenter.Core
         /// loop notifies all of them.
         /// </summary>
         public OnUmdfUpdateServerManagerSetup _delegateOnSetup;
+        private readonly object _setupLock = new object();
 
         /// <summary>
         /// GetUrl maps each value to one key under the JSON urls object. Unknown has no key and
@@ -192,18 +193,22 @@ namespace driverPackageControlCenter.Core
             Task.Run(() =>
             {
                 App.Log.Debug("UmdfUpdateServerManager.WaitForSetup (curstatus=" + _status.ToString() + ") - Start");
-                switch (_status)
+                // Setup sets Downloading before it returns, so only one waiter starts it.
+                lock (_setupLock)
                 {
-                    case Status.NotDownloaded:
-                        Setup();
-                        break;
-                    case Status.Downloading:
-                        break;
-                    case Status.Downloaded:
-                    case Status.Error:
-                    default:
-                        delegateOnSetup?.Invoke(_status, _lastException);
-                        break;
+                    switch (_status)
+                    {
+                        case Status.NotDownloaded:
+                            Setup();
+                            break;
+                        case Status.Downloading:
+                            break;
+                        case Status.Downloaded:
+                        case Status.Error:
+                        default:
+                            delegateOnSetup?.Invoke(_status, _lastException);
+                            break;
+                    }
                 }
                 App.Log.Debug("UmdfUpdateServerManager.WaitForSetup (status=" + _status.ToString() + ") - Stop");
             });

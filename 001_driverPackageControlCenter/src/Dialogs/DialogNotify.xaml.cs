@@ -93,6 +93,7 @@ namespace driverPackageControlCenter.Dialogs
                     }
                     else
                     {
+                        _fadeTimer.Stop();
                         Close();
                     }
                 };

@@ -91,11 +91,13 @@ namespace driverPackageControlCenter.Tools
 
     /// <summary>
     /// Returns at once; the test runs on a new thread. The cancel flag is cleared first so that a
-    /// cancel left over from an earlier run does not stop this one at the first CheckCancel.
+    /// cancel left over from an earlier run does not stop this one at the first CheckCancel, and
+    /// the last result so that IsTestRunning reports this run from the start.
     /// </summary>
     public void StartTest(ReaderData readerData)
     {
       _requestCancel = false;
+      _testOK = null;
 
       _readerData = readerData;
       _testThread = new Thread(ReaderTestThread);
@@ -380,14 +382,14 @@ namespace driverPackageControlCenter.Tools
 
     /// <summary>
     /// The running steps see the flag only at CheckCancel and at the top of each pass of the card
-    /// wait loop, so the current step finishes before the test stops.
+    /// wait loop, so the current step finishes before the test stops; Cancel waits for that.
     /// </summary>
     public void Cancel()
     {
       int count = 0;
-      _log.Info("#ERROR - User cancle pressed");
+      _log?.Info("#ERROR - User cancle pressed");
       _requestCancel = true;
-      while ((_testOK != null) && (count++ < 500))
+      while ((_testOK == null) && (count++ < 500))
       {
         TestWait(10);
       }

@@ -197,13 +197,17 @@ namespace driverPackageControlCenter.Tools
       return ie;
     }
 
+    /// <summary>
+    /// Lets the machine's users read and write the path and what it holds; deleting it or
+    /// changing its rights stays with its owner and the administrators.
+    /// </summary>
     public static void GrantFullAccessToFile(string fullPath)
     {
       DirectoryInfo info = new DirectoryInfo(fullPath);
       DirectorySecurity ds = info.GetAccessControl();
       ds.AddAccessRule(new FileSystemAccessRule(
-        new SecurityIdentifier(WellKnownSidType.WorldSid, null),
-        FileSystemRights.FullControl, 
+        new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null),
+        FileSystemRights.Read | FileSystemRights.Write, 
         InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, 
         PropagationFlags.NoPropagateInherit, 
         AccessControlType.Allow));

@@ -34,6 +34,8 @@ namespace driverPackageControlCenter.Tools
               foundChild = child;
               break;
             }
+            // same type but another name: the target may sit inside it
+            foundChild = FindChild(child, childName, childType);
           }
           else
           {

@@ -72,6 +72,7 @@ namespace driverPackageControlCenter.Pages.CardReader
             catch (PCSCException ex)
             {
                 lastError = (uint)ex.SCardError;
+                _errStatus = ex.SCardError.ToString();
             }
             // Eight hex digits are always shown, so a working service reads "0x00000000 (OK)".
             labPcScStatus.Content = "0x" + lastError.ToString("X8") + " (" + _errStatus + ")";

@@ -38,13 +38,12 @@ namespace driverPackageControlCenter.Pages.Main
 		public bool _isDownloaded = false;
 
 		/// <summary>
-		/// Holds the one installer process being watched; a new install replaces it, and
-		/// installTimer_Tick reads whichever process is stored here.
+		/// The installer started last; each install's own timer carries its process in its Tag.
 		/// </summary>
 		private Process _appInstallProcess;
 		/// <summary>
-		/// Created at the end of SetupWithVersionFile and started for each install by
-		/// onDownloadProgress; its Tag carries the ServerObject whose installer is running.
+		/// Created at the end of SetupWithVersionFile; onDownloadProgress starts a timer like it
+		/// for each install, whose Tag carries the ServerObject and the installer process.
 		/// </summary>
 		private DispatcherTimer _timer;
 
@@ -219,8 +218,8 @@ namespace driverPackageControlCenter.Pages.Main
 
 				// create process timer
 				_timer = new DispatcherTimer();
-				// The timer is only configured here; onDownloadProgress starts it once an
-				// installer is running, and installTimer_Tick stops it.
+				// The timer is only configured here; onDownloadProgress starts one like it for
+				// each installer that runs, and installTimer_Tick stops that one.
 				_timer.Interval = TimeSpan.FromSeconds(1);
 				_timer.Tick += new EventHandler(installTimer_Tick);
 			});
@@ -316,10 +315,12 @@ namespace driverPackageControlCenter.Pages.Main
 						else
 						{
 							App.Log.Debug($"OK, start timer...");
-							// The Tag tells installTimer_Tick which object's row to refresh; the
-							// process itself is kept in _appInstallProcess.
-							_timer.Tag = serverObj;
-							_timer.Start();
+							// The Tag tells installTimer_Tick which object's row to refresh and
+							// which process to watch, so a second install leaves this one watched.
+							DispatcherTimer timer = new DispatcherTimer { Interval = _timer.Interval };
+							timer.Tick += new EventHandler(installTimer_Tick);
+							timer.Tag = Tuple.Create(serverObj, _appInstallProcess);
+							timer.Start();
 						}
 						break;
 					// Error and any other status show a generic internal error, and the row keeps
@@ -350,13 +351,14 @@ namespace driverPackageControlCenter.Pages.Main
 			DispatcherTimer dT = sender as DispatcherTimer;
 			try
 			{
-				ServerObject serverObj = dT.Tag as ServerObject;
+				ServerObject serverObj = ((Tuple<ServerObject, Process>)dT.Tag).Item1;
+				Process installProcess = ((Tuple<ServerObject, Process>)dT.Tag).Item2;
 				ListItemAppDataObj lidObj = serverObj._ctx as ListItemAppDataObj;
 
-				if (_appInstallProcess.HasExited)
+				if (installProcess.HasExited)
 				{
 					dT.Stop();
-					int exitCode = _appInstallProcess.ExitCode;
+					int exitCode = installProcess.ExitCode;
 					App.Log.Debug($"Process finished with exit code: [{exitCode}]");
 					App.Log.Debug($"Is app installed: {serverObj.IsAppLocalInstalled()}");
 					lidObj.UpdateMode();

@@ -130,7 +130,14 @@ namespace driverPackageControlCenter.UserControlls.test
             }
             else
             {
-                tableLine.SetVisible(false);
+                // Some of the row's controls are missing, so only those found are hidden.
+                foreach (UIElement element in new UIElement[] { tableLine._border0, tableLine._border1, tableLine._button, tableLine._label1, tableLine._label2 })
+                {
+                    if (element != null)
+                    {
+                        element.Visibility = Visibility.Collapsed;
+                    }
+                }
                 return;
             }
             // A null first line marks the row as unused. An empty string does not take this
