@@ -385,33 +385,33 @@ namespace BRABENIA {
         }
 
         /// <summary>
-        /// Adds the counter of each level whose numeric enum value shares at least one bit with
-        /// levelMask; the result counts calls made, not lines written.
+        /// Adds the counter of each level up to levelMask, the same threshold as the log levels,
+        /// e.g. Level.Error counts errors and fatal errors; the result counts calls made, not lines written.
         /// </summary>
         public uint GetMessageCount(uint levelMask)
         {
             uint count = 0;
-            if ((levelMask & (uint)Level.Debug) != 0)
+            if (levelMask >= (uint)Level.Debug)
             {
                 count += _debugMsgs;
             }
-            if ((levelMask & (uint)Level.Info) != 0)
+            if (levelMask >= (uint)Level.Info)
             {
                 count += _infoMsgs;
             }
-            if ((levelMask & (uint)Level.Success) != 0)
+            if (levelMask >= (uint)Level.Success)
             {
                 count += _successMsgs;
             }
-            if ((levelMask & (uint)Level.Warning) != 0)
+            if (levelMask >= (uint)Level.Warning)
             {
                 count += _warningMsgs;
             }
-            if ((levelMask & (uint)Level.Error) != 0)
+            if (levelMask >= (uint)Level.Error)
             {
                 count += _errorMsgs;
             }
-            if ((levelMask & (uint)Level.Fatal) != 0)
+            if (levelMask >= (uint)Level.Fatal)
             {
                 count += _fatalMsgs;
             }

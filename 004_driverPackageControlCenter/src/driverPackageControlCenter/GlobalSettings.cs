@@ -71,13 +71,14 @@ namespace driverPackageControlCenter
             }
             App.Log.Debug("GlobalSettings.SettingsChanged () - Stop");
         }
-        // grant
+        // grant the machine's users read and write access (every session's helper reads the file, each user's dpcc writes it);
+        // deleting it or changing its rights stays with its owner and the administrators
         public static void GrantFullAccessToFile(string fullPath)
         {
             System.IO.DirectoryInfo info = new System.IO.DirectoryInfo(fullPath);
             System.Security.AccessControl.DirectorySecurity security = info.GetAccessControl();
             security.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(
-                new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.WorldSid, null), System.Security.AccessControl.FileSystemRights.FullControl,
+                new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.BuiltinUsersSid, null), System.Security.AccessControl.FileSystemRights.Read | System.Security.AccessControl.FileSystemRights.Write,
                 System.Security.AccessControl.InheritanceFlags.ContainerInherit | System.Security.AccessControl.InheritanceFlags.ObjectInherit,
                 System.Security.AccessControl.PropagationFlags.NoPropagateInherit, System.Security.AccessControl.AccessControlType.Allow));
             info.SetAccessControl(security);

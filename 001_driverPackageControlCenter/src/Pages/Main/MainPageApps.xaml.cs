@@ -360,6 +360,7 @@ namespace driverPackageControlCenter.Pages.Main
 					dT.Stop();
 					int exitCode = installProcess.ExitCode;
 					App.Log.Debug($"Process finished with exit code: [{exitCode}]");
+					installProcess.Dispose();
 					App.Log.Debug($"Is app installed: {serverObj.IsAppLocalInstalled()}");
 					lidObj.UpdateMode();
 				}
