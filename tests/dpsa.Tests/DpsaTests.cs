@@ -104,6 +104,36 @@ namespace dpsa.Tests
         }
 
         [Fact]
+        public void TicketInTheExeNameKeepsItsDigitsBeforeTheNoAdminFlag()
+        {
+            string dir = Path.GetDirectoryName(new Uri(typeof(App).Assembly.CodeBase).LocalPath);
+            File.Copy(Path.Combine(dir, "dpsa.exe"), Path.Combine(dir, "dpsa_tn_4711_n.exe"), true);
+            AppDomain domain = AppDomain.CreateDomain("dpsa_tn_4711_n", null, dir, null, false);
+            domain.DoCallBack(RenamedExe.CreateMainForm);
+            string ticketID = (string)domain.GetData("ticketID");
+            AppDomain.Unload(domain);
+
+            Assert.Equal("4711", ticketID);
+        }
+
+        /// <summary>
+        /// Runs in the second domain through reflection only, so dpsa is loaded from the renamed copy.
+        /// </summary>
+        private static class RenamedExe
+        {
+            public static void CreateMainForm()
+            {
+                Assembly dpsa = Assembly.LoadFrom(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "dpsa_tn_4711_n.exe"));
+                dpsa.GetType("BRABENIA.App").GetMethod("StartLog").Invoke(null, null);
+                dpsa.GetType("driverPackageControlCenter.LanguageManager").GetMethod("InitFromResources").Invoke(null, null);
+                dpsa.GetType("driverPackageControlCenter.LanguageManager").GetMethod("SetDefaultLanguage", new[] { typeof(string) }).Invoke(null, new object[] { "en" });
+                object form = Activator.CreateInstance(dpsa.GetType("AlneTia.FormMain"));
+                form.GetType().GetMethod("ExeCleanup").Invoke(form, null);
+                AppDomain.CurrentDomain.SetData("ticketID", form.GetType().GetField("_ticketID").GetValue(form));
+            }
+        }
+
+        [Fact]
         public void AnalysisCollectsSystemProcessesReadersUsbAndHelperData()
         {
             WhenShown<FormEnterTicket>(f => Click(f, "buttonNo"));
@@ -149,6 +179,45 @@ namespace dpsa.Tests
             Assert.Equal(Marshal.GetExceptionForHR(unchecked((int)0x80004005)).Message, (string)missingType["status_desc"]);
             JObject devices = (JObject)report["device_info"];
             Assert.Contains(Enumerable.Range(0, (int)devices["count"]), i => (string)devices["dev_" + i]["serial"] == "dpsa-test");
+        }
+
+        [Fact]
+        public void IndentedReaderServiceAnswersGiveTheSameReport()
+        {
+            string example = Path.Combine(Path.GetDirectoryName(new Uri(typeof(DpsaTests).Assembly.CodeBase).LocalPath), "../../../../../stubs/ole32/example");
+            string indented = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Directory.CreateDirectory(indented);
+            foreach (string file in Directory.GetFiles(example))
+                File.WriteAllText(Path.Combine(indented, Path.GetFileName(file)), File.ReadAllText(file).Replace("\r\n<", "\r\n\t<"));
+            File.WriteAllText(Path.Combine(indented, "GET_SYS_CONFIG.xml"), File.ReadAllText(Path.Combine(indented, "GET_SYS_CONFIG.xml")).Replace("</SYS_CONFIG>", "<LOG_PATH/></SYS_CONFIG>"));
+
+            Environment.SetEnvironmentVariable("CTAPI_SERVICE_DIR", indented);
+            JObject readers = BCReaderManager.GetReaderDataJson();
+            JObject system = BCSystemConfigObj.GetSysConfig();
+            Environment.SetEnvironmentVariable("CTAPI_SERVICE_DIR", null);
+            Directory.Delete(indented, true);
+
+            Assert.Equal("Example Reader B", (string)readers["reader_1"]["NAME"]);
+            Assert.Equal(3, (int)system["LOG_LEVEL"]);
+            Assert.Equal("", (string)system["LOG_PATH"]);
+        }
+
+        [Fact]
+        public void SavingAgainReplacesTheEarlierCopyOfTheSetupLog()
+        {
+            WhenShown<FormEnterTicket>(f => Click(f, "buttonNo"));
+            var form = new FormMain();
+            string setupLog = Environment.GetFolderPath(Environment.SpecialFolder.Windows) + @"\INF\setupapi.dev.log";
+            Directory.CreateDirectory(Path.GetDirectoryName(setupLog));
+            File.WriteAllText(setupLog, "this run");
+            Directory.CreateDirectory(form.LogFilePath);
+            File.WriteAllText(form.LogFilePath + @"\setupapi.dev.log", "earlier run");
+            WhenShown<Form>(f => f.Close());
+
+            typeof(FormMain).GetMethod("Exec", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, null);
+            File.Delete(setupLog);
+
+            Assert.Equal("this run", File.ReadAllText(form.LogFilePath + @"\setupapi.dev.log"));
         }
 
         private static string FreePrefix()
@@ -256,6 +325,30 @@ namespace dpsa.Tests
                 dpsa.Kill();
 
             Assert.True(File.Exists(dataFile));
+        }
+
+        [Fact]
+        public void BitsAndRecordsReadBackAsWritten()
+        {
+            var bits = new MemBlock(2);
+            bits.SetBit(10, true);
+            var records = new MemBlock();
+            new TlvObj(0x5A, new byte[200]).AddTo(records);
+            new TlvObj(0x5B, new byte[] { 0x33 }).AddTo(records);
+
+            Assert.Equal(1, bits.GetBit(10));
+            Assert.Equal(200, TlvObj.GetTlvObj(records.Data, 0x5A, 0).Length);
+            Assert.Equal(0x33, TlvObj.GetTlvObj(records.Data, 0x5B, 0).Data[0]);
+        }
+
+        [Fact]
+        public void NullVersionsAreEqual()
+        {
+            BRABENIA.Version none = null;
+
+            Assert.True(none == null);
+            Assert.False(none != null);
+            Assert.False(new BRABENIA.Version("1.0") == null);
         }
     }
 }

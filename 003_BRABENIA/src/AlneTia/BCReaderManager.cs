@@ -45,7 +45,7 @@ namespace AlneTia
                 // Find all Reader Types in the Connected Readers, this is required in the next call.
                 string command = XML_CMD_GET_CONNECTED_READERS;
                 cisCmd.Info(ref command, ref responseXmlStr);
-                responseXml.PreserveWhitespace = true;
+                responseXml.PreserveWhitespace = false;
                 responseXml.LoadXml(responseXmlStr.Replace("\r\n", ""));
 
                 foreach (XmlNode reader in responseXml.GetElementsByTagName(XML_TAG_CONNECTED_READERS).Item(0).ChildNodes)

@@ -16,7 +16,7 @@ namespace AlneTia
         {
             this._xmlStr = xmlStr;
             this._xmlDoc = new XmlDocument();
-            this._xmlDoc.PreserveWhitespace = true;
+            this._xmlDoc.PreserveWhitespace = false;
             this._xmlDoc.LoadXml(xmlStr.Replace("\r\n", ""));
         }
 

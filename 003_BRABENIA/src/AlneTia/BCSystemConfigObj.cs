@@ -22,15 +22,15 @@ namespace AlneTia
                 Console.WriteLine(response);
 
                 var doc = new XmlDocument();
-                doc.PreserveWhitespace = true;
+                doc.PreserveWhitespace = false;
                 doc.LoadXml(response.Replace("\r\n", ""));
                 foreach (XmlNode node in doc.GetElementsByTagName("SYS_CONFIG").Item(0).ChildNodes)
                 {
                     int ival = 0;
-                    if (Int32.TryParse(node.FirstChild.Value, out ival))
+                    if (Int32.TryParse(node.InnerText, out ival))
                         jObject[node.Name] = ival;
                     else
-                        jObject[node.Name] = node.FirstChild.Value;
+                        jObject[node.Name] = node.InnerText;
                 }
             }
             catch (Exception exp)

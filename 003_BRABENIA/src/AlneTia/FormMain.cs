@@ -49,7 +49,7 @@ namespace AlneTia
     private WorkingMode _workingMode = WorkingMode.Unknown;
     /// <summary>
     /// Embedded under "&lt;namespace&gt;.exe.&lt;name&gt;", written to SystemAnalyzer.GetExeDir()
-    /// by ExeExtract and deleted by ExeCleanup.
+    /// by ExeExtract and deleted, with that folder, by ExeCleanup.
     /// </summary>
     private readonly string[] _exeFiles = new string[] { "WinScardHelper32.exe", "WinScardHelper64.exe" };
 
@@ -89,9 +89,9 @@ namespace AlneTia
         App.Log.Info(String.Format("extracted ticketID string: {0}", ticketIdString));
         try
         { 
-          // When the whole name ends in EXE_NO_ADMIN, that many characters are also removed from
-          // the end of the extracted ID.
-          if( exeFileName.EndsWith( EXE_NO_ADMIN))
+          // When the extracted ID itself ends in EXE_NO_ADMIN, that many characters are removed
+          // from its end; a flag after the separator was already cut off above.
+          if( ticketIdString.EndsWith( EXE_NO_ADMIN))
             ticketIdString = ticketIdString.Substring( 0, ticketIdString.Length - EXE_NO_ADMIN.Length);
           _ticketID = ticketIdString;
           // CheckTicketID can throw an exception if invalid.
@@ -177,6 +177,8 @@ namespace AlneTia
       { try { File.Delete( SystemAnalyzer.GetExeDir() + @"\" + filename); }
         catch( Exception ) { }
       }
+      try { Directory.Delete( SystemAnalyzer.GetExeDir()); }
+      catch( Exception ) { }
     }
 
     /// <summary>
@@ -234,7 +236,7 @@ namespace AlneTia
           throw exep;
         }
         try
-        { File.Copy( Environment.GetFolderPath(Environment.SpecialFolder.Windows) + @"\INF\setupapi.dev.log", LogFilePath + @"\" + @"setupapi.dev.log");
+        { File.Copy( Environment.GetFolderPath(Environment.SpecialFolder.Windows) + @"\INF\setupapi.dev.log", LogFilePath + @"\" + @"setupapi.dev.log", true);
         } catch {} // it is not a file that causes the app to crash.
         if (!isOnlyCreateLogFile())
           AlneTia.PackAndUploadLogFiles( LogFilePath, App.GetServerUrl(), _ticketID, new AlneTia.ProgressNotifier( ProgressNotifier));

@@ -69,8 +69,8 @@ namespace BRABENIA
             string ret = defaultValue;
             try
             {
-                var rk = Registry.CurrentUser.OpenSubKey(REG_MAIN_PATH_LFU, false);
-                ret = (string)rk.GetValue(param);
+                using (var rk = Registry.CurrentUser.OpenSubKey(REG_MAIN_PATH_LFU, false))
+                    ret = (string)rk.GetValue(param);
                 if (ret == null)
                 {
                     ret = defaultValue;
@@ -141,8 +141,8 @@ namespace BRABENIA
         {
             try
             {
-                RegistryKey pathKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-                pathKey = pathKey.OpenSubKey(REG_MAIN_PATH_DRIVER_PACKAGE, false);
+                using (RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+                using (RegistryKey pathKey = baseKey.OpenSubKey(REG_MAIN_PATH_DRIVER_PACKAGE, false))
                 if (pathKey != null)
                 {
                     return true;

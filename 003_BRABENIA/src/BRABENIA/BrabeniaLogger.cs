@@ -158,7 +158,7 @@ namespace BRABENIA
         {
             lock (this)
             {
-                if (LoggerState != State.Running)
+                if (LoggerState == State.Stopped)
                 {
                     return (false);
                 }
@@ -181,13 +181,13 @@ namespace BRABENIA
 
         public bool DebugE1(string msg)
         {
-            _debugMsgs++;
+            lock (this) { _debugE1Msgs++; }
             return (WriteLogMsg(Level.DebugE1, msg));
         }
 
         public bool Debug(string msg)
         {
-            _debugMsgs++;
+            lock (this) { _debugMsgs++; }
             return (WriteLogMsg(Level.Debug, msg));
         }
 
@@ -198,31 +198,31 @@ namespace BRABENIA
 
         public bool Info(string msg)
         {
-            _infoMsgs++;
+            lock (this) { _infoMsgs++; }
             return (WriteLogMsg(Level.Info, msg));
         }
 
         public bool Success(string msg)
         {
-            _successMsgs++;
+            lock (this) { _successMsgs++; }
             return (WriteLogMsg(Level.Success, msg));
         }
 
         public bool Warning(string msg)
         {
-            _warningMsgs++;
+            lock (this) { _warningMsgs++; }
             return (WriteLogMsg(Level.Warning, msg));
         }
 
         public bool Error(string msg)
         {
-            _errorMsgs++;
+            lock (this) { _errorMsgs++; }
             return (WriteLogMsg(Level.Error, msg));
         }
 
         public bool Fatal(string msg)
         {
-            _fatalMsgs++;
+            lock (this) { _fatalMsgs++; }
             return (WriteLogMsg(Level.Fatal, msg));
         }
 
@@ -253,6 +253,10 @@ namespace BRABENIA
         public uint GetMessageCount(uint levelMask)
         {
             uint count = 0;
+            if ((levelMask & (uint)Level.DebugE1) != 0)
+            {
+                count += _debugE1Msgs;
+            }
             if ((levelMask & (uint)Level.Debug) != 0)
             {
                 count += _debugMsgs;
@@ -290,6 +294,7 @@ namespace BRABENIA
         private bool _bAppend = true;
         private uint _logFileMaxSizeBytes = 0;
         private uint _levels = (uint)(Level.Warning | Level.Error | Level.Fatal);
+        private uint _debugE1Msgs = 0;
         private uint _debugMsgs = 0;
         private uint _infoMsgs = 0;
         private uint _successMsgs = 0;

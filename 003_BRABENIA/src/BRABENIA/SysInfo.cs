@@ -181,6 +181,8 @@ namespace BRABENIA
                 }
 
                 CloseServer(serverHandle);
+                foreach (IntPtr buffer in new[] { userNamePtr, domainPtr, clientAddr, clientProtocol, connectState })
+                    if (buffer != IntPtr.Zero) WTSFreeMemory(buffer);
             } catch (System.Exception e)
             {
                 App.Log.Error("#Error in WtsSessionData.GetWtsSessionData()");

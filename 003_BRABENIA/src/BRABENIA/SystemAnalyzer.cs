@@ -333,9 +333,17 @@ namespace BRABENIA
             return ParameterManager.DriverPackageUmdfLogDir;
         }
 
+        private static string _exeDir = null;
+
+        /// <summary>
+        /// A folder of this run's own, made on the first call under the temp folder with a random
+        /// name, so the helpers started from it are the ones this run wrote there.
+        /// </summary>
         public static string GetExeDir()
         {
-            return Path.GetTempPath();
+            if (_exeDir == null)
+                _exeDir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+            return _exeDir;
         }
 
         private static string GetDataFileName(bool x64)
@@ -545,6 +553,7 @@ namespace BRABENIA
             finally
             {
                 scard.Disconnect(Scard.DISCONNECT.Reset);
+                scard.ReleaseContext();
             }
 
             data["winscard"] = winscardElement;

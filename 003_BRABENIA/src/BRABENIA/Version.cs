@@ -67,13 +67,14 @@ namespace BRABENIA
         }
 
         /// <summary>
-        /// Either operand being null gives false; otherwise all four parts must match.
+        /// Two nulls are equal and one null is unequal to any version; otherwise all four parts
+        /// must match.
         /// </summary>
         public static bool operator ==(Version a, Version b)
         {
             if (a is null || b is null)
             {
-                return false;
+                return a is null && b is null;
             }
 
             for (int i = 0; i < a._version.Length; i++)

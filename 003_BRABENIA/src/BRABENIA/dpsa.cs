@@ -256,8 +256,9 @@ namespace BRABENIA
             return 0;
         }
         /// <summary>
-        /// The byte index is p_nBitIdx / 8 and the mask is 1 shifted left by p_nBitIdx % 8; an
-        /// index past the end throws.
+        /// The byte index is p_nBitIdx / 8 and the mask is 0x80 shifted right by p_nBitIdx % 8, so
+        /// bit 0 is the most significant bit of byte 0, as GetBit reads it; an index past the end
+        /// throws.
         /// </summary>
         public void SetBit(int p_nBitIdx, bool value)
         {
@@ -265,13 +266,13 @@ namespace BRABENIA
             int num2 = p_nBitIdx % 8;
             if (value)
             {
-                byte b = (byte)(1 << num2);
+                byte b = (byte)(0x80 >> num2);
                 m_aData[num] |= b;
             }
             else
             {
                 // XOR with 255 inverts the one-bit mask, so the AND clears only that bit.
-                byte b2 = (byte)(255 ^ (1 << num2));
+                byte b2 = (byte)(255 ^ (0x80 >> num2));
                 m_aData[num] &= b2;
             }
         }
@@ -723,12 +724,13 @@ namespace BRABENIA
         }
         /// <summary>
         /// Appends tag, length and value to the given block, changes it, and returns that same
-        /// block. Values over 255 bytes use 0x82 and two length bytes; others use one byte.
+        /// block. Values over 127 bytes use 0x82 and two length bytes, as GetTlvData does; others
+        /// use one byte.
         /// </summary>
         public MemBlock AddTo(MemBlock p_cMemBlockToAdd)
         {
             p_cMemBlockToAdd.Add(m_nTagId);
-            if (m_aData.Length > 255)
+            if (m_aData.Length > 127)
             {
                 p_cMemBlockToAdd.Add((byte)130);
                 p_cMemBlockToAdd.Add((byte)((Length & 0xFF00) >> 8));
