@@ -210,7 +210,7 @@ namespace dpsa.Tests
             string setupLog = Environment.GetFolderPath(Environment.SpecialFolder.Windows) + @"\INF\setupapi.dev.log";
             Directory.CreateDirectory(Path.GetDirectoryName(setupLog));
             File.WriteAllText(setupLog, "this run");
-            Directory.CreateDirectory(form.LogFilePath);
+            Directory.CreateDirectory(form.LogFilePath.Replace('\\', '/'));
             File.WriteAllText(form.LogFilePath + @"\setupapi.dev.log", "earlier run");
             WhenShown<Form>(f => f.Close());
 

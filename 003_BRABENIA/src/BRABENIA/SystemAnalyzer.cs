@@ -336,14 +336,15 @@ namespace BRABENIA
         private static string _exeDir = null;
 
         /// <summary>
-        /// A folder of this run's own, made on the first call under the temp folder with a random
-        /// name, so the helpers started from it are the ones this run wrote there.
+        /// A folder of this run's own under the temp folder, with a name drawn at random on the
+        /// first call and made anew after ExeCleanup, so the helpers started from it are the ones
+        /// this run wrote there.
         /// </summary>
         public static string GetExeDir()
         {
             if (_exeDir == null)
-                _exeDir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
-            return _exeDir;
+                _exeDir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            return Directory.CreateDirectory(_exeDir).FullName;
         }
 
         private static string GetDataFileName(bool x64)
