@@ -425,9 +425,10 @@ namespace driverPackageControlCenter.Core
         // startfunction
         public void StartDownloadInt()
         {
-            // StartDownload has set the status to Downloading. If creating the
-            // folder, parsing the URI or starting the transfer throws, the status becomes Error
-            // and the message is shown in a message box; the subscribers get the final 0 callback.
+            // StartDownload has set the status to Downloading, so a quick completion is not
+            // overwritten here. If creating the folder, parsing the URI or starting the transfer
+            // throws, the status becomes Error and the message is shown in a message box; the
+            // subscribers get the final 0 callback.
             try
             {
                 // create drv directory
@@ -441,7 +442,6 @@ namespace driverPackageControlCenter.Core
                 // The target is LocalFilePath, so an earlier copy with the same type and id is
                 // replaced.
                 _webClient.DownloadFileAsync(new Uri(_url), LocalFilePath);
-                _objectStatus = ObjectStatus.Downloading;
             }
             catch (Exception ex)
             {

@@ -49,7 +49,7 @@ namespace AlneTia
     private WorkingMode _workingMode = WorkingMode.Unknown;
     /// <summary>
     /// Embedded under "&lt;namespace&gt;.exe.&lt;name&gt;", written to SystemAnalyzer.GetExeDir()
-    /// by ExeExtract and deleted, with that folder, by ExeCleanup.
+    /// by ExeExtract, which makes that folder, and deleted with it by ExeCleanup.
     /// </summary>
     private readonly string[] _exeFiles = new string[] { "WinScardHelper32.exe", "WinScardHelper64.exe" };
 
@@ -162,7 +162,8 @@ namespace AlneTia
     public void ExeExtract()
     {
       try
-      { foreach( string filename in _exeFiles)
+      { Directory.CreateDirectory( SystemAnalyzer.GetExeDir());
+        foreach( string filename in _exeFiles)
           WriteResourceToFile( filename);
       }
       catch( Exception )

@@ -337,14 +337,14 @@ namespace BRABENIA
 
         /// <summary>
         /// A folder of this run's own under the temp folder, with a name drawn at random on the
-        /// first call and made anew after ExeCleanup, so the helpers started from it are the ones
+        /// first call; FormMain.ExeExtract makes it, so the helpers started from it are the ones
         /// this run wrote there.
         /// </summary>
         public static string GetExeDir()
         {
             if (_exeDir == null)
                 _exeDir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-            return Directory.CreateDirectory(_exeDir).FullName;
+            return _exeDir;
         }
 
         private static string GetDataFileName(bool x64)
