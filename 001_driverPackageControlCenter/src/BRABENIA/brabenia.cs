@@ -618,11 +618,11 @@ namespace BRABENIA {
         {
             App.Log.Debug(String.Format("WtsSessionData.GetWtsSessionData({0}) - Start",wtsSessionId));
             IntPtr server = IntPtr.Zero;
-            IntPtr buffer = IntPtr.Zero;
-            IntPtr buffer1 = IntPtr.Zero;
-            IntPtr buffer2 = IntPtr.Zero;
-            IntPtr buffer3 = IntPtr.Zero;
-            IntPtr buffer4 = IntPtr.Zero;
+            IntPtr userNamePtr = IntPtr.Zero;
+            IntPtr domainPtr = IntPtr.Zero;
+            IntPtr clientAddr = IntPtr.Zero;
+            IntPtr clientProtocol = IntPtr.Zero;
+            IntPtr connectState = IntPtr.Zero;
             uint bytesReturned = 0;
 
             WtsSessionData wsd = new WtsSessionData();
@@ -638,21 +638,21 @@ namespace BRABENIA {
                     return null;
                 }
 
-                if (WTSQuerySessionInformation(server, wtsSessionId, WTS_INFO_CLASS.WTSUserName, out buffer, out bytesReturned))
+                if (WTSQuerySessionInformation(server, wtsSessionId, WTS_INFO_CLASS.WTSUserName, out userNamePtr, out bytesReturned))
                 {
-                    wsd._userName = Marshal.PtrToStringAnsi(buffer);
+                    wsd._userName = Marshal.PtrToStringAnsi(userNamePtr);
                 }
-                if (WTSQuerySessionInformation(server, wtsSessionId, WTS_INFO_CLASS.WTSDomainName, out buffer1, out bytesReturned))
+                if (WTSQuerySessionInformation(server, wtsSessionId, WTS_INFO_CLASS.WTSDomainName, out domainPtr, out bytesReturned))
                 {
-                    wsd._domainName = Marshal.PtrToStringAnsi(buffer1);
+                    wsd._domainName = Marshal.PtrToStringAnsi(domainPtr);
                 }
-                WTSQuerySessionInformation(server, wtsSessionId, WTS_INFO_CLASS.WTSClientAddress, out buffer2, out bytesReturned);
-                if (WTSQuerySessionInformation(server, wtsSessionId, WTS_INFO_CLASS.WTSClientProtocolType, out buffer3, out bytesReturned))
+                WTSQuerySessionInformation(server, wtsSessionId, WTS_INFO_CLASS.WTSClientAddress, out clientAddr, out bytesReturned);
+                if (WTSQuerySessionInformation(server, wtsSessionId, WTS_INFO_CLASS.WTSClientProtocolType, out clientProtocol, out bytesReturned))
                 {
                     // The copy length comes from bytesReturned, so it takes exactly what the
                     // native side produced; only byte 0 is examined afterwards.
                     byte[] data = new byte[bytesReturned];
-                    Marshal.Copy(buffer3, data, 0, (int)bytesReturned);
+                    Marshal.Copy(clientProtocol, data, 0, (int)bytesReturned);
 
                     // 0 maps to Console and 2 maps to Rdp; any other value maps to Unknown.
                     switch (data[0])
@@ -668,10 +668,10 @@ namespace BRABENIA {
                             break;
                     }
                 }
-                if (WTSQuerySessionInformation(server, wtsSessionId, WTS_INFO_CLASS.WTSConnectState, out buffer4, out bytesReturned))
+                if (WTSQuerySessionInformation(server, wtsSessionId, WTS_INFO_CLASS.WTSConnectState, out connectState, out bytesReturned))
                 {
                     byte[] data = new byte[bytesReturned];
-                    Marshal.Copy(buffer4, data, 0, (int)bytesReturned);
+                    Marshal.Copy(connectState, data, 0, (int)bytesReturned);
                     // The first byte is cast to the connect state, and the whole reply is also
                     // kept in _connectState1.
                     wsd._connectState = (WTS_CONNECTSTATE_CLASS)data[0];
@@ -686,7 +686,7 @@ namespace BRABENIA {
             }
             finally
             {
-                foreach (IntPtr b in new IntPtr[] { buffer, buffer1, buffer2, buffer3, buffer4 })
+                foreach (IntPtr b in new IntPtr[] { userNamePtr, domainPtr, clientAddr, clientProtocol, connectState })
                     if (b != IntPtr.Zero) WTSFreeMemory(b);
                 if (server != IntPtr.Zero) CloseServer(server);
             }
@@ -714,18 +714,18 @@ namespace BRABENIA {
 
             try
             {
-                IntPtr buffer = System.IntPtr.Zero;
-                IntPtr buffer1 = System.IntPtr.Zero;
-                IntPtr buffer2 = System.IntPtr.Zero;
-                IntPtr buffer3 = System.IntPtr.Zero;
-                IntPtr buffer4 = System.IntPtr.Zero;
+                IntPtr ppSessionInfo = System.IntPtr.Zero;
+                IntPtr userNamePtr = System.IntPtr.Zero;
+                IntPtr domainPtr = System.IntPtr.Zero;
+                IntPtr clientAddr = System.IntPtr.Zero;
+                IntPtr clientProtocol = System.IntPtr.Zero;
 
                 int count = 0;
-                int retval = WTSEnumerateSessions(server, 0, 1, ref buffer, ref count);
+                int retval = WTSEnumerateSessions(server, 0, 1, ref ppSessionInfo, ref count);
                 // Records are read one after another by advancing a raw address by the marshalled
-                // struct size; for example, record 3 starts at buffer + 3 * dataSize.
+                // struct size; for example, record 3 starts at ppSessionInfo + 3 * dataSize.
                 int dataSize = Marshal.SizeOf(typeof(WTS_SESSION_INFO));
-                long current = buffer.ToInt64();
+                long current = ppSessionInfo.ToInt64();
                 uint bytes_returned = 0;
                 // A nonzero retval means the enumeration succeeded; otherwise count stays 0 and
                 // nothing is logged.
@@ -736,16 +736,16 @@ namespace BRABENIA {
                         WTS_SESSION_INFO si = (WTS_SESSION_INFO)Marshal.PtrToStructure((System.IntPtr)current, typeof(WTS_SESSION_INFO));
                         current += dataSize;
 
-                        WTSQuerySessionInformation(server, si.SessionID, WTS_INFO_CLASS.WTSUserName, out buffer1, out bytes_returned);
-                        WTSQuerySessionInformation(server, si.SessionID, WTS_INFO_CLASS.WTSDomainName, out buffer2, out bytes_returned);
-                        WTSQuerySessionInformation(server, si.SessionID, WTS_INFO_CLASS.WTSClientAddress, out buffer3, out bytes_returned);
-                        WTSQuerySessionInformation(server, si.SessionID, WTS_INFO_CLASS.WTSClientProtocolType, out buffer4, out bytes_returned);
+                        WTSQuerySessionInformation(server, si.SessionID, WTS_INFO_CLASS.WTSUserName, out userNamePtr, out bytes_returned);
+                        WTSQuerySessionInformation(server, si.SessionID, WTS_INFO_CLASS.WTSDomainName, out domainPtr, out bytes_returned);
+                        WTSQuerySessionInformation(server, si.SessionID, WTS_INFO_CLASS.WTSClientAddress, out clientAddr, out bytes_returned);
+                        WTSQuerySessionInformation(server, si.SessionID, WTS_INFO_CLASS.WTSClientProtocolType, out clientProtocol, out bytes_returned);
 
-                        String name = Marshal.PtrToStringAnsi(buffer1);
-                        String domain = Marshal.PtrToStringAnsi(buffer2);
-                        String ip = Marshal.PtrToStringAnsi(buffer3);
+                        String name = Marshal.PtrToStringAnsi(userNamePtr);
+                        String domain = Marshal.PtrToStringAnsi(domainPtr);
+                        String ip = Marshal.PtrToStringAnsi(clientAddr);
                         byte[] protocolData = new byte[bytes_returned];
-                        Marshal.Copy(buffer4, protocolData, 0, (int)bytes_returned);
+                        Marshal.Copy(clientProtocol, protocolData, 0, (int)bytes_returned);
                         // Only value 2 is labelled RDP and every other value reads Console; the
                         // raw byte is appended, giving for example "RDP(2)" or "Console(0)".
                         String protocol = ((protocolData[0] == 2) ? "RDP" : "Console") + "(" + protocolData[0].ToString() + ")";
@@ -756,12 +756,12 @@ namespace BRABENIA {
                             App.Log.Debug(String.Format("Session {0}  {1}\\{2}#{3}", si.SessionID, domain, name, protocol));
                         }
 
-                        WTSFreeMemory(buffer1);
-                        WTSFreeMemory(buffer2);      //REQUIRED Over 50 Sessions or memory leak
-                        WTSFreeMemory(buffer3);
-                        WTSFreeMemory(buffer4);
+                        WTSFreeMemory(userNamePtr);
+                        WTSFreeMemory(domainPtr);      //REQUIRED Over 50 Sessions or memory leak
+                        WTSFreeMemory(clientAddr);
+                        WTSFreeMemory(clientProtocol);
                     }
-                    WTSFreeMemory(buffer);           //REQUIRED Over 50 Sessions or memory leak
+                    WTSFreeMemory(ppSessionInfo);           //REQUIRED Over 50 Sessions or memory leak
                 }
             }
             finally
