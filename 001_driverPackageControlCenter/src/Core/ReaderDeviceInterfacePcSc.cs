@@ -224,17 +224,17 @@ namespace driverPackageControlCenter.Core
             catch( PCSCException exp )
             {
                 UmdfException.LogException(exp, "DeviceAccessPcSc.ConnectToDevice");
-                switch( (uint)exp.SCardError)
+                switch( exp.SCardError)
                 {
                     default:
                         cstat = EReaderConnectionStatus.NotConnected;
                         break;
 
-                    case 0x8010000B:	// SHARING_VIOLATION
+                    case SCardError.SharingViolation:	// SHARING_VIOLATION
                         cstat = EReaderConnectionStatus.Locked;
                         break;
 
-                    case 0x80100009:	// UNKNOWN_READER
+                    case SCardError.UnknownReader:	// UNKNOWN_READER
                         cstat = EReaderConnectionStatus.NotConnected;
                         break;
                 }

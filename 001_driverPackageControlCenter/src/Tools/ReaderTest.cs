@@ -113,7 +113,7 @@ namespace driverPackageControlCenter.Tools
 
         App.Log.Info("Starting reader test for {0}", _readerData.ReaderName);
 
-        _log = new BrabeniaLogger(_protocolFile, 2, (uint)BRABENIA.ParameterManager.LogLevelReaderTest);
+        _log = new BrabeniaLogger(_protocolFile, BrabeniaLogger.LOG_ATTRIB_DATETIME, (uint)BRABENIA.ParameterManager.LogLevelReaderTest);
         _log.Start();
 
         SysInfo.WtsSessionData st = SysInfo.GetWtsSessionData();
@@ -306,10 +306,10 @@ namespace driverPackageControlCenter.Tools
         {
           // These two codes are treated as "not ready yet": wait 200 ms and loop again. Any other
           // code is logged and rethrown, which ends the test as failed.
-          switch ((uint)e.SCardError)
+          switch (e.SCardError)
           {
-            case 0x80100017:
-            case 0x80100069:
+            case SCardError.ReaderUnavailable:
+            case SCardError.RemovedCard:
               Thread.Sleep(200);
               break;
             default:
