@@ -76,14 +76,14 @@ namespace driverPackageControlCenter.Core
                 App.Log.Debug("ReaderData.GetPnpID () - Start");
                 this.DevIoControl(UmdfCtrl.IOCTL_CJ_GET_PNP_ID, inBuffer, ref outBuffer);
 
-                if (outBuffer.Length != (int)4)
+                if (outBuffer.Length != 4)
                 {
                     throw new Exception(String.Format("Inv. response len should=4 / is={0}", outBuffer.Length));
                 }
 
                 // Assembles the ID little-endian by walking from the last byte to the first: bytes
                 // {0x01,0x02,0x03,0x04} give 0x04030201.
-                for (Int32 bytesLoop = (Int32)outBuffer.Length - 1; bytesLoop >= 0; bytesLoop--)
+                for (Int32 bytesLoop = outBuffer.Length - 1; bytesLoop >= 0; bytesLoop--)
                 {
                     pnpID = (pnpID << 8) + outBuffer[bytesLoop];
                 }
@@ -140,11 +140,11 @@ namespace driverPackageControlCenter.Core
 
             if (inBuffer != null)
             {
-                inBufferLen = (uint)((int)inBuffer.Length);
+                inBufferLen = (uint)inBuffer.Length;
             }
             if (outBuffer != null)
             {
-                outBufferLen = (uint)((int)outBuffer.Length);
+                outBufferLen = (uint)outBuffer.Length;
             }
 
             App.Log.Debug("ReaderDeviceInterfaceFile.DevIoControl - Start");

@@ -317,13 +317,13 @@ namespace driverPackageControlCenter.Core
             uint bLength = (uint)module._fileDataBinary.Length;
             uint sLength = (uint)module._fileDataSignature.Length;
 
-            mb.Add((byte)BINARY);
+            mb.Add(BINARY);
             mb.Add((byte)((bLength >> 24) & 0xff));
             mb.Add((byte)((bLength >> 16) & 0xff));
             mb.Add((byte)((bLength >> 8) & 0xff));
             mb.Add((byte)((bLength) & 0xff));
             mb.Add(module._fileDataBinary);
-            mb.Add((byte)SIGNATURE);
+            mb.Add(SIGNATURE);
             mb.Add((byte)((sLength >> 24) & 0xff));
             mb.Add((byte)((sLength >> 16) & 0xff));
             mb.Add((byte)((sLength >> 8) & 0xff));
@@ -353,7 +353,7 @@ namespace driverPackageControlCenter.Core
                     uint packageLength = (remainingLength >= maxPackageLength) ? maxPackageLength : remainingLength;
 
                     MemBlock pkgBlockNx = new MemBlock();
-                    pkgBlockNx.Add((byte)BUFFER);
+                    pkgBlockNx.Add(BUFFER);
                     pkgBlockNx.Add((byte)((offset >> 24) & 0xff));
                     pkgBlockNx.Add((byte)((offset >> 16) & 0xff));
                     pkgBlockNx.Add((byte)((offset >> 8) & 0xff));
@@ -451,15 +451,15 @@ namespace driverPackageControlCenter.Core
         /// </summary>
         public void NotifyThread()
         {
-            string status1 = "";
+            string statusText = "";
 
             bool finished = false;
             uint loadProgress = 0;
 
-            uint mstepl = 0;
-            uint mstep1 = 0;
+            uint lowerPercent = 0;
+            uint upperPercent = 0;
 
-            bool userInt = false;
+            bool userInteraction = false;
 
             try
             {
@@ -475,53 +475,53 @@ namespace driverPackageControlCenter.Core
 
                 do
                 {
-                    userInt = false;
+                    userInteraction = false;
 
                     switch (_status)
                     {
                         // prepare/verify => 0 - 2%
                         case Status.Prepare:
                             SetPercentLimit(0, 2);
-                            status1 = LanguageManager.T(LAN_SECTION, "Text.Status.Prepare", LanguageManager.MissingTagResponse.Text);
+                            statusText = LanguageManager.T(LAN_SECTION, "Text.Status.Prepare", LanguageManager.MissingTagResponse.Text);
                             break;
 
                         // Updating Keys => 2-19%
                         case Status.UpdateKeys:
                             SetPercentLimit(2, 19);
-                            status1 = LanguageManager.T(LAN_SECTION, "Text.Status.UpdateKeys", LanguageManager.MissingTagResponse.Text);
+                            statusText = LanguageManager.T(LAN_SECTION, "Text.Status.UpdateKeys", LanguageManager.MissingTagResponse.Text);
                             break;
 
                         case Status.DeleteModules:
                             SetPercentLimit(25, 25);
-                            status1 = LanguageManager.T(LAN_SECTION, "Text.Status.DeleteModules", LanguageManager.MissingTagResponse.Text);
-                            userInt = true;
+                            statusText = LanguageManager.T(LAN_SECTION, "Text.Status.DeleteModules", LanguageManager.MissingTagResponse.Text);
+                            userInteraction = true;
                             break;
 
                         case Status.LoadModules:
                             loadProgress = (uint)(75 / _moduleList.Count);
                             // Module i cycles between 25 + loadProgress·i and one slice higher;
                             // with three modules, module 1 runs from 50 to 75.
-                            mstepl = (uint)(loadProgress * Math.Max(_statusData, 0)) + 25;
-                            mstep1 = mstepl + loadProgress;
-                            SetPercentLimit(mstepl, mstep1);
-                            status1 = LanguageManager.T(LAN_SECTION, "Text.Status.LoadModules", LanguageManager.MissingTagResponse.Text);
+                            lowerPercent = (uint)(loadProgress * Math.Max(_statusData, 0)) + 25;
+                            upperPercent = lowerPercent + loadProgress;
+                            SetPercentLimit(lowerPercent, upperPercent);
+                            statusText = LanguageManager.T(LAN_SECTION, "Text.Status.LoadModules", LanguageManager.MissingTagResponse.Text);
                             break;
 
                         case Status.FinishedError:
                             _percentage = 100;
-                            status1 = LanguageManager.T(LAN_SECTION, "Text.Status.FinishedError", LanguageManager.MissingTagResponse.Text);
+                            statusText = LanguageManager.T(LAN_SECTION, "Text.Status.FinishedError", LanguageManager.MissingTagResponse.Text);
                             finished = true;
                             break;
 
                         case Status.FinishedSucessfull:
                             _percentage = 100;
-                            status1 = LanguageManager.T(LAN_SECTION, "Text.Status.FinishedSucessfull", LanguageManager.MissingTagResponse.Text);
+                            statusText = LanguageManager.T(LAN_SECTION, "Text.Status.FinishedSucessfull", LanguageManager.MissingTagResponse.Text);
                             finished = true;
                             break;
                     };
 
                     // Invoked from this thread every 500 ms, even when nothing has changed.
-                    _firmwareUpdateStepDelegate?.Invoke(_percentage, status1, userInt);
+                    _firmwareUpdateStepDelegate?.Invoke(_percentage, statusText, userInteraction);
                     Thread.Sleep(500);
                 } while (!finished);
             }
@@ -537,7 +537,7 @@ namespace driverPackageControlCenter.Core
 
             // Fires once, on this thread, after the loop ends or an exception stops it. It passes
             // true only for FinishedSucessfull.
-            _firmwareUpdateFinishedDelegate?.Invoke((_status == Status.FinishedSucessfull) ? true : false);
+            _firmwareUpdateFinishedDelegate?.Invoke(_status == Status.FinishedSucessfull);
         }
 
         /// <summary>

@@ -168,7 +168,7 @@ namespace driverPackageControlCenter.Tools
       // RelativeOrAbsolute accepts both pack URIs and relative resource paths.
       ico.UriSource = new System.Uri(imageResource, System.UriKind.RelativeOrAbsolute);
       ico.EndInit();
-      img.Source = (System.Windows.Media.ImageSource)ico;
+      img.Source = ico;
     }
 
     public static void ShowLogFile(string logFilePath)
