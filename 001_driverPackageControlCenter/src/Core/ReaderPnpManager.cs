@@ -24,7 +24,7 @@ namespace driverPackageControlCenter.Core
         private DateTime _lastFileDateTime;
 
         private enum EPnpType { PollDevice, PcScDeviceNotification, PcScPollDevice, SyncFile, Unknown };
-        private EPnpType PNP_TYPE = EPnpType.Unknown;
+        private EPnpType _pnpType = EPnpType.Unknown;
 
         public ReaderPnpManager()
         {
@@ -45,7 +45,7 @@ namespace driverPackageControlCenter.Core
             _monitorThread.IsBackground = true;
             _pcScDeviceMonitorThread.IsBackground = true;
 
-            switch (PNP_TYPE)
+            switch (_pnpType)
             {
                 case EPnpType.PollDevice:
                     {
@@ -105,7 +105,7 @@ namespace driverPackageControlCenter.Core
         private void SetupPnpType()
         {
             bool isRemoteSession = driverPackageControlCenter.Tools.ToolHelper.IsRemoteSession(true);
-            PNP_TYPE = (isRemoteSession == true) ? EPnpType.PcScPollDevice : EPnpType.SyncFile;
+            _pnpType = (isRemoteSession == true) ? EPnpType.PcScPollDevice : EPnpType.SyncFile;
         }
 
         private void OnPnpFileChanged(object source, FileSystemEventArgs e)

@@ -241,16 +241,16 @@ namespace driverPackageControlCenter.Pages.Main
 				string cmdTotal = e.Uri.OriginalString.Substring(4);
 				App.Log.Debug($" - cmdTotal: {cmdTotal}");
 				// Example: cmd:install?abc loses its four-character prefix to give install?abc,
-				// which splits into cmd1[0] = install, the command, and cmd1[1] = abc, the app ID.
-				// A URI without '?' makes cmd1[1] throw, which the catch logs.
-				string[] cmd1 = cmdTotal.Split('?');
-				App.Log.Debug($" - appid: {cmd1[0]}");
-				App.Log.Debug($" - cmd:   {cmd1[1]}");
-				ServerObject serverObj = App.UpdateServerManager.GetServerObject(ServerObject.ObjectType.Application, cmd1[1]);
+				// which splits into cmdParts[0] = install, the command, and cmdParts[1] = abc, the app ID.
+				// A URI without '?' makes cmdParts[1] throw, which the catch logs.
+				string[] cmdParts = cmdTotal.Split('?');
+				App.Log.Debug($" - appid: {cmdParts[0]}");
+				App.Log.Debug($" - cmd:   {cmdParts[1]}");
+				ServerObject serverObj = App.UpdateServerManager.GetServerObject(ServerObject.ObjectType.Application, cmdParts[1]);
 
 				// Install and update take the same path: both start a download that reports to
 				// onDownloadProgress. An unknown command does nothing.
-				switch (cmd1[0])
+				switch (cmdParts[0])
 				{
 					case "more_info":
 						ToolHelper.OpenBrowser(serverObj._urlHelp);
