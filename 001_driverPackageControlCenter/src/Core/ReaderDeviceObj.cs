@@ -73,16 +73,16 @@ namespace driverPackageControlCenter.Core
 
         public enum EReaderConnectionStatus
         {
-            PreConnected = (int)0,
-            PreInit = (int)1,
-            Connected = (int)2,
-            Error = (int)3,
+            PreConnected = 0,
+            PreInit = 1,
+            Connected = 2,
+            Error = 3,
 
-            NotConnected = (int)100,
-            Opening = (int)101,
-            Locked = (int)102,
-            Suspended = (int)103,
-            Unknown = (int)255,
+            NotConnected = 100,
+            Opening = 101,
+            Locked = 102,
+            Suspended = 103,
+            Unknown = 255,
         };
 
 
