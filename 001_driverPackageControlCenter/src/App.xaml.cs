@@ -87,7 +87,7 @@ namespace driverPackageControlCenter {
             if ((e.Args.Length > 0) && (e.Args[0].ToUpper() == "/SID")) {
                 int exitCode = (int)driverPackageControlCenter.Core.ExitCodes.OK;
                 try {
-                    __log = new BrabeniaLogger(string.Format(@"{0}\dpcc_sid.log", ParameterManager.AppLogDir), 2, 1000);
+                    __log = new BrabeniaLogger(string.Format(@"{0}\dpcc_sid.log", ParameterManager.AppLogDir), BrabeniaLogger.LOG_ATTRIB_DATETIME, (uint)BrabeniaLogger.Level.All);
                     // A new GUID is assigned only when no SID exists, and the separate exit code
                     // tells the caller that one was created. An existing SID leaves the exit code
                     // as OK.
@@ -111,7 +111,7 @@ namespace driverPackageControlCenter {
                 return;
             }
             if ((e.Args.Length > 0) && (e.Args[0].ToUpper() == "/CH")) {
-                __log = new BrabeniaLogger(string.Format(@"{0}\cjdm_ch.log", ParameterManager.AppLogDir), 2, ParameterManager.AppLogLevel);
+                __log = new BrabeniaLogger(string.Format(@"{0}\cjdm_ch.log", ParameterManager.AppLogDir), BrabeniaLogger.LOG_ATTRIB_DATETIME, ParameterManager.AppLogLevel);
                 Log.Info("-----------------------------------------------------");
                 Log.Info("Starting cjdm Calling Home Manager...");
                 Log.Info(" - domain:    " + Environment.UserDomainName);
