@@ -11,12 +11,12 @@ namespace BRABENIA {
             if ((versionStr == "") || (versionStr == null)) {
                 return;
             }
-            char[] spl1 = { '.' };
-            string[] spl2 = versionStr.Split(spl1);
-            for (int i = 0; i < Math.Min(spl2.Length, _version.Length); i++) {
+            char[] separators = { '.' };
+            string[] parts = versionStr.Split(separators);
+            for (int i = 0; i < Math.Min(parts.Length, _version.Length); i++) {
                 // Convert.ToInt32 throws FormatException for a non-numeric part. Parts past the
                 // fourth are ignored, so "1.2.3.4.5" keeps only 1, 2, 3 and 4.
-                _version[i] = Convert.ToInt32(spl2[i]);
+                _version[i] = Convert.ToInt32(parts[i]);
             }
             _isSet = true;
         }
@@ -94,7 +94,7 @@ namespace BRABENIA {
                 if (res != "") {
                     res += ".";
                 }
-                res += Convert.ToInt32(_version[i]).ToString();
+                res += _version[i].ToString();
             }
             return res;
         }
