@@ -121,7 +121,7 @@ namespace driverPackageControlCenter.Pages.CardReader
         /// callback sets it and opens the install dialog, and later ones are ignored.
         /// UpdateServerObj clears it before each new download starts.
         /// </summary>
-        private bool _setup = false;
+        private bool _downloadHandled = false;
 
         /// <summary>
         /// Display timeout in minutes for each slider position, so index 0 to 3 maps to 1 to 4
@@ -1454,12 +1454,12 @@ namespace driverPackageControlCenter.Pages.CardReader
         private void UpdateServerObj(ServerObject serverObj)
         {
             // A new progress window for each download. The status is reset to NotDownloaded so an
-            // earlier download is fetched again, and _setup is cleared so the next Downloaded
+            // earlier download is fetched again, and _downloadHandled is cleared so the next Downloaded
             // status is acted on. The 100 ms sleep runs on the calling thread before the download
             // starts reporting to OnDownloadProgress.
             _dialogDriverPackageDownload = new DialogDriverPackageDownload(DialogDriverPackageDownload.Mode.DriverPackage);
             serverObj._objectStatus = ServerObject.ObjectStatus.NotDownloaded;
-            _setup = false;
+            _downloadHandled = false;
             ProgressWindowShow(true);
             Thread.Sleep(100);
             serverObj.StartDownload(OnDownloadProgress);
@@ -1525,9 +1525,9 @@ namespace driverPackageControlCenter.Pages.CardReader
                     _dialogDriverPackageDownload.OnDownloadProgress(serverObj, percentage);
                     break;
                 case ServerObject.ObjectStatus.Downloaded:
-                    if (_setup == false)
+                    if (_downloadHandled == false)
                     {
-                        _setup = true;
+                        _downloadHandled = true;
                         // An application package closes the progress window and asks in a modal
                         // dialog; only a confirmed dialog starts StartInstallApplication(true).
                         if (serverObj._objectType == ServerObject.ObjectType.Application)
