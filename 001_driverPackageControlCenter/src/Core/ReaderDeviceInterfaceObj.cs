@@ -648,7 +648,7 @@ namespace driverPackageControlCenter.Core
                 try
                 {
                     MemBlock verHex = new MemBlock((String)_jsonReaderInfo["reader"]["firmware_version"]);
-                    ver = new Version(); ;
+                    ver = new Version();
                     for (int i = 0; (i < verHex.Length) && (i< ver._version.Length); i++ )
                     {
                         ver._version[i] = verHex.Data[i];

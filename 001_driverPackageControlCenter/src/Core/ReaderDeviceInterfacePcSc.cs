@@ -316,7 +316,7 @@ namespace driverPackageControlCenter.Core
                 using (ISCardContext ctx = ContextFactory.Instance.Establish(SCardScope.User))
                 {
                     string[] readers = ctx.GetReaders();
-                    string portReaderPostfix = " " + ((uint)(_readerPort + 1));
+                    string portReaderPostfix = " " + (_readerPort + 1);
                     if ((null == readers) || (readers.Length == 0))
                     {
                         App.Log.Debug("ReaderList ist empty :(");

@@ -184,8 +184,6 @@ namespace driverPackageControlCenter.Core
 
                         App.Log.Debug("- o:" + orgName + " m:" + name);
 
-                        name = name.ToUpper();
-
                         if ((name.Contains("DALTAVIK EVRIVIK") == true) ||
                             (name.Contains("CYBERJACK") == true))
                         {

@@ -252,7 +252,6 @@ namespace driverPackageControlCenter.Core
                 _versionOnServer = new BRABENIA.Version((string)jsonToken["version"]);
                 _dpVersionMin = new BRABENIA.Version((string)jsonToken["dpVersionMin"]);
                 _dpVersionMax = new BRABENIA.Version((string)jsonToken["dpVersionMax"]);
-                _dpVersionMax = new BRABENIA.Version((string)jsonToken["dpVersionMax"]);
                 _url = (string)jsonToken["url"];
                 _urlHelp = (string)jsonToken["info"];
                 _hash = new MemBlock((string)jsonToken["hash"]);

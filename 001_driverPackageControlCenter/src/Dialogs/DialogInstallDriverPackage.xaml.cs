@@ -41,8 +41,8 @@ namespace driverPackageControlCenter.Dialogs
             string message = "unknown mode";
             switch (_mode)
             {
-                case Mode.InstallDriverPackage: message = LanguageManager.T(LM_SECTION, /*DECL*/"Message.InstallDriverPackage", /*DEFT*/LanguageManager.MissingTagResponse.Text); break;
-                case Mode.InstallFirmware: message = LanguageManager.T(LM_SECTION, /*DECL*/"Message.InstallFirmware", /*DEFT*/LanguageManager.MissingTagResponse.Text); break;
+                case Mode.InstallDriverPackage: message = LanguageManager.T(LM_SECTION, "Message.InstallDriverPackage", LanguageManager.MissingTagResponse.Text); break;
+                case Mode.InstallFirmware: message = LanguageManager.T(LM_SECTION, "Message.InstallFirmware", LanguageManager.MissingTagResponse.Text); break;
             }
             HtmlRichTextBoxBehavior.SetText(labMessage, message);
         }
