@@ -236,7 +236,7 @@ namespace driverPackageControlCenter.Tools
     public void StepWaitForCard()
     {
       DateTime start = DateTime.Now;
-      bool userWasAsked = false;
+      bool timedOut = false;
 
       bool connected = false;
 
@@ -245,7 +245,7 @@ namespace driverPackageControlCenter.Tools
 
       uint count = 0;
       uint ask = 0;
-      while ((!userWasAsked) && (!connected) && (!_requestCancel))
+      while ((!timedOut) && (!connected) && (!_requestCancel))
       {
         try
         {
@@ -326,7 +326,7 @@ namespace driverPackageControlCenter.Tools
         // Elapsed time is truncated to whole seconds, so the loop stops on the first check at or
         // after 60 seconds.
         int actWait = (int)(DateTime.Now - start).TotalSeconds;
-        userWasAsked = (actWait >= WAIT_FOR_CARD_TIME);      // Timeout was reached
+        timedOut = (actWait >= WAIT_FOR_CARD_TIME);      // Timeout was reached
 
         _log.Debug(String.Format("Waiting for card now for {0} seconds", actWait));
 
@@ -338,7 +338,7 @@ namespace driverPackageControlCenter.Tools
         count++;
       }
 
-      if (userWasAsked)
+      if (timedOut)
         _log.Info("#Error - Timeout waiting for card");
 
       // Reached after a timeout or a cancel without a connection; the exception makes
@@ -612,7 +612,7 @@ namespace driverPackageControlCenter.Tools
       string keyName = regHive;
       Console.WriteLine("{0}]", regHive);
       var regKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(keyName, false);
-      var AC = regKey.GetAccessControl();
+      var security = regKey.GetAccessControl();
 
       var rule = new System.Security.AccessControl.RegistryAccessRule(
         "Everyone",
@@ -623,7 +623,7 @@ namespace driverPackageControlCenter.Tools
 
       try
       {
-        regKey.SetAccessControl(AC);
+        regKey.SetAccessControl(security);
       }
       catch (UnauthorizedAccessException uex)
       {
@@ -636,10 +636,10 @@ namespace driverPackageControlCenter.Tools
       // Reopens the key and lists both explicit and inherited rules, with identities translated to
       // NTAccount names.
       regKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(keyName);
-      AC = regKey.GetAccessControl();
+      security = regKey.GetAccessControl();
 
       foreach (System.Security.AccessControl.RegistryAccessRule acctRule in
-               AC.GetAccessRules(true, true, typeof(System.Security.Principal.NTAccount)))
+               security.GetAccessRules(true, true, typeof(System.Security.Principal.NTAccount)))
       {
         string userName = acctRule.IdentityReference.ToString();
         Console.WriteLine("{0},{1},{2},{3},{4},{5}",
