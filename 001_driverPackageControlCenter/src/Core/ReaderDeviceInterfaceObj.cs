@@ -369,14 +369,14 @@ namespace driverPackageControlCenter.Core
         {
             get
             {
-                UInt32 displayBlackLight = 0;
+                UInt32 displayBacklight = 0;
                 try
                 {
-                    displayBlackLight = (UInt32)_jsonReaderInfo["config"]["display_backlight"];
+                    displayBacklight = (UInt32)_jsonReaderInfo["config"]["display_backlight"];
                 }
                 catch (Exception) { }
                 CheckConnectionStatus(EReaderConnectionStatus.Connected, "DisplayBacklight");
-                return displayBlackLight;
+                return displayBacklight;
             }
         }
 

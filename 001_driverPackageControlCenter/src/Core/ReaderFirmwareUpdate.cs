@@ -124,11 +124,11 @@ namespace driverPackageControlCenter.Core
                 }
 
                 _log.Info("update file:   {0}", updateFilePath);
-                BRABENIA.TransferFileContainer ud = new BRABENIA.TransferFileContainer(updateFilePath);
+                BRABENIA.TransferFileContainer updateContainer = new BRABENIA.TransferFileContainer(updateFilePath);
 
                 // Each of the four tags must exist; otherwise Item(0) returns null and reading
                 // InnerText throws.
-                string versionStr = TransferContainerDescriptor.memBlockToString(ud.GetFileData("version.xml"));
+                string versionStr = TransferContainerDescriptor.memBlockToString(updateContainer.GetFileData("version.xml"));
                 System.Xml.XmlDocument xmldoc = new System.Xml.XmlDocument();
                 xmldoc.LoadXml(versionStr);
                 string hw_string = xmldoc.DocumentElement.GetElementsByTagName("hw_string").Item(0).InnerText;
@@ -153,7 +153,7 @@ namespace driverPackageControlCenter.Core
                         // One key file per modules element; a later modules element would replace
                         // it.
                         _keyFile = node.Attributes["keyfile"].Value;
-                        _keyData = ud.GetFileData(_keyFile);
+                        _keyData = updateContainer.GetFileData(_keyFile);
                         _log.Info(" - key file: {0} / {1} bytes", _keyFile, _keyData.Length);
 
                         for (int i = 0; i < node.ChildNodes.Count; i++)
@@ -179,12 +179,12 @@ namespace driverPackageControlCenter.Core
                                     {
                                         case "binary":
                                             rm._fileNameBinary = modNode.InnerText;
-                                            rm._fileDataBinary = ud.GetFileData(rm._fileNameBinary);
+                                            rm._fileDataBinary = updateContainer.GetFileData(rm._fileNameBinary);
                                             break;
 
                                         case "signature":
                                             rm._fileNameSignature = modNode.InnerText;
-                                            rm._fileDataSignature = ud.GetFileData(rm._fileNameSignature);
+                                            rm._fileDataSignature = updateContainer.GetFileData(rm._fileNameSignature);
                                             break;
 
                                         case "desc":

@@ -541,22 +541,22 @@ namespace driverPackageControlCenter.Pages.CardReader
                     messageOnlineFrameBorder.Margin = new Thickness(0, int.Parse(marginTop), 0, int.Parse(marginBottom));
                     webViewLegacyDockPanel.Height = int.Parse(height);
                     webView2DockPanel.Height = int.Parse(height);
-                    // With useLM false, the legacy panel stays collapsed and the HTML always goes
+                    // With useLegacyView false, the legacy panel stays collapsed and the HTML always goes
                     // to webView2.
-                    bool useLM = false; // WebVeiw2
-                    if (useLM == true)
+                    bool useLegacyView = false; // WebVeiw2
+                    if (useLegacyView == true)
                     {
                         webViewLegacy.NavigateToString(html);
                     }
-                    webViewLegacyDockPanel.Visibility = useLM ? Visibility.Visible : Visibility.Collapsed;
-                    if (useLM == false)
+                    webViewLegacyDockPanel.Visibility = useLegacyView ? Visibility.Visible : Visibility.Collapsed;
+                    if (useLegacyView == false)
                     {
                         // The NavigationStarting handler lets only data: URIs through; every other
                         // navigation from the notice, such as a link click, is cancelled and
                         // passed to ProcessOnlineFrameCmd.
                         webView2.NavigateToString(html);
                     }
-                    webView2.Visibility = useLM ? Visibility.Collapsed : Visibility.Visible;
+                    webView2.Visibility = useLegacyView ? Visibility.Collapsed : Visibility.Visible;
                     webView2DockPanel.Visibility = Visibility.Visible;
                 }
                 else
