@@ -478,7 +478,7 @@ namespace driverPackageControlCenter.Core
             {
                 try
                 {
-                    hashMatches = (_hash == ComputeSha256FromByte(LocalFilePath));
+                    hashMatches = (_hash == ComputeSha256FromFile(LocalFilePath));
                 }
                 catch (Exception ex)
                 {
@@ -512,7 +512,7 @@ namespace driverPackageControlCenter.Core
             Process p = null;
             try
             {
-                if (_hash != ComputeSha256FromByte(LocalFilePath))
+                if (_hash != ComputeSha256FromFile(LocalFilePath))
                 {
                     throw new Exception("Hash of application setup does not match");
                 }
@@ -557,7 +557,7 @@ namespace driverPackageControlCenter.Core
 
             if (File.Exists(LocalFilePath))
             {
-                isAlreadyDownloaded = (_hash == ComputeSha256FromByte(LocalFilePath));
+                isAlreadyDownloaded = (_hash == ComputeSha256FromFile(LocalFilePath));
             }
 
             if (isAlreadyDownloaded)
@@ -572,7 +572,7 @@ namespace driverPackageControlCenter.Core
         /// Hashes the whole file from position 0. FileMode.Open throws when the file is missing, so
         /// callers either check existence first or catch.
         /// </summary>
-        public MemBlock ComputeSha256FromByte(string filePath)
+        public MemBlock ComputeSha256FromFile(string filePath)
         {
             SHA256 mySHA256 = SHA256.Create();
             using (FileStream fileStream = new FileStream(filePath, FileMode.Open))
