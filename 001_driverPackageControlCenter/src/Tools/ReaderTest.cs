@@ -116,7 +116,7 @@ namespace driverPackageControlCenter.Tools
         _log = new BrabeniaLogger(_protocolFile, BrabeniaLogger.LOG_ATTRIB_DATETIME, (uint)BRABENIA.ParameterManager.LogLevelReaderTest);
         _log.Start();
 
-        SysInfo.WtsSessionData st = SysInfo.GetWtsSessionData();
+        SysInfo.WtsSessionData sessionData = SysInfo.GetWtsSessionData();
 
         // Firmware, serial and product come from the reader's info interface only when it is
         // supported; otherwise they are logged as "unknown".
@@ -132,8 +132,8 @@ namespace driverPackageControlCenter.Tools
         _log.Info(" - ProductString:    {0}", product);
         _log.Info(" - PC/SC Name:       {0}", _readerData.PcScReaderName);
         _log.Info(" - Remote:           {0}", ToolHelper.IsRemoteSession());
-        _log.Info(" - Protocol  :       {0}", st._protocolType);
-        _log.Info(" - Session:          {0}", st._sessionId);
+        _log.Info(" - Protocol  :       {0}", sessionData._protocolType);
+        _log.Info(" - Session:          {0}", sessionData._sessionId);
         _log.Info(" - LogLevel:         {0}", BRABENIA.ParameterManager.LogLevelReaderTest);
 
         // Reset before the steps so IsTestRunning reports true while they run and progress starts
@@ -533,8 +533,8 @@ namespace driverPackageControlCenter.Tools
         _xmlWriter.WriteAttributeString("NAME", DeviceHub.HubDeviceDesc);
         _xmlWriter.WriteAttributeString("PORT_COUNT", DeviceHub.GetPorts().Count.ToString());
 
-        foreach (USB.USBPort devi in DeviceHub.GetPorts())
-          EnumUsbPort(devi, deepth + 1);
+        foreach (USB.USBPort hubPort in DeviceHub.GetPorts())
+          EnumUsbPort(hubPort, deepth + 1);
 
         _xmlWriter.WriteEndElement();
       }
