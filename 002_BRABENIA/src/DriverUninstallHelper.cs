@@ -37,25 +37,25 @@ namespace BRABENIA
 
         public List<OemFileData> GetOemFileList()
         {
-            List<OemFileData> _retList = new List<OemFileData>();
+            List<OemFileData> oemFileList = new List<OemFileData>();
             string folderPath = Environment.GetFolderPath(Environment.SpecialFolder.Windows) + @"\inf";
-            foreach (var fileName in Directory.EnumerateFiles(folderPath, "*.inf", SearchOption.TopDirectoryOnly))
+            foreach (var filePath in Directory.EnumerateFiles(folderPath, "*.inf", SearchOption.TopDirectoryOnly))
             {
-                string data = File.ReadAllText(fileName);
+                string data = File.ReadAllText(filePath);
                 if (data.Contains(@"DALTAVIK SCT"))
                 {
-                    OemFileData fileInfo = new OemFileData()
+                    OemFileData oemFileData = new OemFileData()
                     {
-                        _fileName = Path.GetFileName(fileName),
-                        _filePathName = fileName,
+                        _fileName = Path.GetFileName(filePath),
+                        _filePathName = filePath,
                         _fileContent = data,
                         _driverDate = GetData(data, false),
                         _driverVersion = new Version(GetData(data, true))
                     };
-                    _retList.Add(fileInfo);
+                    oemFileList.Add(oemFileData);
                 }
             }
-            return _retList;
+            return oemFileList;
         }
 
         public bool UninstallOemFile(OemFileData oemFileData)
@@ -76,17 +76,17 @@ namespace BRABENIA
                 processStartInfo.RedirectStandardError = true;
                 processStartInfo.RedirectStandardOutput = true;
                 log(" starting process...");
-                Process msiProcess = new Process();
-                msiProcess.StartInfo = processStartInfo;
-                msiProcess.OutputDataReceived += (sender, args) => log(" ==> " + args.Data);
-                msiProcess.Start();
-                msiProcess.BeginOutputReadLine();
+                Process pnputilProcess = new Process();
+                pnputilProcess.StartInfo = processStartInfo;
+                pnputilProcess.OutputDataReceived += (sender, args) => log(" ==> " + args.Data);
+                pnputilProcess.Start();
+                pnputilProcess.BeginOutputReadLine();
                 log(" process running, wait for exit...");
-                msiProcess.WaitForExit();
-                log(string.Format(" process exit with: {0}", msiProcess.ExitCode));
+                pnputilProcess.WaitForExit();
+                log(string.Format(" process exit with: {0}", pnputilProcess.ExitCode));
                 // 3010: deleted, a restart is needed
-                ret = (msiProcess.ExitCode == 0 || msiProcess.ExitCode == 3010);
-                msiProcess.Close();
+                ret = (pnputilProcess.ExitCode == 0 || pnputilProcess.ExitCode == 3010);
+                pnputilProcess.Close();
             }
             catch (System.ComponentModel.Win32Exception exp)
             {
@@ -116,9 +116,9 @@ namespace BRABENIA
             log("------------------------------------------------");
             log("Enumerating OEM-files...");
             List<OemFileData> oemFileList = GetOemFileList();
-            foreach (var configFile in oemFileList)
+            foreach (var oemFile in oemFileList)
             {
-                string line = configFile._fileName + " -> V. " + configFile._driverVersion.GetAsString(4) + " :: " + configFile._driverDate;
+                string line = oemFile._fileName + " -> V. " + oemFile._driverVersion.GetAsString(4) + " :: " + oemFile._driverDate;
                 log(line);
             }
             log(string.Format("OEM files found: {0}", oemFileList.Count));
@@ -138,37 +138,37 @@ namespace BRABENIA
             log(string.Format(" - keepLast: {0}", keepLast));
 
             List<OemFileData> oemFileList = GetOemFileList();
-            int _retVal = 0;
+            int deletedCount = 0;
             // find max version
             Version maxVersion = new Version();
-            foreach (var configFile in oemFileList)
+            foreach (var oemFile in oemFileList)
             {
-                if (configFile._driverVersion > maxVersion)
+                if (oemFile._driverVersion > maxVersion)
                 {
-                    maxVersion = configFile._driverVersion;
+                    maxVersion = oemFile._driverVersion;
                 }
             }
             log(string.Format("Driver versions found: {0}", oemFileList.Count));
             log(string.Format("Max driver version: V. " + maxVersion.GetAsString(4)));
 
             // un-install all driver versions
-            foreach (var configFile in oemFileList)
+            foreach (var oemFile in oemFileList)
             {
-                if (keepLast && configFile._driverVersion == maxVersion)
+                if (keepLast && oemFile._driverVersion == maxVersion)
                 {
                     // skip last driver version
                 }
                 else
                 {
-                    if (UninstallOemFile(configFile))
+                    if (UninstallOemFile(oemFile))
                     {
-                        _retVal++;
+                        deletedCount++;
                     }
                 }
             }
             log("");
-            log(string.Format("Driver versions deleted: {0}", _retVal));
-            return _retVal;
+            log(string.Format("Driver versions deleted: {0}", deletedCount));
+            return deletedCount;
         }
     }
 }
