@@ -30,24 +30,24 @@ namespace BRABENIA
             log("listing reg rights:");
             try
             {
-                using (RegistryKey winLogonRegistryKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64)
+                using (RegistryKey readersRegistryKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64)
                 .OpenSubKey(CalaisReadersRegistryPath))
                 {
-                    if (winLogonRegistryKey != null)
+                    if (readersRegistryKey != null)
                     {
                         log(" values:");
-                        foreach (var valueName in winLogonRegistryKey.GetValueNames())
+                        foreach (var valueName in readersRegistryKey.GetValueNames())
                         {
-                            var value = winLogonRegistryKey.GetValue(valueName);
+                            var value = readersRegistryKey.GetValue(valueName);
                             log(string.Format("  - {0} = {1}", valueName, value));
                         }
                         log(" sub_keys:");
-                        foreach (var subKeyName in winLogonRegistryKey.GetSubKeyNames())
+                        foreach (var subKeyName in readersRegistryKey.GetSubKeyNames())
                         {
                             log("  - " + subKeyName);
                         }
                         log(" acl:");
-                        AuthorizationRuleCollection accessRuleCollection = winLogonRegistryKey.GetAccessControl().GetAccessRules(true, true, typeof(NTAccount));
+                        AuthorizationRuleCollection accessRuleCollection = readersRegistryKey.GetAccessControl().GetAccessRules(true, true, typeof(NTAccount));
                         foreach (RegistryAccessRule rar in accessRuleCollection)
                         {
                             log("  # " + rar.IdentityReference.ToString());
