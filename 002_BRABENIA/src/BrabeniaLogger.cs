@@ -225,7 +225,7 @@ namespace BRABENIA
                     // logger must not be stopped
                     if (LoggerState == State.Stopped) return false;
                     // do nothing if paused or level has to high prio
-                    if (LoggerState == State.Paused || (UInt32)_levels < (UInt32)level) return true;
+                    if (LoggerState == State.Paused || _levels < (UInt32)level) return true;
 
                     // pre-concatenate string
                     string dateTime = "";

@@ -37,8 +37,7 @@ namespace BRABENIA
 
         public static Version ObjFromString(string versionStr)
         {
-            Version retObj = new Version(versionStr);
-            return retObj;
+            return new Version(versionStr);
         }
 
         public static bool operator >(Version a, Version b)
@@ -118,7 +117,7 @@ namespace BRABENIA
                 {
                     retStr = retStr + ".";
                 }
-                retStr = retStr + Convert.ToInt32(_version[i]).ToString();
+                retStr = retStr + _version[i].ToString();
             }
             return retStr;
         }
