@@ -307,8 +307,8 @@ namespace BRABENIA
         // converts a short-int ushort 0x1000 into a typical 2-byte-hex-ascii-string: eg: 0A F1
         public static string ShortToHex(ushort p_nValue)
         {
-            byte[] uLength = new byte[] {(byte)(((uint)p_nValue & 0xFF00) >> 8), (byte)(p_nValue & 0xFF) };
-            return (MemBlock.ToHexString(uLength));
+            byte[] valueBytes = new byte[] {(byte)((p_nValue & 0xFF00) >> 8), (byte)(p_nValue & 0xFF) };
+            return (MemBlock.ToHexString(valueBytes));
         }
 
         // random value generator
