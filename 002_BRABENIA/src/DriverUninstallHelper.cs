@@ -118,8 +118,7 @@ namespace BRABENIA
             List<OemFileData> oemFileList = GetOemFileList();
             foreach (var oemFile in oemFileList)
             {
-                string line = oemFile._fileName + " -> V. " + oemFile._driverVersion.GetAsString(4) + " :: " + oemFile._driverDate;
-                log(line);
+                log(oemFile._fileName + " -> V. " + oemFile._driverVersion.GetAsString(4) + " :: " + oemFile._driverDate);
             }
             log(string.Format("OEM files found: {0}", oemFileList.Count));
             return oemFileList.Count;
