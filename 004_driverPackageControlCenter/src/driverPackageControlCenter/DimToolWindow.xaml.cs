@@ -11,7 +11,7 @@ namespace driverPackageControlCenter
     {
         public MainWindow.CloseButtonPressedDelegate _closeButtonPressedDelegate = null;
         public MainWindow.DimSliderChangedDelegate _dimSliderChangedDelegate = null;
-        public MainWindow.AudioSupportChangedDelegate _autoSupportChangedDelegate = null;
+        public MainWindow.AudioSupportChangedDelegate _audioSupportChangedDelegate = null;
         //
         public DimToolWindow(uint initalDimValue, bool initalAudioSupport)
         {
@@ -49,9 +49,9 @@ namespace driverPackageControlCenter
         private void butVolume_onClick(object sender, System.Windows.RoutedEventArgs e)
         {
             _speechSupport = !_speechSupport;
-            if (_autoSupportChangedDelegate != null)
+            if (_audioSupportChangedDelegate != null)
             {
-                _autoSupportChangedDelegate(_speechSupport);
+                _audioSupportChangedDelegate(_speechSupport);
             }
         }
 

@@ -267,19 +267,19 @@ namespace driverPackageControlCenter {
                 bool speechSupport = BRABENIA.ParameterManager.SpeechSupport;
                 // Dim windows are only created when the pin dialog is enabled or a test is
                 // running; otherwise the message window is created but stays hidden.
-                bool flag = (BRABENIA.ParameterManager.PinDialog || this._showTestMessageInProgress);
-                if ((this._dimMainWindow == null ) && (flag)) {
+                bool showWindows = (BRABENIA.ParameterManager.PinDialog || this._showTestMessageInProgress);
+                if ((this._dimMainWindow == null ) && (showWindows)) {
                     this._dimMainWindow = new DimMainWindow(dimValue, (dimPanels & 1u) != 0, speechSupport);
                     this._dimMainWindow._closeButtonPressedDelegate = this.onDimWindowCloseButtonPressed;
                     this._dimMainWindow._dimSliderChangedDelegate = this.onDimSliderChanged;
                     this._dimMainWindow.Show();
                     this._dimMainWindow.Topmost = true;
                 }
-                if ((this._dimToolWindow == null && (dimPanels & 2u) != 0 ) && (flag)) {
+                if ((this._dimToolWindow == null && (dimPanels & 2u) != 0 ) && (showWindows)) {
                     this._dimToolWindow = new DimToolWindow(dimValue, speechSupport);
                     this._dimToolWindow._closeButtonPressedDelegate = this.onDimWindowCloseButtonPressed;
                     this._dimToolWindow._dimSliderChangedDelegate = this.onDimSliderChanged;
-                    this._dimToolWindow._autoSupportChangedDelegate = this.onAudioSupportChanged;
+                    this._dimToolWindow._audioSupportChangedDelegate = this.onAudioSupportChanged;
                     // The tool and message windows are owned by the main dim window, which is null
                     // when the dim window was not created.
                     this._dimToolWindow.Owner = this._dimMainWindow;
@@ -289,7 +289,7 @@ namespace driverPackageControlCenter {
                     this._showMessageWindow = new ShowMessageWindow();
                     this._showMessageWindow.Owner = this._dimMainWindow;
                 }
-                if (flag) {
+                if (showWindows) {
                     this._showMessageWindow.Show();
                     this._showMessageWindow.Topmost = true;
                 }
