@@ -464,7 +464,7 @@ namespace BRABENIA
                     string sLogLine = "";
 
                     // 0x02 = display Date & Time
-                    if ((_logAttributes & 0x02) > 0)
+                    if ((_logAttributes & LOG_ATTRIB_DATETIME) > 0)
                     {
                         DateTime curDateTime = DateTime.Now;
                         sDateTime = String.Format("{0} {1}.{2:000} ", curDateTime.ToShortDateString(), curDateTime.ToLongTimeString(), curDateTime.Millisecond);

@@ -146,7 +146,7 @@ namespace driverPackageControlCenter {
                 if (this._testMessageCountdown < 0) {
                     this.StopMessage();
                 } else {
-                    this.onShowMessage(100);
+                    this.onShowMessage(App.MSG_ID_TEST);
                 }
             }
         }
@@ -163,7 +163,7 @@ namespace driverPackageControlCenter {
             }
             this.butShowTestMessage.IsEnabled = true;
             this._showTestMessageInProgress = false;
-            this.onShowMessage(0);
+            this.onShowMessage(App.MSG_ID_CLOSE);
         }
         // Callback from user dimming code
         public void onDimWindowCloseButtonPressed() {
@@ -216,7 +216,7 @@ namespace driverPackageControlCenter {
 
             // Message 0 closes every open window; the stop text is only chosen if a message window
             // was open.
-            if (msgID == 0) {
+            if (msgID == App.MSG_ID_CLOSE) {
                 if (this._dimMainWindow != null) {
                     this._dimMainWindow.Close();
                     this._dimMainWindow = null;
@@ -228,7 +228,7 @@ namespace driverPackageControlCenter {
                 if (this._showMessageWindow != null) {
                     this._showMessageWindow.Close();
                     this._showMessageWindow = null;
-                    if (this._activeMessageId == 100) {
+                    if (this._activeMessageId == App.MSG_ID_TEST) {
                         text2speechText = LanguageManager.T(LM_SECTION,string.Format("Message.{0}.Text2Speech.Stop", this._activeMessageId), LanguageManager.MissingTagResponse.Text);
                     } else {
                         text2speechText = LanguageManager.T(LM_SECTION,string.Format("Message.{0}.Text2Speech.Stop", this._activeMessageId), LanguageManager.MissingTagResponse.Text);
@@ -248,7 +248,7 @@ namespace driverPackageControlCenter {
                 // whose immediate tick re-enters this method with 100. That inner call finds the
                 // flag set, stays silent and creates the windows. The outer call then speaks the
                 // start text because forceMessage bypasses the speech setting.
-                if (msgID == 100) {
+                if (msgID == App.MSG_ID_TEST) {
                     if (!this._showTestMessageInProgress) {
                         forceMessage = true;
                         this._showTestMessageInProgress = true;
