@@ -47,7 +47,7 @@ namespace BRABENIA
         {
             App.Log.Debug($"WtsSessionData.GetWtsSessionData({wtsSessionId}) - Start");
             IntPtr hServer = IntPtr.Zero;
-            IntPtr sessionName = IntPtr.Zero;
+            IntPtr userName = IntPtr.Zero;
             IntPtr domainName = IntPtr.Zero;
             IntPtr clientInfo = IntPtr.Zero;
             IntPtr protocolType = IntPtr.Zero;
@@ -68,10 +68,10 @@ namespace BRABENIA
                 }
 
                 // Get User and Domain name
-                if (WTSQuerySessionInformation(hServer, wtsSessionId, WTS_INFO_CLASS.WTSUserName, out sessionName, out bytesReturned))
+                if (WTSQuerySessionInformation(hServer, wtsSessionId, WTS_INFO_CLASS.WTSUserName, out userName, out bytesReturned))
                 {
-                    wtsSessionData._userName = Marshal.PtrToStringAnsi(sessionName);
-                    WTSFreeMemory(sessionName);
+                    wtsSessionData._userName = Marshal.PtrToStringAnsi(userName);
+                    WTSFreeMemory(userName);
                 }
 
                 if (WTSQuerySessionInformation(hServer, wtsSessionId, WTS_INFO_CLASS.WTSDomainName, out domainName, out bytesReturned))
@@ -131,8 +131,7 @@ namespace BRABENIA
 
         public static IntPtr OpenServer(string Name)
         {
-            var server = WTSOpenServer(Name);
-            return server;
+            return WTSOpenServer(Name);
         }
 
         public static void CloseServer(IntPtr ServerHandle)
