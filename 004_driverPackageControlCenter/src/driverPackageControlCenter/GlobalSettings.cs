@@ -59,9 +59,9 @@ namespace driverPackageControlCenter
             App.Log.Debug("GlobalSettings.SettingsChanged () - Start");
             try
             {
-                DateTime theTimeUTC = DateTime.Now;
+                DateTime now = DateTime.Now;
                 System.IO.File.WriteAllText(BRABENIA.ParameterManager.GlobalSettingsChangedDataFileNamePath,
-                    string.Format("{0} {1}.{2:000}#{3}", theTimeUTC.ToShortDateString(), theTimeUTC.ToLongTimeString(), theTimeUTC.Millisecond, appName));
+                    string.Format("{0} {1}.{2:000}#{3}", now.ToShortDateString(), now.ToLongTimeString(), now.Millisecond, appName));
                 //
                 GrantFullAccessToFile(BRABENIA.ParameterManager.GlobalSettingsChangedDataFileNamePath);
             }
