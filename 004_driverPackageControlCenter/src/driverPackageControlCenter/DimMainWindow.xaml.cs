@@ -8,8 +8,6 @@
 using System;
 using System.Windows;
 using BRABENIA;
-using driverPackageControlCenter;
-using static driverPackageControlCenter.DimMainWindow;
 
 namespace driverPackageControlCenter
 {
