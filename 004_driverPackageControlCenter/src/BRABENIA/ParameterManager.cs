@@ -477,7 +477,7 @@ namespace BRABENIA
         {
             get
             {
-                return string.Format(DriverPackageDataDir + "\\pnp.id", Array.Empty<object>());
+                return string.Format(DriverPackageDataDir + "\\pnp.id");
             }
         }
 
@@ -485,7 +485,7 @@ namespace BRABENIA
         {
             get
             {
-                return string.Format(DriverPackageDataDir + "ui.dat", Array.Empty<object>());
+                return string.Format(DriverPackageDataDir + "ui.dat");
             }
         }
 
@@ -493,7 +493,7 @@ namespace BRABENIA
         {
             get
             {
-                return string.Format(DriverPackageDataDir + "ui_dpcc.dat", Array.Empty<object>());
+                return string.Format(DriverPackageDataDir + "ui_dpcc.dat");
             }
         }
 
@@ -501,7 +501,7 @@ namespace BRABENIA
         {
             get
             {
-                return string.Format(DriverPackageDataDir + "uic.dat", Array.Empty<object>());
+                return string.Format(DriverPackageDataDir + "uic.dat");
             }
         }
 
@@ -509,7 +509,7 @@ namespace BRABENIA
         {
             get
             {
-                return string.Format(DriverPackageDataDir + "gs.dat", Array.Empty<object>());
+                return string.Format(DriverPackageDataDir + "gs.dat");
             }
         }
 
@@ -567,7 +567,7 @@ namespace BRABENIA
         {
             get
             {
-                int probeValue = unchecked((int)(0x1234));
+                int probeValue = 0x1234;
                 uint retValue = (uint)GetParamInt(ERegFolder.dpcc, REG_ENT_LOG_LEVEL, probeValue);
                 
                 if (retValue == probeValue)
@@ -661,9 +661,7 @@ namespace BRABENIA
 
             set
             {
-                ForceReaderAccessMethode retValue = value;
-
-                SetParamInt(ERegFolder.dpcc, REG_ENT_FORCE_READER_ACCESS_METHODE, (int)retValue);
+                SetParamInt(ERegFolder.dpcc, REG_ENT_FORCE_READER_ACCESS_METHODE, (int)value);
             }
         }
 
@@ -679,9 +677,7 @@ namespace BRABENIA
 
             set
             {
-                EForceRemote retValue = value;
-
-                SetParamInt(ERegFolder.dpcc, REG_ENT_FORCE_REMOTE, (int)retValue);
+                SetParamInt(ERegFolder.dpcc, REG_ENT_FORCE_REMOTE, (int)value);
             }
         }
 
@@ -968,9 +964,7 @@ namespace BRABENIA
             }
             set
             {
-                int keyValue = (int)value;
-
-                SetParamInt(ERegFolder.dpcc, REG_ENT_UPDATE_CHANNEL, keyValue);
+                SetParamInt(ERegFolder.dpcc, REG_ENT_UPDATE_CHANNEL, (int)value);
             }
         }
 
