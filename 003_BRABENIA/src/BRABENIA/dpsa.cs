@@ -104,13 +104,13 @@ namespace BRABENIA
             {
                 return 0;
             }
-            int num = m_aData.Length;
+            int oldLen = m_aData.Length;
             Array.Resize(ref m_aData, p_nNewLen);
-            for (int i = num; i < p_nNewLen; i++)
+            for (int i = oldLen; i < p_nNewLen; i++)
             {
                 m_aData[i] = p_nByteToPad;
             }
-            return p_nNewLen - num;
+            return p_nNewLen - oldLen;
         }
         /// <summary>
         /// Same growth rule, but the new tail comes from GetRandom, so two calls on equal data give
@@ -122,11 +122,11 @@ namespace BRABENIA
             {
                 return 0;
             }
-            int num = m_aData.Length;
-            int num2 = p_nNewLen - num;
+            int oldLen = m_aData.Length;
+            int padLen = p_nNewLen - oldLen;
             Array.Resize(ref m_aData, p_nNewLen);
-            Array.Copy(GetRandom((uint)num2), 0, m_aData, num, num2);
-            return num2;
+            Array.Copy(GetRandom((uint)padLen), 0, m_aData, oldLen, padLen);
+            return padLen;
         }
         /// <summary>
         /// Returns a new block and leaves the source unchanged; a start plus length beyond Length
@@ -152,15 +152,15 @@ namespace BRABENIA
         /// </summary>
         public byte[] Add(byte p_nByteToAdd)
         {
-            int num = m_aData.Length + 1;
-            Array.Resize(ref m_aData, num);
+            int newLen = m_aData.Length + 1;
+            Array.Resize(ref m_aData, newLen);
             m_aData[m_aData.Length - 1] = p_nByteToAdd;
             return m_aData;
         }
         public byte[] Add(byte[] p_aBytesToAdd)
         {
-            int num = m_aData.Length + p_aBytesToAdd.Length;
-            Array.Resize(ref m_aData, num);
+            int newLen = m_aData.Length + p_aBytesToAdd.Length;
+            Array.Resize(ref m_aData, newLen);
             // The destination offset equals the old length, so the new bytes land right after the
             // existing ones.
             Array.Copy(p_aBytesToAdd, 0, m_aData, m_aData.Length - p_aBytesToAdd.Length, p_aBytesToAdd.Length);
@@ -168,8 +168,8 @@ namespace BRABENIA
         }
         public byte[] Add(MemBlock p_cMemBlockToAdd)
         {
-            int num = m_aData.Length + p_cMemBlockToAdd.m_aData.Length;
-            Array.Resize(ref m_aData, num);
+            int newLen = m_aData.Length + p_cMemBlockToAdd.m_aData.Length;
+            Array.Resize(ref m_aData, newLen);
             Array.Copy(p_cMemBlockToAdd.m_aData, 0, m_aData, m_aData.Length - p_cMemBlockToAdd.m_aData.Length, p_cMemBlockToAdd.m_aData.Length);
             return m_aData;
         }
@@ -233,9 +233,9 @@ namespace BRABENIA
             {
                 return 0;
             }
-            byte[] array = new byte[m_aData.Length - p_nCount];
-            Array.Copy(m_aData, array, m_aData.Length - p_nCount);
-            m_aData = array;
+            byte[] remaining = new byte[m_aData.Length - p_nCount];
+            Array.Copy(m_aData, remaining, m_aData.Length - p_nCount);
+            m_aData = remaining;
             return m_aData.Length;
         }
         /// <summary>
@@ -244,12 +244,12 @@ namespace BRABENIA
         /// </summary>
         public byte GetBit(int p_nBitIdx)
         {
-            int num = p_nBitIdx / 8;
-            int num2 = p_nBitIdx % 8;
+            int byteIdx = p_nBitIdx / 8;
+            int bitIdx = p_nBitIdx % 8;
             // The cast to byte drops bits shifted past the top, so only the chosen bit can reach
             // 0x80.
-            byte b = (byte)(m_aData[num] << num2);
-            if ((b & 0x80) > 0)
+            byte shifted = (byte)(m_aData[byteIdx] << bitIdx);
+            if ((shifted & 0x80) > 0)
             {
                 return 1;
             }
@@ -262,18 +262,18 @@ namespace BRABENIA
         /// </summary>
         public void SetBit(int p_nBitIdx, bool value)
         {
-            int num = p_nBitIdx / 8;
-            int num2 = p_nBitIdx % 8;
+            int byteIdx = p_nBitIdx / 8;
+            int bitIdx = p_nBitIdx % 8;
             if (value)
             {
-                byte b = (byte)(0x80 >> num2);
-                m_aData[num] |= b;
+                byte mask = (byte)(0x80 >> bitIdx);
+                m_aData[byteIdx] |= mask;
             }
             else
             {
                 // XOR with 255 inverts the one-bit mask, so the AND clears only that bit.
-                byte b2 = (byte)(255 ^ (0x80 >> num2));
-                m_aData[num] &= b2;
+                byte mask = (byte)(255 ^ (0x80 >> bitIdx));
+                m_aData[byteIdx] &= mask;
             }
         }
         public static bool operator !=(MemBlock obj1, MemBlock obj2)
@@ -388,16 +388,16 @@ namespace BRABENIA
             {
                 return null;
             }
-            byte[] array = new byte[p_sHexString.Length / 2];
+            byte[] bytes = new byte[p_sHexString.Length / 2];
             for (int i = 0; i < p_sHexString.Length; i += 2)
             {
-                byte b = HexDigitToValue(p_sHexString[i]);
-                byte b2 = HexDigitToValue(p_sHexString[i + 1]);
+                byte high = HexDigitToValue(p_sHexString[i]);
+                byte low = HexDigitToValue(p_sHexString[i + 1]);
                 // Shifting the first digit left by 4 makes it the high nibble: 9 << 4 is 0x90, and
                 // adding 0xF gives 0x9F.
-                array[i / 2] = (byte)((b << 4) + b2);
+                bytes[i / 2] = (byte)((high << 4) + low);
             }
-            return array;
+            return bytes;
         }
         /// <summary>
         /// Each byte becomes two uppercase digits plus a space, so the result ends with a space: {
@@ -405,22 +405,22 @@ namespace BRABENIA
         /// </summary>
         public static string ToHexString(byte[] p_aBinField)
         {
-            string text = "";
+            string hex = "";
             if (p_aBinField != null)
             {
                 for (int i = 0; i < p_aBinField.Length; i++)
                 {
                     // Format "x" gives a single digit below 16, hence the zero prefix.
-                    string text2 = p_aBinField[i].ToString("x");
-                    if (text2.Length == 1)
+                    string digits = p_aBinField[i].ToString("x");
+                    if (digits.Length == 1)
                     {
-                        text2 = "0" + text2;
+                        digits = "0" + digits;
                     }
-                    text = text + text2 + " ";
+                    hex = hex + digits + " ";
                 }
-                text = text.ToUpper();
+                hex = hex.ToUpper();
             }
-            return text;
+            return hex;
         }
         /// <summary>
         /// Splits the value big-endian, high byte first: 0x6A82 becomes "6A 82 ".
@@ -439,12 +439,12 @@ namespace BRABENIA
         /// </summary>
         public static byte[] GetRandom(uint p_nLen)
         {
-            byte[] array = new byte[p_nLen];
+            byte[] bytes = new byte[p_nLen];
             using (RandomNumberGenerator random = RandomNumberGenerator.Create())
             {
-                random.GetBytes(array);
+                random.GetBytes(bytes);
             }
-            return array;
+            return bytes;
         }
         public int RemoveLeadingZeroBytes()
         {
@@ -467,10 +467,10 @@ namespace BRABENIA
             }
             if (i < Length && i != 0)
             {
-                int num = Length - i;
-                byte[] array = m_aData;
-                m_aData = new byte[num];
-                Array.Copy(array, i, m_aData, 0, num);
+                int newLen = Length - i;
+                byte[] oldData = m_aData;
+                m_aData = new byte[newLen];
+                Array.Copy(oldData, i, m_aData, 0, newLen);
             }
             return Length - i;
         }
@@ -638,10 +638,10 @@ namespace BRABENIA
         /// </summary>
         public MemBlock GetTlvData()
         {
-            int num = ((m_aData.Length <= 127) ? 1 : 3);
-            MemBlock memBlock = new MemBlock(num + 1 + m_aData.Length);
+            int lenFieldLen = ((m_aData.Length <= 127) ? 1 : 3);
+            MemBlock memBlock = new MemBlock(lenFieldLen + 1 + m_aData.Length);
             memBlock.Data[0] = m_nTagId;
-            if (num == 1)
+            if (lenFieldLen == 1)
             {
                 memBlock.Data[1] = (byte)m_aData.Length;
             }
@@ -653,7 +653,7 @@ namespace BRABENIA
                 memBlock.Data[2] = (byte)((m_aData.Length & 0xFF00) >> 8);
                 memBlock.Data[3] = (byte)(m_aData.Length & 0xFF);
             }
-            Array.Copy(m_aData, 0, memBlock.Data, num + 1, m_aData.Length);
+            Array.Copy(m_aData, 0, memBlock.Data, lenFieldLen + 1, m_aData.Length);
             return memBlock;
         }
         public TlvObj GetTlvObj(byte p_nTagId, int p_nIdxObj)
@@ -711,16 +711,16 @@ namespace BRABENIA
         public static int GetTagLen(byte[] p_aTlvList, int p_nLenFieldIdx)
         {
             int lenFieldLen = GetLenFieldLen(p_aTlvList, p_nLenFieldIdx);
-            var num = 0;
+            var tagLen = 0;
             if (lenFieldLen == 1)
             {
                 return p_aTlvList[p_nLenFieldIdx];
             }
             for (int i = 1; i < lenFieldLen; i++)
             {
-                num = (num << 8) + p_aTlvList[p_nLenFieldIdx + i];
+                tagLen = (tagLen << 8) + p_aTlvList[p_nLenFieldIdx + i];
             }
-            return num;
+            return tagLen;
         }
         /// <summary>
         /// Appends tag, length and value to the given block, changes it, and returns that same
