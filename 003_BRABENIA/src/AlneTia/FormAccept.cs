@@ -56,8 +56,8 @@ namespace AlneTia
             App.Log.Info("FormAccept.ReadText(lid='" + langID + "') - Start");
             try
             {
-                string resourceNameDe = string.Format("AlneTia.txt.license_{0}.txt", langID);
-                using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceNameDe))
+                string resourceName = string.Format("AlneTia.txt.license_{0}.txt", langID);
+                using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceName))
                 {
                     using (MemoryStream ms = new MemoryStream())
                     {

@@ -226,7 +226,7 @@ namespace AlneTia
       try 
       { 
         // The analyzer gets mode 1 when App.IsAppsOnly() is true, otherwise mode 0.
-        string report = SystemAnalyzer.Analyze( (SystemAnalyzer.AnalyzeMode) (App.IsAppsOnly() ? 1 : 0), ProgressNotifier).ToString();
+        string report = SystemAnalyzer.Analyze( App.IsAppsOnly() ? SystemAnalyzer.AnalyzeMode.AnalyzeAppsOnly : SystemAnalyzer.AnalyzeMode.AnalyzeAll, ProgressNotifier).ToString();
         try
         { File.WriteAllText( LogFilePathName, report); }
         catch( Exception exep)

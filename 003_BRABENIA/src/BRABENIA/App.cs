@@ -47,9 +47,8 @@ namespace BRABENIA
         /// </summary>
         public static void StartLog()
         {
-                var exeFilenameWithOutExt = GetExeFileNameWithoutExtension();
-                int logFileMaxSizeBytes = 65535;
-                __log = new BrabeniaLogger(string.Format(ParameterManager.AppLogDir + "\\{0}.{1}.log", Path.GetFileName(Assembly.GetExecutingAssembly().GetName().Name), (App.IsAdministrator()?"admin":"non_admin")), appendToLogOnStart: true, logFileMaxSizeBytes: (uint)logFileMaxSizeBytes);
+                uint logFileMaxSizeBytes = 65535;
+                __log = new BrabeniaLogger(string.Format(ParameterManager.AppLogDir + "\\{0}.{1}.log", Path.GetFileName(Assembly.GetExecutingAssembly().GetName().Name), (App.IsAdministrator()?"admin":"non_admin")), appendToLogOnStart: true, logFileMaxSizeBytes: logFileMaxSizeBytes);
                 Log.Start();
                 Log.Info("-------------------------------------------------");
         }
@@ -237,8 +236,7 @@ namespace BRABENIA
 
         public static string GetExeFileNameWithoutExtension()
         {
-            string ret = Path.GetFileNameWithoutExtension(Assembly.GetExecutingAssembly().Location);
-            return ret;
+            return Path.GetFileNameWithoutExtension(Assembly.GetExecutingAssembly().Location);
         }
 
         /// <summary>

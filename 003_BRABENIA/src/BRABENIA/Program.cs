@@ -34,7 +34,7 @@ namespace BRABENIA
             Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
             AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(CurrentDomain_UnhandledException);
 
-            var ValueersionInfo = System.Diagnostics.FileVersionInfo.GetVersionInfo(System.Reflection.Assembly.GetExecutingAssembly().Location);
+            var versionInfo = System.Diagnostics.FileVersionInfo.GetVersionInfo(System.Reflection.Assembly.GetExecutingAssembly().Location);
             var exeName = App.GetExeFileNameWithoutExtension().Split('_');
             App.__noAdmin = exeName.Any("_n".Contains);
             App.__admin = exeName.Any("_a".Contains);
@@ -61,7 +61,7 @@ namespace BRABENIA
                 MessageBox.Show("Can't load language data.", "Driver Package Installation Helper", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
             }
-            App.Log.Info($"Starting LogFileUploader V {ValueersionInfo.FileVersion}");
+            App.Log.Info($"Starting LogFileUploader V {versionInfo.FileVersion}");
             App.Log.Info($"IsAdministrator: {App.IsAdministrator()}");
             App.Log.Info($"noAdmin: {App.__noAdmin}");
             App.Log.Info($"Admin: {App.__admin}");
@@ -135,9 +135,9 @@ namespace BRABENIA
                 }
             }
 
-            var fa = new AlneTia.FormAccept();
+            var formAccept = new AlneTia.FormAccept();
             // Any result other than OK ends the program before the main form is created.
-            if (fa.ShowDialog() != DialogResult.OK)
+            if (formAccept.ShowDialog() != DialogResult.OK)
             {
                 return;
             }

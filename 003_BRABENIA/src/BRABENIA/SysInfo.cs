@@ -115,11 +115,11 @@ namespace BRABENIA
             IntPtr connectState = IntPtr.Zero;
 
             uint valueLength = 0;
-            WtsSessionData _WtsSessionData = new WtsSessionData();
+            WtsSessionData wtsSessionData = new WtsSessionData();
 
             try
             {
-                _WtsSessionData._sessionId = wtsSessionId;
+                wtsSessionData._sessionId = wtsSessionId;
                 serverHandle = OpenServer(System.Environment.MachineName);
                 // A zero handle is treated as failure, and the caller then gets null instead of a
                 // default object.
@@ -131,13 +131,13 @@ namespace BRABENIA
                 // Get User name
                 if (WTSQuerySessionInformation(serverHandle, wtsSessionId, WTS_INFO_CLASS.WTSUserName, out userNamePtr, out valueLength) == true)
                 {
-                    _WtsSessionData._userName = Marshal.PtrToStringAnsi(userNamePtr);
+                    wtsSessionData._userName = Marshal.PtrToStringAnsi(userNamePtr);
                 }
 
                 // Get Domain
                 if (WTSQuerySessionInformation(serverHandle, wtsSessionId, WTS_INFO_CLASS.WTSDomainName, out domainPtr, out valueLength) == true)
                 {
-                    _WtsSessionData._domainName = Marshal.PtrToStringAnsi(domainPtr);
+                    wtsSessionData._domainName = Marshal.PtrToStringAnsi(domainPtr);
                 }
 
                 // Get Client Address
@@ -157,13 +157,13 @@ namespace BRABENIA
                     switch (valueBytes[0])
                     {
                         case 0:
-                            _WtsSessionData._protocolType = WtsSessionData.ProtocolType.Console;
+                            wtsSessionData._protocolType = WtsSessionData.ProtocolType.Console;
                             break;
                         case 2:
-                            _WtsSessionData._protocolType = WtsSessionData.ProtocolType.Rdp;
+                            wtsSessionData._protocolType = WtsSessionData.ProtocolType.Rdp;
                             break;
                         default:
-                            _WtsSessionData._protocolType = WtsSessionData.ProtocolType.Unknown;
+                            wtsSessionData._protocolType = WtsSessionData.ProtocolType.Unknown;
                             break;
                     }
                 }
@@ -176,8 +176,8 @@ namespace BRABENIA
                     Marshal.Copy(connectState, valueBytes, 0, (int)valueLength);
                     // The first byte is cast straight to the enum by position; for example, a
                     // returned value of 4 gives WTSDisconnected, the fifth member.
-                    _WtsSessionData._connectState = (WTS_CONNECTSTATE_CLASS)valueBytes[0];
-                    _WtsSessionData._connectState1 = valueBytes;
+                    wtsSessionData._connectState = (WTS_CONNECTSTATE_CLASS)valueBytes[0];
+                    wtsSessionData._connectState1 = valueBytes;
                 }
 
                 CloseServer(serverHandle);
@@ -189,8 +189,8 @@ namespace BRABENIA
                 App.Log.Error(" ex: " + e.Message);
                 App.Log.Error(" st: " + e.StackTrace);
             }
-            App.Log.Debug($"WtsSessionData.GetWtsSessionData({_WtsSessionData == null}) - Stop");
-            return _WtsSessionData;
+            App.Log.Debug($"WtsSessionData.GetWtsSessionData({wtsSessionData == null}) - Stop");
+            return wtsSessionData;
         }
 
 
@@ -242,8 +242,7 @@ namespace BRABENIA
         /// </summary>
         public static IntPtr OpenServer(String Name)
         {
-            IntPtr server = WTSOpenServer(Name);
-            return server;
+            return WTSOpenServer(Name);
         }
 
         public static void CloseServer(IntPtr ServerHandle)
@@ -302,10 +301,10 @@ namespace BRABENIA
 
                         // The label is "RDP" only for code 2; every other code is labelled
                         // "Console" with its number, for example "Console(0)".
-                        string sxa = ((valueBytes[0] == 2) ? "RDP" : "Console") + "(" + valueBytes[0].ToString() + ")";
+                        string protocolLabel = ((valueBytes[0] == 2) ? "RDP" : "Console") + "(" + valueBytes[0].ToString() + ")";
                         if (userName != "")
                         {
-                            var s = $"Session {si.SessionID}  {domainName}\\{userName}#{sxa}";
+                            var s = $"Session {si.SessionID}  {domainName}\\{userName}#{protocolLabel}";
                             App.Log.Debug(s);
                         }
                         WTSFreeMemory(userNamePtr);

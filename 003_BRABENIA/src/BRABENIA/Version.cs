@@ -26,8 +26,7 @@ namespace BRABENIA
         }
 
         public static Version ObjFromString(string versionStr) {
-            Version ret = new Version(versionStr);
-            return ret;
+            return new Version(versionStr);
         }
 
         /// <summary>
@@ -115,7 +114,7 @@ namespace BRABENIA
                 {
                     ret += ".";
                 }
-                ret += Convert.ToInt32(_version[i]).ToString();
+                ret += _version[i].ToString();
             }
             return ret;
         }
