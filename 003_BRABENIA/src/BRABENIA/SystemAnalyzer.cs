@@ -292,29 +292,28 @@ namespace BRABENIA
 
                 data["count"] = key.GetSubKeyNames().Length;
 
-                foreach (string subkey_name2 in key.GetSubKeyNames())
+                foreach (string appKeyName in key.GetSubKeyNames())
                 {
-                    using (RegistryKey key2 = key.OpenSubKey(subkey_name2))
+                    using (RegistryKey appKey = key.OpenSubKey(appKeyName))
                     {
                         JObject app = new JObject();
 
-                        string[] sp = key2.Name.Split('\\');
+                        string[] sp = appKey.Name.Split('\\');
                         app["uuid"] = sp[sp.Length - 1];
 
-                        if (key2.GetValue("DisplayName") != null)
-                            app["display_name"] = key2.GetValue("DisplayName").ToString();
+                        if (appKey.GetValue("DisplayName") != null)
+                            app["display_name"] = appKey.GetValue("DisplayName").ToString();
 
-                        if (key2.GetValue("DisplayVersion") != null)
+                        if (appKey.GetValue("DisplayVersion") != null)
                         {
-                            string sVERSION = key2.GetValue("DisplayVersion").ToString();
-                            app["display_version"] = sVERSION;
+                            app["display_version"] = appKey.GetValue("DisplayVersion").ToString();
                         }
 
-                        if (key2.GetValue("InstallDate") != null)
-                            app["install_date"] = key2.GetValue("InstallDate").ToString();
+                        if (appKey.GetValue("InstallDate") != null)
+                            app["install_date"] = appKey.GetValue("InstallDate").ToString();
 
-                        if (key2.GetValue("Publisher") != null)
-                            app["publisher"] = key2.GetValue("Publisher").ToString();
+                        if (appKey.GetValue("Publisher") != null)
+                            app["publisher"] = appKey.GetValue("Publisher").ToString();
 
                         data[string.Format("app_{0}", itemCnt++)] = app;
                     }
@@ -471,7 +470,7 @@ namespace BRABENIA
 
             Scard.CardNative scard = new Scard.CardNative();
             UInt32 readerCount = 0;
-            int nr = 0;
+            int readerIndex = 0;
 
             try
             {
@@ -513,7 +512,7 @@ namespace BRABENIA
                         reader["last_status"] = lastErrorStatus;
                         reader["last_status_desc"] = new Win32Exception((int)lastErrorStatus).Message;
 
-                        readersElement[String.Format("reader_{0}", nr++)] = reader;
+                        readersElement[String.Format("reader_{0}", readerIndex++)] = reader;
                     }
                 }
 
@@ -640,13 +639,13 @@ namespace BRABENIA
                 outElement["usb_ex_caps"] = hub.UsbHubCapabilitiesEx.CapabilityFlags.ToString();
 
                 var childDevices = new JObject();
-                int ccd = 0;
+                int childIndex = 0;
 
                 childDevices["count"] = hub.ChildDevices.Count;
 
                 foreach (var child in hub.ChildDevices)
                 {
-                    childDevices[string.Format("device_{0}", ccd++)] = GetDevice(child);
+                    childDevices[string.Format("device_{0}", childIndex++)] = GetDevice(child);
                 }
                 outElement["devices"] = childDevices;
             }
@@ -705,10 +704,10 @@ namespace BRABENIA
                         for (int conf = 0; conf < device.ConfigurationDescriptors.Count; conf++)
                         {
                             JObject cd = new JObject();
-                            UsbConfigurationDescriptor n = device.ConfigurationDescriptors[conf];
+                            UsbConfigurationDescriptor descriptor = device.ConfigurationDescriptors[conf];
 
-                            cd["descriptor_type"] = n.bDescriptorType.ToString();
-                            cd["max_power"] = n.MaxPower * 2;
+                            cd["descriptor_type"] = descriptor.bDescriptorType.ToString();
+                            cd["max_power"] = descriptor.MaxPower * 2;
 
                             configDescriptor[string.Format("config_descriptor_{0}", conf)] = cd;
                         }
