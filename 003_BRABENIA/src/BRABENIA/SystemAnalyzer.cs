@@ -727,8 +727,6 @@ namespace BRABENIA
         {
             JObject data = new JObject();
 
-            BCReaderManager bcReaderManager = new BCReaderManager();
-
             data["readers"] = AlneTia.BCReaderManager.GetReaderDataJson();
             data["system"] = AlneTia.BCReaderManager.GetSystemDataJson();
 
