@@ -253,7 +253,6 @@ namespace BRABENIA
         public static void ListUsers(String ServerName)
         {
             IntPtr server = IntPtr.Zero;
-            List<String> ret = new List<string>();
             server = OpenServer(ServerName);
 
             try
