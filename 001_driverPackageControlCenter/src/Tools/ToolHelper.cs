@@ -201,7 +201,7 @@ namespace driverPackageControlCenter.Tools
     /// Lets the machine's users read and write the path and what it holds; deleting it or
     /// changing its rights stays with its owner and the administrators.
     /// </summary>
-    public static void GrantFullAccessToFile(string fullPath)
+    public static void GrantUsersReadWriteAccessToFile(string fullPath)
     {
       DirectoryInfo info = new DirectoryInfo(fullPath);
       DirectorySecurity ds = info.GetAccessControl();

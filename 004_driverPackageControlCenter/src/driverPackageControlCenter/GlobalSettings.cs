@@ -63,7 +63,7 @@ namespace driverPackageControlCenter
                 System.IO.File.WriteAllText(BRABENIA.ParameterManager.GlobalSettingsChangedDataFileNamePath,
                     string.Format("{0} {1}.{2:000}#{3}", now.ToShortDateString(), now.ToLongTimeString(), now.Millisecond, appName));
                 //
-                GrantFullAccessToFile(BRABENIA.ParameterManager.GlobalSettingsChangedDataFileNamePath);
+                GrantUsersReadWriteAccessToFile(BRABENIA.ParameterManager.GlobalSettingsChangedDataFileNamePath);
             }
             catch (Exception excp)
             {
@@ -73,7 +73,7 @@ namespace driverPackageControlCenter
         }
         // grant the machine's users read and write access (every session's helper reads the file, each user's dpcc writes it);
         // deleting it or changing its rights stays with its owner and the administrators
-        public static void GrantFullAccessToFile(string fullPath)
+        public static void GrantUsersReadWriteAccessToFile(string fullPath)
         {
             System.IO.DirectoryInfo info = new System.IO.DirectoryInfo(fullPath);
             System.Security.AccessControl.DirectorySecurity security = info.GetAccessControl();
