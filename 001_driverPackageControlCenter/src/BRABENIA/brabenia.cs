@@ -575,11 +575,11 @@ namespace BRABENIA {
             public string _domainName;
             public ProtocolType _protocolType;
             public SysInfo.WTS_CONNECTSTATE_CLASS _connectState;
-            public byte[] _connectState1;
+            public byte[] _connectStateBytes;
 
             /// <summary>
             /// _connectState is not set here, so it keeps its default, the first member WTSActive,
-            /// and _connectState1 stays null until a connect-state query succeeds.
+            /// and _connectStateBytes stays null until a connect-state query succeeds.
             /// </summary>
             public WtsSessionData()
             {
@@ -673,9 +673,9 @@ namespace BRABENIA {
                     byte[] data = new byte[bytesReturned];
                     Marshal.Copy(connectState, data, 0, (int)bytesReturned);
                     // The first byte is cast to the connect state, and the whole reply is also
-                    // kept in _connectState1.
+                    // kept in _connectStateBytes.
                     wsd._connectState = (WTS_CONNECTSTATE_CLASS)data[0];
-                    wsd._connectState1 = data;
+                    wsd._connectStateBytes = data;
                 }
             }
             catch (Exception ex)

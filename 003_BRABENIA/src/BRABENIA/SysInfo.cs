@@ -80,7 +80,7 @@ namespace BRABENIA
             /// Raw bytes of the connect-state query, kept alongside the single byte cast into
             /// _connectState; null when that query fails.
             /// </summary>
-            public byte[] _connectState1;
+            public byte[] _connectStateBytes;
             public WtsSessionData()
             {
                 _sessionId = -1;
@@ -177,7 +177,7 @@ namespace BRABENIA
                     // The first byte is cast straight to the enum by position; for example, a
                     // returned value of 4 gives WTSDisconnected, the fifth member.
                     wtsSessionData._connectState = (WTS_CONNECTSTATE_CLASS)valueBytes[0];
-                    wtsSessionData._connectState1 = valueBytes;
+                    wtsSessionData._connectStateBytes = valueBytes;
                 }
 
                 CloseServer(serverHandle);

@@ -112,7 +112,7 @@ namespace BRABENIA
                     Marshal.Copy(connectState, csConnectState, 0, (int)bytesReturned);
                     WTSFreeMemory(connectState);
                     wtsSessionData._connectState = (WTS_CONNECTSTATE_CLASS)(csConnectState[0]);
-                    wtsSessionData._connectState1 = csConnectState;
+                    wtsSessionData._connectStateBytes = csConnectState;
                 }
 
                 // Close the server
@@ -208,7 +208,7 @@ namespace BRABENIA
             public string _domainName;
             public ProtocolType _protocolType;
             public WTS_CONNECTSTATE_CLASS _connectState;
-            public byte[] _connectState1;
+            public byte[] _connectStateBytes;
 
             public WtsSessionData()
             {
