@@ -6,7 +6,7 @@ using System.Linq;
 using BRABENIA;
 using Xunit;
 
-// Under Mono the helper reads "\inf" and starts "\pnputil.exe" (see 002_BRABENIA/example/run.sh):
+// Under Mono the helper reads "\inf" and starts "\pnputil.exe" (see dpih/example/run.sh):
 // each test sets aside the .inf files found there, writes its own and puts the others back after.
 public class InfFolderTests : IDisposable
 {
